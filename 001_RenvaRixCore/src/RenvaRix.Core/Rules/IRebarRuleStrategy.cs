@@ -1,0 +1,11 @@
+namespace RenvaRix.Core.Rules
+{
+    public enum BarZoneType
+    {
+        BottomTension,
+        TopTension,
+        Compression,
+        Link,
+        Distribution
+    }
+}
