@@ -179,8 +179,8 @@ namespace RenvaRix.Core.Engines
                 StarterBarsEnabled = s.StarterBarsEnabled,
                 IsHelical = isWired,
                 HasFoundationBelow = el.HasFoundationBelow,
-                TopCondition = !el.HasColumnAbove ? ColumnTopCondition.SlabRectangular :
-                               isWired ? ColumnTopCondition.SlabHelical : ColumnTopCondition.ColumnAbove,
+                TopCondition = !el.HasColumnAbove ? ColumnTopCondition.EndCondition :
+                               isWired ? ColumnTopCondition.Continuous : ColumnTopCondition.Continuous,
                 TopSlabThicknessMm = el.TopSlabThicknessMm,
                 FoundationDepthMm = el.FoundationBelowDepthMm,
                 FoundationLengthMm = el.FoundationBelowLengthMm,
@@ -347,9 +347,9 @@ namespace RenvaRix.Core.Engines
                     FoundationWidthMm  = lift.IsBottomLift ? el.FoundationBelowWidthMm  : 0,
                     FoundationCoverMm  = lift.IsBottomLift ? el.FoundationBelowCoverMm  : 0,
                     // Last lift → SlabRectangular; other lifts → SlabHelical (circular) or ColumnAbove.
-                    TopCondition = lastLift ? ColumnTopCondition.SlabRectangular
-                                  : isWired ? ColumnTopCondition.SlabHelical
-                                  :           ColumnTopCondition.ColumnAbove,
+                    TopCondition = lastLift ? ColumnTopCondition.EndCondition
+                                  : isWired ? ColumnTopCondition.Continuous
+                                  :           ColumnTopCondition.Continuous,
                     // The discriminators that pick the right term per level:
                     LiftZBottomMm = lift.ZBottomMm,
                     LiftZTopMm    = lift.ZTopMm,
@@ -440,7 +440,7 @@ namespace RenvaRix.Core.Engines
             if (hSpacing > maxSpacing) hSpacing = System.Math.Floor(maxSpacing / 25.0) * 25.0;
             if (hSpacing < 100) hSpacing = 100;
 
-            var wType = isCompoundInfill ? WallType.SandwichInfill : (el.SectionSubtype == "RetainingWall" ? WallType.Retaining : WallType.Basement);
+            var wType = isCompoundInfill ? WallType.SingleLayer : (el.SectionSubtype == "RetainingWall" ? WallType.RetainingWall : WallType.ShearWall);
 
             // Per-lift splicing: one WallLiftInput per lift carried by the element.
             // When the element has no lifts, a single lift is synthesised from

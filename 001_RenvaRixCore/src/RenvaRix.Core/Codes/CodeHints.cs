@@ -1,4 +1,3 @@
-using RenvaRix.Core.Round;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -12,6 +12,7 @@ public enum DesignCodeId
     Bs8666      = 2,   // BS 8666:2020     — reinforcement shapes & dimensions
     Eurocode2   = 3,   // EN 1992-1-1:2004 with UK National Annex
     Aci318      = 4,   // ACI 318-19       — Building code requirements
+    Default     = -1,  // not chosen: use ActiveSettings.DesignCode
 }
 
 /// <summary>

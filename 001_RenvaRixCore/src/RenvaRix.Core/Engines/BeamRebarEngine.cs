@@ -74,7 +74,7 @@ public class BeamRebarEngine
         // ── Anchorage length (lbd) — DesignAnchorageLength (EC2 §8.4) ────
         double lbd = AnchorageRules.DesignAnchorageLength(
             input.Concrete, input.Grade, barDiaBot,
-            goodBondCondition: true);
+            goodBond: true);
 
         var codeBottomAnch = codeProvider.DesignAnchorageLength(
             input.Concrete, input.Grade, barDiaBot, BondCondition.Good);
@@ -214,8 +214,8 @@ public class BeamRebarEngine
         // ── Hogging (top) bars at supports ───────────────────────────────
         // Cl. 9.2.1.2 curtailment — emitted at each support that is not
         // simply supported, or at both supports in nominal mode.
-        bool leftCont  = input.LeftSupport  != SupportType.Simple;
-        bool rightCont = input.RightSupport != SupportType.Simple;
+        bool leftCont  = input.LeftSupport  != BeamSupportLeft.Pinned;
+        bool rightCont = input.RightSupport != BeamSupportRight.Pinned;
 
         int nHoggingBars = Math.Max(BarsRequired(0.25 * asMin, barDiaTop), 2);
         double extTop = AnchorageRules.TopBarExtensionBeyondSupport(
@@ -228,7 +228,7 @@ public class BeamRebarEngine
 
         // End legs of the top bars: bent (half anchorage) or straight (12φ).
         double lbdTopAnchor = AnchorageRules.DesignAnchorageLength(
-            input.Concrete, input.Grade, barDiaTop, goodBondCondition: true);
+            input.Concrete, input.Grade, barDiaTop, goodBond: true);
         output.CalcAudit.Add(codeProvider.DesignAnchorageLength(
             input.Concrete, input.Grade, barDiaTop, BondCondition.Good));
         double capBend   = RoundUp(Math.Max(0.5 * lbdTopAnchor, 150.0), 25);
@@ -576,7 +576,7 @@ public class BeamRebarEngine
             output.CodeReferences.Add(
                 $"SANS 51992-1 Cl. 9.2.2 — SC-99-60 special closed link stirrups");
         }
-        else if (input.StirrupType == StirrupType.SC60_2Leg)
+        else if (input.StirrupType == StirrupType.SC60_ClosedLink)
         {
             // SC-60 / 2-leg closed stirrup — forms the outer corset.
             double scLen = ShapeCodeLibrary.ComputeCuttingLength(

@@ -105,10 +105,8 @@ public class ColumnRebarEngine
                   $"lower than {mainTotal}.");
         // Anchorage of a bent starter per §8.4.4.
         double lbdS = AnchorageRules.DesignAnchorageLength(
-            input.Concrete, mainGrade, mainDia, isTension: true,
-            k1: 1.0, alpha: 1, alphaH: 1, co: 1, alphaM: 1);
-        double lap = AnchorageRules.LapLength(input.Concrete, mainGrade, mainDia,
-                                              hasHook: true);
+            input.Concrete, mainGrade, mainDia);
+        double lap = AnchorageRules.LapLength(input.Concrete, mainGrade, mainDia);
         double legH = Math.Max(0.7 * lbdS, 150.0); // horizontal leg in the slab
         // Vertical leg spans the slab thickness (less 50 mm at the soffit)
         // plus a lap.
@@ -339,7 +337,7 @@ public class ColumnRebarEngine
                 b.AboveJointWyMm = input.ColumnAboveJointWyMm;
                 // Lap length at the top of the bar, in mm.
                 b.TopLapLengthMm = AnchorageRules.LapLength(input.Concrete, input.Grade,
-                                                            (int)b.Diameter, hasHook: true);
+                                                            (int)b.Diameter);
             }
         }
     }
@@ -499,9 +497,8 @@ public class ColumnRebarEngine
         // ── Main bars: SC-37 end hook at an end condition, SC-41 crank otherwise ─
         output.CodeReferences.Add("SANS 51992-1 Cl. 9.5.2 — longitudinal reinforcement");
 
-        double lbd = AnchorageRules.DesignAnchorageLength(input.Concrete, input.Grade, longDia,
-                                                          isTension: true);
-        double lap = AnchorageRules.LapLength(input.Concrete, input.Grade, longDia, hasHook: true);
+        double lbd = AnchorageRules.DesignAnchorageLength(input.Concrete, input.Grade, longDia);
+        double lap = AnchorageRules.LapLength(input.Concrete, input.Grade, longDia);
 
         // Shared middle-bar helper. Emits ONE RebarDefinition for a pair of
         // faces given a face count. No-op when countPerFace <= 0.
@@ -1093,8 +1090,8 @@ public class ColumnRebarEngine
         if (n % 2 != 0) n += 1;
 
         // ── 550 crank + hook bar — OUTER ring (V1) ───────────────────────
-        double lapC = AnchorageRules.LapLength(input.Concrete, input.Grade, longDia, hasHook: true);
-        double lbd  = AnchorageRules.DesignAnchorageLength(input.Concrete, input.Grade, longDia, isTension: true);
+        double lapC = AnchorageRules.LapLength(input.Concrete, input.Grade, longDia);
+        double lbd  = AnchorageRules.DesignAnchorageLength(input.Concrete, input.Grade, longDia);
 
         string scC = input.TopCondition == ColumnTopCondition.Continuous      ? "41" :
                      input.TopCondition == ColumnTopCondition.EndCondition  ? "37" : "20";

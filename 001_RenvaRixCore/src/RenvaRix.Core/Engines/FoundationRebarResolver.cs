@@ -1,6 +1,5 @@
 using RenvaRix.Core.Codes;
 using RenvaRix.Core.Models;
-using RenvaRix.Core.Quantification;
 
 namespace RenvaRix.Core.Engines;
 

@@ -10,13 +10,13 @@ namespace RenvaRix.Core.Rules
     {
         public static double MinInternalRadiusMm(int diaMm, SteelGrade grade)
         {
-            int multiplier = grade == SteelGrade.B235 ? 2 : 3;
+            int multiplier = grade == SteelGrade.R250 ? 2 : 3;
             return diaMm * multiplier;
         }
 
         public static double BendAllowanceMm(int diaMm, SteelGrade grade)
         {
-            if (grade == SteelGrade.B235)
+            if (grade == SteelGrade.R250)
             {
                 switch (diaMm)
                 {
@@ -48,7 +48,7 @@ namespace RenvaRix.Core.Rules
 
         public static double HookAllowanceMm(int diaMm, SteelGrade grade)
         {
-            if (grade == SteelGrade.B235)
+            if (grade == SteelGrade.R250)
             {
                 switch (diaMm)
                 {
@@ -105,7 +105,7 @@ namespace RenvaRix.Core.Rules
 
         public static int BendDiameterMultiplier(int diaMm, SteelGrade grade)
         {
-            return grade == SteelGrade.B235 ? 4 : 6;
+            return grade == SteelGrade.R250 ? 4 : 6;
         }
     }
 }

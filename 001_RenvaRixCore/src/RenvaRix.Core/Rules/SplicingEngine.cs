@@ -58,7 +58,7 @@ public static class SplicingEngine
 
             int dia = (int)bar.Diameter;
             // lap = typical table value (Class A)
-            double lap = AnchorageRules.LapLength(concrete, grade, dia, coverMm: 50, lapA: true);
+            double lap = AnchorageRules.LapLength(concrete, grade, dia);
             double lapClass = 0.0; // Class A
             double springClass = lapClass != 0 ? lap * 1.3 : lap;
             springClass = Math.Ceiling(springClass / 25) * 25;

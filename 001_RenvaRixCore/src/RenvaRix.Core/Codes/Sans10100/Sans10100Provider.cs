@@ -77,7 +77,7 @@ public sealed class Sans10100Provider : ICodeProvider
 
     public CalcResult MinInternalBendRadius(int dia, SteelGrade grade)
     {
-        int rRatio = grade == SteelGrade.Y230 ? 2 : (dia <= 16 ? 4 : 7);
+        int rRatio = grade == SteelGrade.R250 ? 2 : (dia <= 16 ? 4 : 7);
         double r   = rRatio * dia / 2.0;
         return new CalcResult
         {

@@ -105,9 +105,9 @@ namespace RenvaRix.Core.Codes
                 sb.Append("  \"CoverWallMm\": ").Append(D(CoverWallMm)).Append(",\n");
                 sb.Append("  \"CoverFoundationMm\": ").Append(D(CoverFoundationMm)).Append(",\n");
                 sb.Append("  \"CoverFoundationBottomMm\": ").Append(D(CoverFoundationBottomMm)).Append(",\n");
-                sb.Append("  \"DefaultConcrete\": \"").Append(JsonHelper.Escape(DefaultConcrete)).Append("\",\n");
-                sb.Append("  \"DefaultGrade\": \"").Append(JsonHelper.Escape(DefaultGrade)).Append("\",\n");
-                sb.Append("  \"DefaultExposure\": \"").Append(JsonHelper.Escape(DefaultExposure)).Append("\"\n");
+                sb.Append("  \"DefaultConcrete\": ").Append(JsonHelper.Escape(DefaultConcrete)).Append(",\n");
+                sb.Append("  \"DefaultGrade\": ").Append(JsonHelper.Escape(DefaultGrade)).Append(",\n");
+                sb.Append("  \"DefaultExposure\": ").Append(JsonHelper.Escape(DefaultExposure)).Append("\n");
                 sb.Append("}\n");
                 File.WriteAllText(DefaultsPath, sb.ToString());
             }

@@ -1,0 +1,9 @@
+using RenvaRix.Core.Engines;
+using RenvaRix.Core.Models;
+using Xunit;
+
+namespace RenvaRix.Tests;
+
+public class CoreEngineTests
+{
+}
