@@ -125,7 +125,7 @@ public class ColumnRebarEngine
             B             = legH,
             C             = Math.Max(0, input.StarterSlabThkMm - 50.0),
             CuttingLength = RoundUp(ShapeCodeLibrary.ComputeCuttingLength(
-                "37", mainDia, legV, legH, 0, 0, 0, input.Grade, 0), 5),
+                "37", mainDia, legV, legH, 0, 0, 0, mainGrade, 0), 5),
             PositionsUV   = new double[0],  // corner/kink geometry comes at placement
             Note          = $"Starter bars: {starterBarCount} Ø{mainDia} L-bars cast " +
                             $"into the slab at the base, one for every main bar " +

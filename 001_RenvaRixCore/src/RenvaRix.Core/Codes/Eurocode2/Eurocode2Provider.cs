@@ -41,7 +41,7 @@ public sealed class Eurocode2Provider : ICodeProvider
             Symbol  = "lbd",
             Formula = "lbd = max(lb,rqd, 0.3·lb,rqd, 10·φ, 100mm); lb,rqd = (φ/4)·(σ/fbd)",
             Clause  = "EN 1992-1-1 Cl. 8.4.4 Eq. 8.4",
-            Inputs  = $"φ={dia}mm, fck={(int)cc}MPa, fyk={(int)grade}MPa, " +
+            Inputs  = $"φ={dia}mm, fck={MaterialProperties.Fck(cc)}MPa, fyk={MaterialProperties.Fyk(grade)}MPa, " +
                       $"fbd={fbd:F2}MPa, lb,rqd={lbrqd:F0}mm",
         };
     }

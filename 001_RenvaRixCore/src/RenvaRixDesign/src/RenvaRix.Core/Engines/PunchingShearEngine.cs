@@ -176,7 +176,7 @@ public class PunchingShearEngine
 
         // Carrier bars PS-CB-T (top) and PS-CB-B (bottom) — hold stirrup cage in position
         var cbDia = inp.CarrierBarDiaMm;
-        var cageLength = Math.Round(Math.Max(c1, c2) + 2 * d * n + 200, 50);
+        var cageLength = Math.Round((Math.Max(c1, c2) + 2 * d * n + 200) / 50) * 50;
         output.Bars.Add(new RebarDefinition
         {
             BarMark = "PS-CB-T",
