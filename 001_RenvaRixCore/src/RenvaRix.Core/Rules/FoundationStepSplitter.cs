@@ -104,7 +104,7 @@ namespace RenvaRix.Core.Rules
             Count = s.Count, A = s.A, B = s.B, C = s.C, D = s.D, E = s.E,
             DeclaredDims = s.DeclaredDims, BendRadius = s.BendRadius, CuttingLength = s.CuttingLength,
             Spacing = s.Spacing, Note = s.Note, Zone = s.Zone,
-            PartitionCount = s.PartitionCount, WallBeLengthMm = s.WallBeLengthMm,
+            PartitionCount = s.PartitionCount, WallBeLengthMm = s.WallBeLengthMm, LinkDiaMm = s.LinkDiaMm, HostBarDiaMm = s.HostBarDiaMm,
             LiftZBottomMm = s.LiftZBottomMm, LiftZTopMm = s.LiftZTopMm,
         };
     }
