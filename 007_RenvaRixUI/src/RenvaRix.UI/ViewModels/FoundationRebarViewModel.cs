@@ -192,12 +192,12 @@ namespace RenvaRix.UI.ViewModels
         /// <summary>
         /// True when the effective subtype is a Pad Foundation.
         /// </summary>
-        public bool IsPad => ResolvedSubtype == FoundationSubtype.PadFooting;
+        public bool IsPad => ResolvedSubtype == FoundationSubtype.Pad;
 
         /// <summary>
         /// True when the effective subtype is a Strip / Wall Footing.
         /// </summary>
-        public bool IsStrip => ResolvedSubtype == FoundationSubtype.StripFooting;
+        public bool IsStrip => ResolvedSubtype == FoundationSubtype.Strip;
 
         /// <summary>True for any non-strip subtype - drives the inverse.</summary>
         public bool IsNotStrip => !IsStrip;
@@ -478,7 +478,7 @@ namespace RenvaRix.UI.ViewModels
         {
             switch (t)
             {
-                case FoundationSubtype.StripFooting: return "Strip / wall footing";
+                case FoundationSubtype.Strip: return "Strip / wall footing";
                 case FoundationSubtype.PileCap:      return "Pile cap";
                 case FoundationSubtype.Raft:         return "Raft / mat";
                 default:                              return "Pad foundation";
@@ -489,10 +489,10 @@ namespace RenvaRix.UI.ViewModels
         {
             switch (lbl)
             {
-                case "Strip / wall footing": return FoundationSubtype.StripFooting;
+                case "Strip / wall footing": return FoundationSubtype.Strip;
                 case "Pile cap":             return FoundationSubtype.PileCap;
                 case "Raft / mat":           return FoundationSubtype.Raft;
-                default:                      return FoundationSubtype.PadFooting;
+                default:                      return FoundationSubtype.Pad;
             }
         }
 
@@ -705,9 +705,9 @@ namespace RenvaRix.UI.ViewModels
         {
             switch (s)
             {
-                case "6 m stock":  return StockLength.Six;
-                case "9 m stock":  return StockLength.Nine;
-                case "13 m stock": return StockLength.Thirteen;
+                case "6 m stock":  return StockLength.L6m;
+                case "9 m stock":  return StockLength.L9m;
+                case "13 m stock": return StockLength.L13m;
                 default:            return null;
             }
         }

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using RenvaRix.Licensing;
 
 namespace RenvaRix.UI.ViewModels
 {
@@ -100,6 +101,49 @@ namespace RenvaRix.UI.ViewModels
         {
             get => _machineId;
             set { _machineId = value; OnPropertyChanged(nameof(MachineId)); }
+        }
+
+        // -------------------------------------------------------------------
+        // Status
+        // -------------------------------------------------------------------
+
+        /// <summary>Shows a licence status (null = not checked yet): title, detail, colour and panels.</summary>
+        public void Apply(LicenseStatus status)
+        {
+            var state = status?.State ?? LicenseState.Unknown;
+            switch (state)
+            {
+                case LicenseState.Licensed:
+                    StatusTitle = "Licensed";
+                    StatusColor = "#4CAF50";
+                    break;
+                case LicenseState.Trial:
+                    StatusTitle = $"Trial — {status.DaysRemaining} day(s) left";
+                    StatusColor = "#59A7FF";
+                    break;
+                case LicenseState.TrialExpired:
+                    StatusTitle = "Trial expired";
+                    StatusColor = "#F2A900";
+                    break;
+                case LicenseState.NotActivated:
+                    StatusTitle = "Not activated";
+                    StatusColor = "#F2A900";
+                    break;
+                case LicenseState.Invalid:
+                    StatusTitle = "Licence not valid";
+                    StatusColor = "#C8102E";
+                    break;
+                default:
+                    StatusTitle = "Licence status unknown";
+                    StatusColor = "#AAAAAA";
+                    break;
+            }
+            StatusDetail = state == LicenseState.Licensed
+                ? $"Licensed to {status.LicensedTo} until {status.ExpiryUtc:yyyy-MM-dd}. {status.Message}".Trim()
+                : status?.Message ?? string.Empty;
+            ShowLicensedPanel = state == LicenseState.Licensed;
+            ShowKeyEntry = !ShowLicensedPanel;
+            ShowSubscribe = state != LicenseState.Licensed && state != LicenseState.Trial;
         }
 
         // -------------------------------------------------------------------

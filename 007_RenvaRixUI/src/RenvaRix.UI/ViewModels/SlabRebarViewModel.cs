@@ -94,9 +94,9 @@ public class SlabRebarViewModel : INotifyPropertyChanged
 
     private static StockLength? ParseStockLength(string s) => s switch
     {
-        "6 m stock"  => StockLength.MM6000,
-        "9 m stock"  => StockLength.MM9000,
-        "13 m stock" => StockLength.MM13000,
+        "6 m stock"  => StockLength.L6m,
+        "9 m stock"  => StockLength.L9m,
+        "13 m stock" => StockLength.L13m,
         _            => null,
     };
 
@@ -110,7 +110,7 @@ public class SlabRebarViewModel : INotifyPropertyChanged
         SpanXMm              = SpanXMm,
         SpanYMm              = SpanYMm,
         SlabWidthMm          = 1000,
-        PanelType            = PanelType == "Internal span" ? SlabPanelType.Internal : SlabPanelType.End,
+        PanelType            = PanelType == "Internal span" ? SlabPanelType.InternalSpan : SlabPanelType.EndSpan,
         HasTopReinforcement  = HasTopReinforcement,
         TopZone              = ParseTopZone(TopZone),
         SupportLeft  = ParseEdge(EdgeX),
@@ -131,7 +131,7 @@ public class SlabRebarViewModel : INotifyPropertyChanged
 
     private static SlabTopZone ParseTopZone(string s) => s switch
     {
-        "Corner ¼+¾ (SC-55)" => SlabTopZone.Corner,
+        "Corner ¼+¾ (SC-55)" => SlabTopZone.CornerQuarterThreeQuarter,
         "Internal (SC-20)"   => SlabTopZone.Internal,
         _                    => SlabTopZone.Edge,    // Edge (SC-55)
     };
@@ -141,7 +141,7 @@ public class SlabRebarViewModel : INotifyPropertyChanged
         "Continuous (restrained)" => SupportType.Continuous,
         "Fixed / built-in"        => SupportType.Fixed,
         "Free edge"               => SupportType.Free,
-        _                         => SupportType.Simple,
+        _                         => SupportType.Pinned,
     };
 
     private static ConcreteClass ParseConcrete(string s) => s switch

@@ -19,9 +19,9 @@ namespace RenvaRix.UI.ViewModels
         public string SelectedStockLength { get => _stockLen; set { _stockLen = value; OnPropertyChanged(); } }
         private static StockLength? ParseStockLength(string s) => s switch
         {
-            "6 m stock"  => StockLength.Std6m,
-            "9 m stock"  => StockLength.Std9m,
-            "13 m stock" => StockLength.Std13m,
+            "6 m stock"  => StockLength.L6m,
+            "9 m stock"  => StockLength.L9m,
+            "13 m stock" => StockLength.L13m,
             _            => null
         };
 
@@ -169,7 +169,7 @@ namespace RenvaRix.UI.ViewModels
 
             if (IsRetainingWall)
             {
-                input.WallType = RenvaRix.Core.Models.WallType.Retaining;
+                input.WallType = RenvaRix.Core.Models.WallType.RetainingWall;
                 input.BoundaryCondition = WallBoundaryCondition.None;
                 
                 input.VertBarDiaMm = RetSwapFaces ? RetOutsideMainDia : RetInsideMainDia;
@@ -194,8 +194,8 @@ namespace RenvaRix.UI.ViewModels
             }
             else // Shear Wall
             {
-                input.WallType = RenvaRix.Core.Models.WallType.Shear;
-                input.BoundaryCondition = HasBoundaryElements ? WallBoundaryCondition.WithConfinedBE : WallBoundaryCondition.None;
+                input.WallType = RenvaRix.Core.Models.WallType.ShearWall;
+                input.BoundaryCondition = HasBoundaryElements ? WallBoundaryCondition.WithBoundaryElements : WallBoundaryCondition.None;
 
                 input.VertBarDiaMm = VertBarDia;
                 input.VertSpacingMm = VertSpacingMm;

@@ -38,7 +38,7 @@ public class BatchPropagationViewModel : INotifyPropertyChanged
 
 	private string _progressText = "Ready";
 
-	public ObservableCollection<BatchElementItem> Elements { get; } = new ObservableCollection<BatchElementItem>();
+	public ObservableCollection<BatchElement> Elements { get; } = new ObservableCollection<BatchElement>();
 
 	public BatchPropagationViewModel()
 	{
@@ -48,9 +48,9 @@ public class BatchPropagationViewModel : INotifyPropertyChanged
 	public BatchPropagationViewModel(object elements)
 	{
 		SeedFromProjectDefaults();
-		if (elements is IList<BatchElementItem> list)
+		if (elements is IList<BatchElement> list)
 		{
-			foreach (BatchElementItem element in list)
+			foreach (BatchElement element in list)
 			{
 				Elements.Add(element);
 			}
@@ -256,10 +256,10 @@ public class BatchPropagationViewModel : INotifyPropertyChanged
 	{
 		return s switch
 		{
-			"Y450" => global::RenvaRix.Core.Models.SteelGrade.Fe450,
-			"R250" => global::RenvaRix.Core.Models.SteelGrade.Fe250,
-			"B500B" => global::RenvaRix.Core.Models.SteelGrade.Fe500,
-			_ => global::RenvaRix.Core.Models.SteelGrade.Fe450,
+			"Y450" => global::RenvaRix.Core.Models.SteelGrade.Y450,
+			"R250" => global::RenvaRix.Core.Models.SteelGrade.R250,
+			"B500B" => global::RenvaRix.Core.Models.SteelGrade.B500B,
+			_ => global::RenvaRix.Core.Models.SteelGrade.Y450,
 		};
 	}
 

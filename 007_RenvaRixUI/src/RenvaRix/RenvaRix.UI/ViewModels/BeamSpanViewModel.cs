@@ -575,7 +575,7 @@ public class BeamSpanViewModel : INotifyPropertyChanged
 			BottomBarShapeCode = ShapeCode(BottomBarShape),
 			TopBarShapeCode = ShapeCode(TopBarShape),
 			MiddleBarShapeCode = ShapeCode(MiddleBarShape),
-			StirrupType = ((StirrupType?.Contains("99-60") ?? false) ? global::RenvaRix.Core.Engines.StirrupType.Closed135x135 : ((!(StirrupType?.Contains("72") ?? false)) ? global::RenvaRix.Core.Engines.StirrupType.Standard90 : global::RenvaRix.Core.Engines.StirrupType.Closed135x90)),
+			StirrupType = ((StirrupType?.Contains("99-60") ?? false) ? global::RenvaRix.Core.Engines.StirrupType.SC99_60_ClosedLink : ((!(StirrupType?.Contains("72") ?? false)) ? global::RenvaRix.Core.Engines.StirrupType.SC60_ClosedLink : global::RenvaRix.Core.Engines.StirrupType.SC72_UBar_SC55_Pin)),
 			NominalMode = true,
 			Cover = new global::RenvaRix.Core.Models.CoverSpec
 			{

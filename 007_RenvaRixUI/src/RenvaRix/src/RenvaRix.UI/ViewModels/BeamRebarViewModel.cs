@@ -174,9 +174,9 @@ public class BeamRebarViewModel : System.ComponentModel.INotifyPropertyChanged
 
     private static StockLength? ParseStock(string s) => s switch
     {
-        "6 m stock" => StockLength.SixMetre,
-        "9 m stock" => StockLength.NineMetre,
-        "13 m stock" => StockLength.ThirteenMetre,
+        "6 m stock" => StockLength.L6m,
+        "9 m stock" => StockLength.L9m,
+        "13 m stock" => StockLength.L13m,
         _ => (StockLength?)null,
     };
 

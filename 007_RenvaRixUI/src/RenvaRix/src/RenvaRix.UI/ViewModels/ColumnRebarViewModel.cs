@@ -139,7 +139,7 @@ public class ColumnRebarViewModel : ElementRebarViewModelBase
         set { _starterBarsEnabled = value; OnPropertyChanged(); }
     }
     private double _covNom = 35;
-    public double CoverNominalMm { get => _covNom; set { _covNom = value; OnPropertyChanged(); } }
+    public override double CoverNominalMm { get => _covNom; set { _covNom = value; OnPropertyChanged(); } }
 
     private bool _isHelical;
     public bool IsHelical
@@ -187,15 +187,15 @@ public class ColumnRebarViewModel : ElementRebarViewModelBase
     private static string ResolveInitialHelixPitchCode()
     {
         if (!string.IsNullOrEmpty(_lastSessionHelixPitchCode)) return _lastSessionHelixPitchCode;
-        return RenvaRix.Core.Codes.ActiveSettings.DesignCode != RenvaRix.Core.Codes.DesignCodeId.Eurocode
+        return RenvaRix.Core.Codes.ActiveSettings.DesignCode != RenvaRix.Core.Codes.DesignCodeId.Sans51992
             ? "SANS 10100-1 (Cl. 4.11.4.7)"
             : "SANS 51992-1 (Cl. 9.5.3)";
     }
 
     private static RenvaRix.Core.Codes.DesignCodeId ParseHelixPitchCode(string s)
         => s != null && s.Contains("51992")
-            ? RenvaRix.Core.Codes.DesignCodeId.Eurocode
-            : RenvaRix.Core.Codes.DesignCodeId.France;
+            ? RenvaRix.Core.Codes.DesignCodeId.Sans51992
+            : RenvaRix.Core.Codes.DesignCodeId.Sans10100;
 
     public IReadOnlyList<string> TopConditions { get; } = new[]
     {
@@ -274,9 +274,9 @@ public class ColumnRebarViewModel : ElementRebarViewModelBase
 
     private static StockLength? ParseStockLength(string s) => s switch
     {
-        "6 m stock" => StockLength.SixMetre,
-        "9 m stock" => StockLength.NineMetre,
-        "13 m stock" => StockLength.ThirteenMetre,
+        "6 m stock" => StockLength.L6m,
+        "9 m stock" => StockLength.L9m,
+        "13 m stock" => StockLength.L13m,
         _ => (StockLength?)null,
     };
 
@@ -301,7 +301,7 @@ public class ColumnRebarViewModel : ElementRebarViewModelBase
         IsHelical         = IsHelical,
         DesignCode        = ParseHelixPitchCode(HelixPitchCode),
         TopCondition      = TopCondition.StartsWith("Straight")   ? ColumnTopCondition.Straight
-            : TopCondition.StartsWith("End") ? ColumnTopCondition.EndFixed : ColumnTopCondition.ContinuousCrank,
+            : TopCondition.StartsWith("End") ? ColumnTopCondition.EndCondition : ColumnTopCondition.Continuous,
         ManualMainBarCount = ManualMainBarCount,
         MiddleBarCountLong  = MiddleBarCountLong,
         MiddleBarCountShort = MiddleBarCountShort,

@@ -1,0 +1,23 @@
+using System.Windows;
+using RenvaRix.UI.ViewModels;
+
+namespace RenvaRix.UI.Views
+{
+    /// <summary>Project defaults; Save writes them into ActiveSettings.</summary>
+    public partial class SettingsDialog : Window
+    {
+        private readonly SettingsViewModel _vm;
+
+        public SettingsDialog(SettingsViewModel vm)
+        {
+            InitializeComponent();
+            DataContext = _vm = vm;
+        }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            _vm.Apply();
+            DialogResult = true;
+        }
+    }
+}
