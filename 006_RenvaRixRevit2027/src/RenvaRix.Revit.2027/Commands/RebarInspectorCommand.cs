@@ -155,8 +155,8 @@ namespace RenvaRix.Revit.Commands
                 catch { }
 
                 var fam = grade.TrimStart().StartsWith("R", StringComparison.OrdinalIgnoreCase)
-                    ? RenvaRix.Core.Models.SteelGrade.MildSteel
-                    : RenvaRix.Core.Models.SteelGrade.HighYieldSteel;
+                    ? RenvaRix.Core.Models.SteelGrade.R250
+                    : RenvaRix.Core.Models.SteelGrade.Y450;
                 double sans = 0;
                 string flag = "";
                 if (shape.StartsWith("86", StringComparison.Ordinal))
@@ -229,8 +229,8 @@ namespace RenvaRix.Revit.Commands
                 int dia = 0; int.TryParse(bits[1], out dia);
                 string grade = bits.Length > 2 ? bits[2] : string.Empty;
                 var fam = grade.TrimStart().StartsWith("R", StringComparison.OrdinalIgnoreCase)
-                    ? RenvaRix.Core.Models.SteelGrade.MildSteel
-                    : RenvaRix.Core.Models.SteelGrade.HighYieldSteel;
+                    ? RenvaRix.Core.Models.SteelGrade.R250
+                    : RenvaRix.Core.Models.SteelGrade.Y450;
                 bool registered = RenvaRix.Core.ShapeCodes.ShapeCodeLibrary.IsRegistered(shape);
                 bool helix = shape.StartsWith("86", StringComparison.Ordinal);
 
@@ -386,7 +386,7 @@ namespace RenvaRix.Revit.Commands
             string path = Path.Combine(outDir,
                 $"RenvaRix_ShapeAudit_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
             File.WriteAllText(path, sb.ToString());
-            Infrastructure.Logger.Info(
+            Logger.Info(
                 $"Shape-code audit written to {path} ({map.Count} group(s)).");
             return path;
         }

@@ -4,7 +4,6 @@ using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using RenvaRix.Core.Calculations;
 using System.Linq;
 using RenvaRix.Core.Models;
 using RenvaRix.Revit.Commands;

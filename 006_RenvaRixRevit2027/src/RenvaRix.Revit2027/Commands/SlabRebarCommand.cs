@@ -6,7 +6,6 @@ using RenvaRix.Core.Engines;
 using RenvaRix.Core.Rules;
 using RenvaRix.Revit.Codes;
 using RenvaRix.Revit.Creation;
-using RenvaRix.Revit.Documentation;
 using RenvaRix.Revit.Selection;
 using RenvaRix.UI.Views;
 using RenvaRix.UI.ViewModels;

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RenvaRix.Core.Models;
-using RenvaRix.Revit.Utils;
 
 namespace RenvaRix.Revit.Creation;
 

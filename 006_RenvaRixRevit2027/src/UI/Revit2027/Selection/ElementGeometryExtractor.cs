@@ -8,7 +8,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RenvaRix.Core.Engines;
 using RenvaRix.Core.Models;
-using RenvaRix.Revit.Logging;
 
 namespace RenvaRix.Revit.Selection
 {
@@ -1019,7 +1018,7 @@ namespace RenvaRix.Revit.Selection
         {
             try
             {
-                WallType wallType = wall.WallType;
+                Autodesk.Revit.DB.WallType wallType = wall.WallType;
                 if (wallType == null)
                 {
                     Logger.Info($"DetectCompoundConcreteLayer: wall {wall.Id} has no WallType — skip");
@@ -2304,7 +2303,7 @@ namespace RenvaRix.Revit.Selection
 
         public static FoundationSubtype ClassifyFoundation(Element elem)
         {
-            if (elem == null) return FoundationSubtype.None;
+            if (elem == null) return FoundationSubtype.Unknown;
 
             string typeName = elem.GetType().Name;
             if (typeName == "WallFoundation" || typeName == "ContFooting")
@@ -2342,7 +2341,7 @@ namespace RenvaRix.Revit.Selection
                 return FoundationSubtype.Pad;
             }
 
-            return FoundationSubtype.None;
+            return FoundationSubtype.Unknown;
         }
 
         /// <summary>

@@ -72,11 +72,11 @@ namespace RenvaRix.Revit.Codes
                 {
                     // Stub ids (EN == 4 or TKP045 == 2) are rejected. Coerce stored
                     // values back to RuDaily so the user lands on a valid code.
-                    if (id == DesignCodeId.EN || id == DesignCodeId.TKP045)
+                    if (id == DesignCodeId.Aci318 || id == DesignCodeId.Bs8666)
                     {
                         Logger.Warn($"ActiveSettingsStore.Load: doc={doc.Title} stored stub code {id}; " +
-                                    $"coercing to {DesignCodeId.RuDaily} (stub providers are not selectable).");
-                        id = DesignCodeId.RuDaily;
+                                    $"coercing to {DesignCodeId.Sans10100} (stub providers are not selectable).");
+                        id = DesignCodeId.Sans10100;
                     }
                     ActiveSettings.DesignCode = id;
                     Logger.Info($"ActiveSettingsStore.Load: doc={doc.Title} → DesignCode={id}");
