@@ -643,7 +643,7 @@ namespace RenvaRix.Revit.Commands
                 return Result.Failed;
             }
         }
-        private static void DumpBar(StringBuilder sb, Document doc, Rebar b, Element host)
+        internal static void DumpBar(StringBuilder sb, Document doc, Rebar b, Element host)
         {
             sb.AppendLine($"BAR  Id = {IdValue(b.Id)}");
 

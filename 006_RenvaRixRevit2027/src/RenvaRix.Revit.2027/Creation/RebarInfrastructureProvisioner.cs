@@ -279,7 +279,7 @@ public static class RebarInfrastructureProvisioner
     /// <summary>The core shape codes; when all are present the seed copy is skipped.</summary>
     private static readonly string[] CoreShapeCodes =
     { "20", "37", "38", "41", "60", "72", "85", "55" };
-    private sealed class UseDestinationOnDuplicate : IDuplicateTypeNamesHandler
+    internal sealed class UseDestinationOnDuplicate : IDuplicateTypeNamesHandler
     {
         public DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args)
         {
