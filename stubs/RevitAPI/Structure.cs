@@ -165,6 +165,10 @@ public class Rebar : Element
     public int Quantity => NumberOfBarPositions <= 1 ? NumberOfBarPositions
         : NumberOfBarPositions - (IncludeFirstBar ? 0 : 1) - (IncludeLastBar ? 0 : 1);
     public double ArrayLength => _freeForm ? 0 : MaxSpacing * (NumberOfBarPositions - 1);
+    /// <summary>Length of all bars in the set (their centre lines), less the ends left out.</summary>
+    public double TotalLength => Enumerable.Range(0, NumberOfBarPositions)
+        .Where(i => NumberOfBarPositions <= 1 || (i > 0 || IncludeFirstBar) && (i < NumberOfBarPositions - 1 || IncludeLastBar))
+        .Sum(i => GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeOnlyPlanarCurves, i).Sum(c => c.Length));
 
     public override ElementId GetTypeId() => _barType.Id;
     public ElementId GetHostId() => _hostId;

@@ -320,7 +320,7 @@ namespace RenvaRix.Revit.Commands
                         + (bi.WallAboveFootprintU != null && bi.WallAboveFootprintU.Count > 0
                             ? $", footprintU="
                               + string.Join(";", bi.WallAboveFootprintU.ConvertAll(
-                                  iv => $"[{iv.U0Mm:F0}-{iv.U1Mm:F0}]"))
+                                  iv => $"[{iv.Item1:F0}-{iv.Item2:F0}]"))
                             : ""));
 
                     var preLifts = HostMetricsHelper.GetWallLifts(doc, wEl);
