@@ -279,6 +279,8 @@ public class FamilyInstance : Element
 
     public FamilySymbol Symbol { get; }
     public Structure.StructuralType StructuralType { get; }
+    /// <summary>The element the instance is placed in (a door or window: its wall); null when it has none.</summary>
+    public Element Host { get; set; }
     public override ElementId GetTypeId() => Symbol.Id;
 
     /// <summary>Placement: at the location point, turned by its rotation about Z; along the location curve; else identity.</summary>
@@ -328,6 +330,10 @@ public class Wall : Element
     public WallType WallType { get; }
     public double Width => WallType.Width;
     public override ElementId GetTypeId() => WallType.Id;
+
+    /// <summary>The family instances hosted by the wall (doors, windows, openings); the flags are not looked at.</summary>
+    public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
+        Document.Elements.OfType<FamilyInstance>().Where(f => f.Host?.Id == Id).Select(f => f.Id).ToList();
 }
 
 public class FloorType : ElementType
