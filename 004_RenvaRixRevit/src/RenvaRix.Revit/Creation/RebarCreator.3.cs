@@ -13,6 +13,7 @@ namespace RenvaRix.Revit.Creation
     /// </summary>
     public partial class RebarCreator
     {
+#if false // same ParseInvariantPair/ParsePoly as 006 RenvaRix.Software/.../Creation/RebarCreator.cs, which is built
         private static void ParseInvariantPair(string note, string key, out double a, out double b)
         {
             a = 0;
@@ -54,6 +55,7 @@ namespace RenvaRix.Revit.Creation
             }
             return result;
         }
+#endif
 
         private static bool ClipBarAgainstPolygon(
             List<(double x, double y)> poly,

@@ -555,7 +555,7 @@ namespace RenvaRix.Revit.Creation
         }
         RebarBarType GetBarType(BarDiameter dia,SteelGrade grade)
         {
-            string nm=string.Format("{0}{1}",grade==SteelGrade.R385?"R":"Y",(int)dia);
+            string nm=string.Format("{0}{1}",grade==SteelGrade.R250?"R":"Y",(int)dia);
             var result=new FilteredElementCollector(_doc).OfClass(typeof(RebarBarType)).Cast<RebarBarType>().FirstOrDefault(t=>t.Name.Equals(nm,StringComparison.OrdinalIgnoreCase));
             if(result==null)
             {
@@ -575,7 +575,7 @@ namespace RenvaRix.Revit.Creation
             if (bt == null) return;
             if (_conformedBarTypes.Contains(bt.Id)) return;
             _conformedBarTypes.Add(bt.Id);
-            int factor = grade == SteelGrade.R385 ? 4 : 6;
+            int factor = grade == SteelGrade.R250 ? 4 : 6;
             double bendDia = factor * diaMm * MM2FT; // internal arc diameter, not centerline r
             try
             {

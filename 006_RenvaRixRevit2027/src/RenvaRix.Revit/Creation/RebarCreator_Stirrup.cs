@@ -102,7 +102,7 @@ public partial class RebarCreator
         }
 
         if (r38 == null) return System.Array.Empty<ElementId>();
-        DistSpan(r38, bar, ctx, cv, within: true);
+        DistSpan(r38, bar, ctx, cv, flipNormal: true);
         Tag(r38, bar);
         return new[] { r38.Id };
     }
@@ -145,7 +145,7 @@ public partial class RebarCreator
         var rb = MakeBar(host, bType, shape20, curves, dir);
         if (rb == null) return System.Array.Empty<ElementId>();
 
-        DistSpan(rb, bar, ctx, cv, within: false);
+        DistSpan(rb, bar, ctx, cv, flipNormal: false);
         Tag(rb, bar);
         return new[] { rb.Id };
     }

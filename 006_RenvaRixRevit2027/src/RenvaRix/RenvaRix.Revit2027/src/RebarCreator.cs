@@ -179,22 +179,22 @@ namespace RenvaRix.Revit.Creation
                                             axisDir, thickDir, axisLen, thickness, p0Axis, isFace1: false);
             if (mark.StartsWith("BE-V-L"))
                 return PlaceWallBeVertical(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: true);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: true);
             if (mark.StartsWith("BE-V-R"))
                 return PlaceWallBeVertical(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: false);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: false);
             if (mark.StartsWith("BE-ST-L") || (mark.Contains("-IL") && mark.Contains("-L-")))
                 return PlaceWallBeLink(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: true);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: true);
             if (mark.StartsWith("BE-ST-R") || (mark.Contains("-IL") && mark.Contains("-R-")))
                 return PlaceWallBeLink(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: false);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: false);
             if (mark.StartsWith("BE-XT-L"))
                 return PlaceWallBeCrossTie(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: true);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: true);
             if (mark.StartsWith("BE-XT-R"))
                 return PlaceWallBeCrossTie(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: false);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: false);
             if (mark.StartsWith("WC"))
                 return PlaceWallWebClips(bar, bType, wallHost, ctx, shapes, cv,
                                             axisDir, thickDir, axisLen, thickness, p0Axis);
@@ -206,10 +206,10 @@ namespace RenvaRix.Revit.Creation
                                             axisDir, thickDir, axisLen, thickness, p0Axis, isFace1: false);
             if (mark.StartsWith("BE-START-L"))
                 return PlaceWallBeStarter(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: true);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: true);
             if (mark.StartsWith("BE-START-R"))
                 return PlaceWallBeStarter(bar, bType, wallHost, ctx, shapes, cv,
-                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeft: false);
+                                            axisDir, thickDir, axisLen, thickness, p0Axis, isLeftEnd: false);
             if (mark.StartsWith("V-CENTRE"))
                 return PlaceWallWebVertical(bar, bType, wallHost, ctx, shapes, cv,
                                             axisDir, thickDir, axisLen, thickness, p0Axis, isFace1: true);
