@@ -354,6 +354,18 @@ public class Floor : Element
     public override ElementId GetTypeId() => FloorType.Id;
 }
 
+/// <summary>A wall foundation (strip footing) under the wall it carries (category Structural Foundations).</summary>
+public class WallFoundation : Element
+{
+    public WallFoundation(Document document, ElementId wallId) : base(document)
+    {
+        WallId = wallId;
+        Category = new Category(BuiltInCategory.OST_StructuralFoundation);
+    }
+
+    public ElementId WallId { get; }
+}
+
 public class CompoundStructureLayer
 {
     public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)

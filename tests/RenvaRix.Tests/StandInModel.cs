@@ -31,4 +31,27 @@ internal static class StandInModel
         t.BarNominalDiameter = diaMm * Ft;
         return t;
     }
+
+    /// <summary>The SANS rebar shapes a project seeded by the add-in holds (so placement does not look for the seed file).</summary>
+    public static void SansShapes(Document doc)
+    {
+        foreach (var code in new[] { "20", "37", "38", "41", "85" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.Standard };
+        foreach (var code in new[] { "60", "72", "55" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.StirrupTie };
+    }
+
+    /// <summary>A footing (structural foundation family instance) filling the box <paramref name="minMm"/>..<paramref name="maxMm"/>.</summary>
+    public static FamilyInstance Footing(Document doc, XYZ minMm, XYZ maxMm)
+    {
+        var pad = new FamilyInstance(doc, new FamilySymbol(doc, new Family(doc, "Footing", BuiltInCategory.OST_StructuralFoundation), "Footing"),
+            StructuralType.Footing) { Location = new LocationPoint(new XYZ((minMm.X + maxMm.X) / 2, (minMm.Y + maxMm.Y) / 2, minMm.Z) * Ft) };
+        pad.SetBoundingBox(new BoundingBoxXYZ { Min = minMm * Ft, Max = maxMm * Ft });
+        return pad;
+    }
+
+    /// <summary>A flat face through the given corners (mm), closed back to the first.</summary>
+    public static PlanarFace Face(XYZ normal, params XYZ[] cornersMm)
+    {
+        var p = cornersMm.Select(c => c * Ft).ToArray();
+        return new PlanarFace(normal, p[0], p.Select((q, i) => (Curve)Line.CreateBound(q, p[(i + 1) % p.Length])).ToList());
+    }
 }

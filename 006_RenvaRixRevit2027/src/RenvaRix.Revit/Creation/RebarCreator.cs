@@ -130,7 +130,7 @@ public partial class RebarCreator
             if (!double.IsNegativeInfinity(bandLo))
                 firstRow = Math.Max(0, (int)Math.Ceiling((bandLo - yMin) / spacingFt - 1e-6));
             if (!double.IsPositiveInfinity(bandHi))
-                lastRow = Math.Min(maxRows - 1, (int)Math.Floor((bandHi - yMin) / spacingFt + 1e-6));
+                lastRow = Math.Min(firstRow + maxRows - 1, (int)Math.Floor((bandHi - yMin) / spacingFt + 1e-6));
         }
         if (lastRow < firstRow)
         {

@@ -322,6 +322,7 @@ public class WallRebarCommand : IExternalCommand
 
             var engine = new WallRebarEngine();
             var output = engine.Design(input);
+            LastOutputCache.Set(output);
 
             // Slice main rebar around openings.
             WallOpeningSplitter.Apply(output, input);

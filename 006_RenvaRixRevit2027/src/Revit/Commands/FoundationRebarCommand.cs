@@ -73,7 +73,7 @@ public class FoundationRebarCommand : IExternalCommand
                 vm.ColumnAboveIsCircular = colSumm.IsCircular;
             }
 
-            if (classifiedFType == FoundationSubtype.StripFooting)
+            if (classifiedFType == FoundationSubtype.Strip)
             {
                 try
                 {
@@ -125,7 +125,7 @@ public class FoundationRebarCommand : IExternalCommand
 
             var input = vm.ToInput();
 
-            if (classifiedFType == FoundationSubtype.StripFooting)
+            if (classifiedFType == FoundationSubtype.Strip)
             {
                 try
                 {
@@ -214,14 +214,15 @@ public class FoundationRebarCommand : IExternalCommand
             }
 
             var output = new FoundationRebarEngine().Design(input);
+            Core.Codes.LastOutputCache.Set(output);
 
-            if (classifiedFType == FoundationSubtype.StripFooting)
+            if (classifiedFType == FoundationSubtype.Strip)
             {
                 Logger.Info("STRIP-STEP build v4 — starters+lacers split per segment, longitudinals no-overshoot.");
                 RenvaRix.Core.Rules.FoundationStepSplitter.SplitSteppedStrip(output, input);
             }
 
-            if (classifiedFType == FoundationSubtype.StripFooting &&
+            if (classifiedFType == FoundationSubtype.Strip &&
                 input.StripBaseProfile is not null)
             {
                 if (output.Warnings is not null)
