@@ -7,6 +7,7 @@ public class ElementId : IEquatable<ElementId>
     public ElementId(long id) { Value = id; }
     public ElementId(int id) { Value = id; }
     public ElementId(BuiltInCategory category) { Value = (long)category; }
+    public ElementId(BuiltInParameter parameterId) { Value = (long)parameterId; }
 
     public long Value { get; }
     public int IntegerValue => (int)Value;
