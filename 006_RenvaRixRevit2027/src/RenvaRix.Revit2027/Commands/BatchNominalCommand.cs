@@ -462,6 +462,7 @@ namespace RenvaRix.Revit.Commands
                 results = engine.Process(elementInputs, settings,
                     (i, total, mark) => vm.ReportProgress(i, total, mark));
                 vm.IsProcessing = false;
+                if (results.LastOrDefault(r => r.Success) is { } lastDesigned) RenvaRix.Core.Codes.LastOutputCache.Set(lastDesigned.Output);
                 var summary = BatchPropagationEngine.Summarise(results);
 
                 using (var tg = new TransactionGroup(doc,
