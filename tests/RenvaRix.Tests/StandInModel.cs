@@ -36,7 +36,7 @@ internal static class StandInModel
     public static void SansShapes(Document doc)
     {
         foreach (var code in new[] { "20", "37", "38", "41", "85" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.Standard };
-        foreach (var code in new[] { "60", "72", "55" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.StirrupTie };
+        foreach (var code in new[] { "60", "72", "55", "86" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.StirrupTie };
     }
 
     /// <summary>A footing (structural foundation family instance) filling the box <paramref name="minMm"/>..<paramref name="maxMm"/>.</summary>
@@ -53,5 +53,38 @@ internal static class StandInModel
     {
         var p = cornersMm.Select(c => c * Ft).ToArray();
         return new PlanarFace(normal, p[0], p.Select((q, i) => (Curve)Line.CreateBound(q, p[(i + 1) % p.Length])).ToList());
+    }
+
+    /// <summary>A column on the ground at (x, y) mm; its type carries the section dimensions (mm) by parameter name.</summary>
+    public static FamilyInstance Column(Document doc, string family, double xMm, double yMm, double widthMm, double depthMm,
+        double heightMm, params (string Name, double Mm)[] typeDims)
+    {
+        var sym = new FamilySymbol(doc, new Family(doc, family, BuiltInCategory.OST_StructuralColumns), $"{widthMm} x {depthMm}mm");
+        foreach (var (name, mm) in typeDims) sym.AddParameter(new Parameter(name, StorageType.Double, mm * Ft));
+        var col = new FamilyInstance(doc, sym, StructuralType.Column) { Location = new LocationPoint(new XYZ(xMm, yMm, 0) * Ft) };
+        col.SetBoundingBox(new BoundingBoxXYZ
+        {
+            Min = new XYZ(xMm - widthMm / 2, yMm - depthMm / 2, 0) * Ft,
+            Max = new XYZ(xMm + widthMm / 2, yMm + depthMm / 2, heightMm) * Ft
+        });
+        return col;
+    }
+
+    /// <summary>A beam along X from x0 to x1 mm, its top at topMm; its type carries b and h.</summary>
+    public static FamilyInstance Beam(Document doc, double x0Mm, double x1Mm, double topMm, double widthMm, double depthMm)
+    {
+        var sym = new FamilySymbol(doc, new Family(doc, "Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming), $"{widthMm} x {depthMm}mm");
+        sym.AddParameter(new Parameter("b", StorageType.Double, widthMm * Ft));
+        sym.AddParameter(new Parameter("h", StorageType.Double, depthMm * Ft));
+        var beam = new FamilyInstance(doc, sym, StructuralType.Beam)
+        {
+            Location = new LocationCurve(Line.CreateBound(new XYZ(x0Mm, 0, topMm) * Ft, new XYZ(x1Mm, 0, topMm) * Ft))
+        };
+        beam.SetBoundingBox(new BoundingBoxXYZ
+        {
+            Min = new XYZ(x0Mm, -widthMm / 2, topMm - depthMm) * Ft,
+            Max = new XYZ(x1Mm, widthMm / 2, topMm) * Ft
+        });
+        return beam;
     }
 }
