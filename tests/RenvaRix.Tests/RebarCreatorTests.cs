@@ -18,8 +18,7 @@ public class RebarCreatorTests
     private static Document NewDoc()
     {
         var doc = new Application().NewProjectDocument(UnitSystem.Metric);
-        foreach (var code in new[] { "20", "37", "38", "41", "85" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.Standard };
-        foreach (var code in new[] { "60", "72", "55" }) new RebarShape(doc) { Name = code, RebarStyle = RebarStyle.StirrupTie };
+        StandInModel.SansShapes(doc);
         return doc;
     }
 
