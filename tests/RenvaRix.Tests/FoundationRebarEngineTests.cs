@@ -23,7 +23,7 @@ public class FoundationRebarEngineTests
         var b1 = Bar(o, $"{prefix}-Bottom-Mat-B1");
         var b2 = Bar(o, $"{prefix}-Bottom-Mat-B2");
         Assert.Equal(("38", BarDiameter.D16, 8, 1900.0, 375.0), (b1.ShapeCode, b1.Diameter, b1.Count, b1.B, b1.A));
-        Assert.Equal((10, 1400.0, 16.0), (b2.Count, b2.B, b2.LinkDiaMm));
+        Assert.Equal((10, 1400.0, 16.0, 359.0), (b2.Count, b2.B, b2.LinkDiaMm, b2.A));   // on B1: ends turned 16 shorter
         Assert.True(b1.CuttingLength > b2.CuttingLength);
         Assert.Contains("covBot=75", b1.Note);
         Assert.Equal(starters, o.Bars.Where(b => b.Zone == "Starter-Bars-FromFoundation" && b.ShapeCode == "37").Sum(b => b.Count));
@@ -72,7 +72,7 @@ public class FoundationRebarEngineTests
         Assert.Contains("perim=50,50;2550,50", hoop.Note);
         var b3 = o.Bars.Where(b => b.Zone.StartsWith("Foundation-Bottom-Mat-Diagonal")).ToList();
         Assert.Equal(3, b3.Count);
-        Assert.All(b3, b => Assert.Equal((BarDiameter.D25, 3, 32.0), (b.Diameter, b.Count, b.LinkDiaMm)));
+        Assert.All(b3, b => Assert.Equal((BarDiameter.D25, 3, 32.0, b1.A - 32), (b.Diameter, b.Count, b.LinkDiaMm, b.A)));
         Assert.Contains("dir=1400,0 anchor=375,600", b3[1].Note);
         Assert.Equal(900.0, o.HostDepthMm);
         Assert.Contains(o.Warnings, w => w.StartsWith("B1: As,prov"));   // Ø16 @ 200 is under As,min for a 900 cap
@@ -83,7 +83,7 @@ public class FoundationRebarEngineTests
     {
         var input = new FoundationRebarInput
         {
-            Subtype = FoundationSubtype.Strip, PadLengthMm = 6000, PadWidthMm = 800, PadDepthMm = 400,
+            Subtype = FoundationSubtype.Strip, PadLengthMm = 6000, PadWidthMm = 800, PadDepthMm = 700,   // overall: runs 400 deep
             StarterDiaFace1Mm = 12, StarterSpcFace1Mm = 200,
         };
         input.StripBaseProfile.Add(new WallBaseStep { UStartMm = 0, UEndMm = 3000, BaseVMm = 0 });
@@ -94,8 +94,8 @@ public class FoundationRebarEngineTests
 
         var b1 = o.Bars.Where(b => b.Zone == "Strip-Bottom-Transverse").ToList();
         Assert.Equal(new[] { "B1", "B1-s" }, b1.Select(b => b.BarMark));
-        Assert.All(b1, b => Assert.Equal(16, b.Count));
-        Assert.All(o.Bars.Where(b => b.Zone == "Strip-Bottom-Longitudinal"), b => Assert.Equal(3000.0, b.A));
+        Assert.Equal((50.0, 2950.0, 15, 300.0), (b1[0].WallUStartMm, b1[0].WallUEndMm, b1[0].Count, b1[0].A));   // end cover; legs of a 400 run
+        Assert.All(o.Bars.Where(b => b.Zone == "Strip-Bottom-Longitudinal"), b => Assert.Equal(2900.0, b.A));
         Assert.Equal(300.0, Assert.Single(o.Bars, b => b.BarMark == "W1S-s").WallVBottomMm);
     }
 }

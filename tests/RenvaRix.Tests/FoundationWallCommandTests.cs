@@ -55,7 +55,9 @@ public class FoundationWallCommandTests
         Assert.All(starters, r => Assert.Equal(column.Id, r.GetHostId()));
         Assert.All(starters.SelectMany(r => Points(r)).Where(p => p.Z > 0), p => Assert.True(Math.Abs(p.X) < 200 && Math.Abs(p.Y) < 200));
         Assert.All(Points(placed.Single(r => Mark(r) == "FS")), p => Assert.Equal((165.0, 165.0), (Math.Abs(Math.Round(p.X)), Math.Abs(Math.Round(p.Y)))));
-        Assert.Equal(-500 + 75 + 8, Points(placed.Single(r => Mark(r) == "B1")).Min(p => p.Z), 3);
+        var (b1, b2) = (Points(placed.Single(r => Mark(r) == "B1")), Points(placed.Single(r => Mark(r) == "B2")));
+        Assert.Equal(-500 + 75 + 8, b1.Min(p => p.Z), 3);
+        Assert.Equal(b1.Max(p => p.Z), b2.Max(p => p.Z), 3);   // B2 lies on B1: its ends stop level with B1's
 
         Assert.False(PopulatedCheck.RunSimple(doc, pad, PopulatedCheck.GetElementLabel(geometry, pad, "Foundation")).Proceed);
     }
@@ -97,7 +99,8 @@ public class FoundationWallCommandTests
             var low = placed[m].SelectMany(Points).ToList();
             var high = placed[m + "-s"].SelectMany(Points).ToList();
             Assert.Equal(300, high.Min(p => p.Z) - low.Min(p => p.Z), 3);
-            Assert.True(low.Max(p => p.X) <= 3000 + 1e-6 && high.Min(p => p.X) >= 3000 - 1e-6, m);
+            // Each run keeps the 40 mm side cover at both its ends.
+            Assert.True(low.Min(p => p.X) >= 40 - 1e-6 && low.Max(p => p.X) <= 2960 + 1e-6 && high.Min(p => p.X) >= 3040 - 1e-6 && high.Max(p => p.X) <= 5960 + 1e-6, m);
         }
         Assert.All(placed.Where(g => g.Key.StartsWith("B") || g.Key.StartsWith("W1S") || g.Key.StartsWith("W2S")).SelectMany(g => g),
             r => Assert.Equal((strip.Id, "Y16"), (r.GetHostId(), TypeName(r))));
@@ -105,6 +108,7 @@ public class FoundationWallCommandTests
         // The 250 mm wall above asks for a layer of starters near each of its faces.
         var starterTops = new[] { "W1S", "W2S" }.Select(m => placed[m].SelectMany(Points).MaxBy(p => p.Z)).ToList();
         Assert.Equal(new[] { 77.0, -77.0 }, starterTops.Select(p => Math.Round(p.Y)));
+        Assert.All(new[] { "W1S", "W2S" }.SelectMany(m => placed[m]).SelectMany(Points), p => Assert.True(Math.Abs(p.Y) <= 400 - 40 + 1e-6));   // feet inside the strip
     }
 
     [Fact]
@@ -156,8 +160,8 @@ public class FoundationWallCommandTests
         Assert.All(verticals.Concat(lacers).Where(r => Mark(r).Contains("-L2")).SelectMany(Points), p => Assert.True(p.Z > 3000));
         Assert.Contains(verticals, r => Mark(r).Contains("-L1"));
 
-        // No main bar crosses the window; every lacer row of the lower lift is placed, those beside it on both sides.
-        foreach (var r in verticals.Concat(lacers))
+        // No bar crosses the window; every lacer row of the lower lift is placed, those beside it on both sides.
+        foreach (var r in verticals.Concat(lacers).Concat(placed.Where(r => Mark(r).StartsWith("WC"))))
         {
             var pts = Points(r);
             for (int i = 0; i < pts.Count; i += 2)
@@ -176,5 +180,6 @@ public class FoundationWallCommandTests
             Assert.Equal(p.X < 2500 ? 35 : 635, p.Z, 3);
         foreach (var p in verticals.Where(r => Mark(r).Contains("-L2")).SelectMany(Points).GroupBy(p => Math.Round(p.X)).Select(g => g.MaxBy(q => q.Z)))
             Assert.Equal(Math.Min(5950, 6000 - 600 * p.X / 5000 - 35), p.Z, 3);
+        Assert.All(lacers.Where(r => Mark(r).Contains("-L2")).SelectMany(Points), p => Assert.True(p.Z <= 6000 - 600 * p.X / 5000 - 35 + 1e-6));
     }
 }

@@ -25,6 +25,17 @@ public class WallOpeningSplitterTests
     private static IEnumerable<(double U0, double V0, double U1, double V1)> Lines(RebarDefinition b)
     {
         double zb = b.LiftZBottomMm ?? 0, zt = b.LiftZTopMm ?? 3000;
+        if (b.Zone.StartsWith("Web Clips"))
+        {
+            // A clip (a point) at each column of the web and row of the lift inside the set's box.
+            int cols = (int)Math.Ceiling((5000 - 2 * Cov) / b.Spacing);
+            for (int c = 0; c < cols; c++)
+                for (double u = Cov + c * (5000 - 2 * Cov) / (cols - 1), v = zb + Cov; v <= zt - Cov; v += b.Spacing)
+                    if (u >= (b.WallUStartMm ?? 0) - 1e-6 && u <= (b.WallUEndMm ?? 5000) + 1e-6
+                        && v >= (b.WallVBottomMm ?? 0) - 1e-6 && v <= (b.WallVTopMm ?? zt) + 1e-6)
+                        yield return (u, v, u, v);
+            yield break;
+        }
         if (b.Zone.Contains("Lacer"))
         {
             double top = b.WallVTopMm ?? zt - Cov;
@@ -57,7 +68,7 @@ public class WallOpeningSplitterTests
         bool Inside(double u, double v) => circular
             ? (u - 2500) * (u - 2500) + (v - 1500) * (v - 1500) < 500 * 500
             : u > 2000 && u < 3000 && v > 900 && v < 2100;
-        foreach (var b in output.Bars.Where(b => b.Zone.StartsWith("Web-")))
+        foreach (var b in output.Bars.Where(b => b.Zone.StartsWith("Web-") || b.Zone.StartsWith("Web Clips")))
             foreach (var (u0, v0, u1, v1) in Lines(b))
                 for (double t = 0; t <= 1; t += 0.01)
                     Assert.False(Inside(u0 + t * (u1 - u0), v0 + t * (v1 - v0)), $"{b.BarMark} passes through the opening");
@@ -67,10 +78,12 @@ public class WallOpeningSplitterTests
         Assert.Contains(atOpening, l => l.V0 > 2000);   // piece over it
         Assert.Contains(output.Bars, b => b.BarMark == "V1-L1-o1");
         Assert.Contains(output.Bars, b => b.BarMark.StartsWith("H1-L1-o") && b.WallUEndMm < 2000);
+        // Of the 9 x 5 clips, the two at u = 2500 and v = 1235, 1835 are dropped.
+        Assert.Equal(43, output.Bars.Where(b => b.Zone.StartsWith("Web Clips")).Sum(b => b.Count));
     }
 
     [Fact]
-    public void SteppedBase_VerticalsAndStartersStartAtTheirStep()
+    public void SteppedBase_WebBarsAndStartersStartAtTheirStep()
     {
         var output = Design(i => i.BaseProfile = new()
         {
@@ -82,13 +95,17 @@ public class WallOpeningSplitterTests
         Assert.Contains(Verticals(output), l => l.U0 > 2500);
         var starters = output.Bars.Where(b => b.BarMark.StartsWith("V-START-F1")).ToList();
         Assert.Equal(new double?[] { 0, 600 }, starters.Select(b => b.WallVBottomMm).OrderBy(v => v));
+        // Lacers and clips keep cover above the step under them; every lacer row stays where the base leaves room.
+        var web = output.Bars.Where(b => b.Zone.StartsWith("Web-Lacer") || b.Zone.StartsWith("Web Clips")).SelectMany(Lines).ToList();
+        Assert.All(web, l => Assert.True(l.V0 >= (Math.Max(l.U0, l.U1) <= 2500 ? 0 : 600) + Cov - 1e-6, $"{l} under the step"));
+        Assert.Equal(15, web.Where(l => l.U1 > l.U0).Select(l => l.V0).Distinct().Count());
         Assert.Contains(output.Warnings, w => w.StartsWith("Stepped wall base"));
     }
 
     [Theory]
     [InlineData(WallTopKind.Sloped)]
     [InlineData(WallTopKind.Arc)]
-    public void SlopedTop_VerticalsEndUnderTheTop(WallTopKind kind)
+    public void SlopedTop_WebBarsEndUnderTheTop(WallTopKind kind)
     {
         // Sloped: 3000 at u = 0 down to 2000 at u = 5000. Arc: bulging top, 2000 at both ends, 3000 mid-wall.
         double Top(double u) => kind == WallTopKind.Sloped
@@ -107,6 +124,14 @@ public class WallOpeningSplitterTests
         var verticals = Verticals(output).ToList();
         Assert.Equal(2 * 26, verticals.Count);
         Assert.All(verticals, l => Assert.Equal(Math.Min(2950, Top(l.U0) - Cov), l.V1, 3));
+        // Lacers and clips stay cover under the top too; every lacer row and the top clip row are kept where it leaves room.
+        var lacers = output.Bars.Where(b => b.Zone.StartsWith("Web-Lacer")).SelectMany(Lines).ToList();
+        var clipSets = output.Bars.Where(b => b.Zone.StartsWith("Web Clips")).ToList();
+        var clips = clipSets.SelectMany(Lines).ToList();
+        Assert.All(lacers.Concat(clips), l => Assert.True(l.V0 <= Math.Min(Top(l.U0), Top(l.U1)) - Cov + 1e-6, $"{l} above the top"));
+        Assert.Equal(15, lacers.Select(l => l.V0).Distinct().Count());
+        Assert.Equal(2435, clips.Max(l => l.V0));
+        Assert.Equal(clips.Count, clipSets.Sum(b => b.Count));
         Assert.Contains(output.Warnings, w => w.StartsWith("Top-follow"));
     }
 

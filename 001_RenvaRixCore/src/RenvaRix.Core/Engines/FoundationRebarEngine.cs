@@ -54,18 +54,19 @@ public class FoundationRebarEngine
 
             output.Bars.Add(Bar(input, l + "1", $"{zone}-{l}1", d1, "38", Count(lS - 2 * cov, s1), s1, leg, lP - 2 * cov, leg,
                 $"{l}1 primary mat Ø{d1} @ {s1:F0}, ends turned {(top ? "down" : "up")} {leg:F0}. {tags}"));
-            var b2 = Bar(input, l + "2", $"{zone}-{l}2", d2, "38", Count(lP - 2 * cov, s2), s2, leg, lS - 2 * cov, leg,
+            // B2 (T2) sits on B1 (under T1): its ends are turned a bar diameter shorter so they stop at the same cover.
+            var b2 = Bar(input, l + "2", $"{zone}-{l}2", d2, "38", Count(lP - 2 * cov, s2), s2, leg - d1, lS - 2 * cov, leg - d1,
                 $"{l}2 secondary mat Ø{d2} @ {s2:F0} on {l}1. {tags}");
             b2.LinkDiaMm = d1;
             output.Bars.Add(b2);
             if (top) continue;
 
-            CheckMinSteel(input, code, output, "B1", d1, s1);
-            CheckMinSteel(input, code, output, "B2", d2, s2);
+            CheckMinSteel(input, code, output, "B1", d1, s1, input.PadDepthMm);
+            CheckMinSteel(input, code, output, "B2", d2, s2, input.PadDepthMm);
             if (!raft)
             {
                 CheckAnchorage(input, code, output, "B1", d1, (lP - colP) / 2, leg);
-                CheckAnchorage(input, code, output, "B2", d2, (lS - colS) / 2, leg);
+                CheckAnchorage(input, code, output, "B2", d2, (lS - colS) / 2, leg - d1);
             }
         }
         output.CodeReferences.Add(raft
@@ -78,7 +79,11 @@ public class FoundationRebarEngine
     {
         double cov = input.Cover.CoverNominal, covBot = input.Cover.CoverBottomEffective;
         double len = Math.Max(input.PadLengthMm, input.PadWidthMm), w = Math.Min(input.PadLengthMm, input.PadWidthMm);
-        double leg = RndDn(input.PadDepthMm - covBot - cov, 5);
+        // A stepped strip's depth is its overall height: each run is as deep as that less the step (as FoundationStepSplitter cuts it).
+        var prof = input.StripBaseProfile;
+        double step = prof is { Count: > 1 } ? prof.Max(p => p.BaseVMm) - prof.Min(p => p.BaseVMm) : 0;
+        double depth = step > 1 ? Math.Max(150, input.PadDepthMm - step) : input.PadDepthMm;
+        double leg = RndDn(depth - covBot - cov, 5);
         string tags = $"covBot={covBot:F0} covSide={cov:F0}";
         int dB = input.BottomBarDiaMm, dT = input.TopBarDiaMm;
         double sB = input.BottomSpacingMm, nAlong = len - 2 * cov;
@@ -96,7 +101,7 @@ public class FoundationRebarEngine
                 output.Bars.Add(Bar(input, "T1", "Strip-Top-Transverse", dT, "38", Count(nAlong, input.TopSpacingMm), input.TopSpacingMm,
                     leg, w - 2 * cov, leg, $"T1 top transverse (SC-38) Ø{dT} @ {input.TopSpacingMm:F0}, legs down {leg:F0}. {tags}"));
         }
-        CheckMinSteel(input, code, output, "B1", dB, sB);
+        CheckMinSteel(input, code, output, "B1", dB, sB, depth);
         CheckAnchorage(input, code, output, "B1", dB, (w - input.WallThicknessMm) / 2, leg);
 
         foreach (bool top in input.HasTopReinforcement ? new[] { false, true } : new[] { false })
@@ -133,9 +138,12 @@ public class FoundationRebarEngine
                 double s = f == 1 ? input.StarterSpcFace1Mm : Or(input.StarterSpcFace2Mm, input.StarterSpcFace1Mm);
                 var lap = code.LapLength(input.Concrete, input.Grade, d);
                 output.CalcAudit.Add(lap);
-                double up = RndUp(lap.ValueMm, 5), drop = input.PadDepthMm - covBot - cov;
-                double foot = Foot(d, lap.ValueMm, drop);
+                double up = RndUp(lap.ValueMm, 5), drop = depth - covBot - cov;
                 double face = two ? (f == 1 ? 1 : -1) * (input.WallThicknessMm / 2 - cov - d / 2.0) : 0;
+                // The foot runs from the starter out to the strip's side cover; it is cut there when the anchorage wants more.
+                double need = Foot(d, lap.ValueMm, drop), foot = Math.Min(need, RndDn(w / 2 - cov - Math.Abs(face), 5));
+                if (foot < need)
+                    output.Warnings.Add($"Strip {input.MemberMark}: W{f}S starter foot cut to {foot:F0} mm at the strip's side cover ({need:F0} mm wanted) — widen the strip or use smaller starters.");
                 var st = Bar(input, $"W{f}S", two ? $"Strip-Wall-Starters-F{f}" : "Strip-Wall-Starters", d, "37", Count(nAlong, s), s, foot, up, 0,
                     $"Wall starters (SC-37) Ø{d} @ {s:F0}: foot {foot:F0} on the bottom mat, {up:F0} lap above the footing. wallFace={face:F0} {tags}");
                 st.CuttingLength = ShapeCodeLibrary.ComputeCuttingLength("37", d, drop + up, foot, 0, 0, 0, input.Grade, 0);
@@ -144,7 +152,7 @@ public class FoundationRebarEngine
             int dL = Math.Max(8, input.StarterDiaFace1Mm - 2);
             double half = input.WallThicknessMm / 2 - cov - input.StarterDiaFace1Mm - dL / 2.0;
             output.Bars.Add(Bar(input, "WL", "Strip-Wall-Lacers", dL, "20", two ? 2 : 1, 0, nAlong, 0, 0,
-                $"Wall lacer Ø{dL} tying the starters 200 mm above the footing. zAbove=200{(two ? $" wallFace=±{half:F0}" : "")}"));
+                $"Wall lacer Ø{dL} tying the starters 200 mm above the footing. zAbove=200{(two ? $" wallFace=±{half:F0}" : "")} {tags}"));
             output.CodeReferences.Add("SANS 51992-1 Cl. 8.7.3 — wall starters lapped l0 with the wall verticals");
         }
         output.CodeReferences.Add("SANS 51992-1 Cl. 9.8.2 — wall footing: transverse bars anchored beyond the wall face, longitudinal distribution bars");
@@ -170,12 +178,13 @@ public class FoundationRebarEngine
             double s2 = Or(top ? input.TopSpacingSecondaryMm : input.BottomSpacingSecondaryMm, s1);
             output.Bars.Add(Bar(input, l + "1", $"Foundation-{face}-D1-{kind}", d1, "38", Count(ly - 2 * cov, s1), s1, leg, lx - 2 * cov, leg,
                 $"{l}1 along X Ø{d1} @ {s1:F0}. range5=horiz along={cov:F0},{ly - cov:F0} cross={cov:F0},{lx - cov:F0}{poly}"));
-            var b2 = Bar(input, l + "2", $"Foundation-{face}-D2-{kind}", d2, "38", Count(lx - 2 * cov, s2), s2, leg, ly - 2 * cov, leg,
+            // D2 sits on D1 (under it at the top): ends a D1 diameter shorter, as the pad's B2.
+            var b2 = Bar(input, l + "2", $"Foundation-{face}-D2-{kind}", d2, "38", Count(lx - 2 * cov, s2), s2, leg - d1, ly - 2 * cov, leg - d1,
                 $"{l}2 along Y Ø{d2} @ {s2:F0} on {l}1. range5=vert along={cov:F0},{lx - cov:F0} cross={cov:F0},{ly - cov:F0}{poly}");
             b2.LinkDiaMm = d1;
             output.Bars.Add(b2);
             under[top ? 1 : 0] = d1 + d2;
-            if (!top) { CheckMinSteel(input, code, output, "B1", d1, s1); CheckMinSteel(input, code, output, "B2", d2, s2); }
+            if (!top) { CheckMinSteel(input, code, output, "B1", d1, s1, input.PadDepthMm); CheckMinSteel(input, code, output, "B2", d2, s2, input.PadDepthMm); }
         }
 
         if (input.HasPerimeterReinforcement)
@@ -213,9 +222,10 @@ public class FoundationRebarEngine
                 {
                     var (a, b) = (piles[i], piles[(i + 1) % 3]);
                     double dx = b.X - a.X, dy = b.Y - a.Y, span = Math.Sqrt(dx * dx + dy * dy);
-                    var bar = Bar(input, top ? "T3" : "B3", $"Foundation-{(top ? "Top" : "Bottom")}-Mat-Diagonal-{i + 1}", d, "38", n, s, leg, RndUp(span + 2 * ext, 5), leg,
+                    int lift = under[top ? 1 : 0];   // laid over both mat layers: ends shorter by them
+                    var bar = Bar(input, top ? "T3" : "B3", $"Foundation-{(top ? "Top" : "Bottom")}-Mat-Diagonal-{i + 1}", d, "38", n, s, leg - lift, RndUp(span + 2 * ext, 5), leg - lift,
                         $"{(top ? "T3" : "B3")} band Ø{d} over piles {i + 1}-{(i + 1) % 3 + 1}. dir={dx:F0},{dy:F0} anchor={a.X - dx / span * ext:F0},{a.Y - dy / span * ext:F0} covBot={covBot:F0}");
-                    bar.LinkDiaMm = under[top ? 1 : 0];
+                    bar.LinkDiaMm = lift;
                     output.Bars.Add(bar);
                 }
             output.CodeReferences.Add("SANS 51992-1 Cl. 9.8.1(3) — 3-pile cap: tension bands concentrated over the pile heads (B3)");
@@ -263,9 +273,9 @@ public class FoundationRebarEngine
     }
 
     // ── Checks: minimum tension steel per metre and anchorage beyond the critical face ──
-    private static void CheckMinSteel(FoundationRebarInput input, ICodeProvider code, RebarOutput output, string mark, int dia, double spacing)
+    private static void CheckMinSteel(FoundationRebarInput input, ICodeProvider code, RebarOutput output, string mark, int dia, double spacing, double depth)
     {
-        var asMin = code.MinTensionReinforcement(1000, input.PadDepthMm - input.Cover.CoverBottomEffective - dia / 2.0, input.Concrete, input.Grade);
+        var asMin = code.MinTensionReinforcement(1000, depth - input.Cover.CoverBottomEffective - dia / 2.0, input.Concrete, input.Grade);
         output.CalcAudit.Add(asMin);
         double asProv = Math.PI / 4 * dia * dia * 1000 / spacing;
         if (asProv < asMin.ValueMm)

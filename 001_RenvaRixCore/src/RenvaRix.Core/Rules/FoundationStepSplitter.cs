@@ -28,6 +28,7 @@ namespace RenvaRix.Core.Rules
 
             double stepH = top - bedV;
             double padCommon = Math.Max(150, input.PadDepthMm - stepH);
+            double cov = input.Cover.CoverNominal;   // end cover of each run (the wall starters' and lacers' placers keep it themselves)
 
             // Base levels, ordered along the strip.
             var levels = profile.OrderBy(p => p.UStartMm).ToList();
@@ -53,9 +54,9 @@ namespace RenvaRix.Core.Rules
                         var seg = Clone(s);
                         seg.WallVBottomMm = lvl.BaseVMm;
                         seg.WallVTopMm = lvl.BaseVMm + padCommon;
-                        seg.WallUStartMm = lvl.UStartMm;
-                        seg.WallUEndMm = lvl.UEndMm;
-                        if (s.Spacing > 0) seg.Count = CountFor(lvl.UEndMm - lvl.UStartMm, s.Spacing);
+                        seg.WallUStartMm = starters ? lvl.UStartMm : lvl.UStartMm + cov;
+                        seg.WallUEndMm = starters ? lvl.UEndMm : lvl.UEndMm - cov;
+                        if (s.Spacing > 0) seg.Count = CountFor(lvl.UEndMm - lvl.UStartMm - 2 * cov, s.Spacing);
                         if (lvl.BaseVMm > bedV + 1.0) seg.BarMark = s.BarMark + "-s";
                         additions.Add(seg);
                         splitCount++;
@@ -67,14 +68,14 @@ namespace RenvaRix.Core.Rules
                     for (int i = 0; i < levels.Count; i++)
                     {
                         var lvl = levels[i];
-                        double a = lvl.UStartMm;
-                        double b = lvl.UEndMm;
+                        double a = lvl.UStartMm + cov;
+                        double b = lvl.UEndMm - cov;
 
                         var seg = Clone(s);
                         seg.WallVBottomMm = lvl.BaseVMm;
                         seg.WallVTopMm = lvl.BaseVMm + padCommon;
-                        seg.WallUStartMm = a;
-                        seg.WallUEndMm = b;
+                        seg.WallUStartMm = lacers ? lvl.UStartMm : a;
+                        seg.WallUEndMm = lacers ? lvl.UEndMm : b;
                         seg.A = b - a;
                         seg.CuttingLength = seg.A;
                         if (lvl.BaseVMm > bedV + 1.0) seg.BarMark = s.BarMark + "-s";

@@ -8,17 +8,18 @@ namespace RenvaRix.Core.Rules
 {
     /// <summary>
     /// Wall profile split in the wall-local (u, v) frame: u along the wall from its start,
-    /// v the elevation, both mm. Apply cuts the web verticals and lacers around each opening
+    /// v the elevation, both mm. Apply cuts the web verticals, lacers and clips around each opening
     /// grown by the cover: a bar crossing it becomes the pieces outside it ("-o"), a bar inside
-    /// it is dropped (no trimmer bars). SplitSteppedBase starts each vertical over a raised base
-    /// step at that step and stands the web starters on their step ("-s"). SplitSlopedTop ends
-    /// each vertical under the sloped / arc top profile ("-t"). Neighbouring bars with the same
-    /// pieces stay one set (WallUStartMm..WallUEndMm, Count), as the wall placement reads it;
-    /// a wall without openings, with one base step or with a flat top keeps its output.
+    /// it is dropped (no trimmer bars). SplitSteppedBase starts each vertical, lacer and clip over
+    /// a raised base step cover above that step and stands the web starters on their step ("-s").
+    /// SplitSlopedTop ends them cover under the sloped / arc top profile ("-t"). Neighbouring bars
+    /// with the same pieces stay one set (WallUStartMm..WallUEndMm, WallVBottomMm..WallVTopMm,
+    /// Count), as the wall placement reads it; a wall without openings, with one base step or with
+    /// a flat top keeps its output.
     /// </summary>
     public static class WallOpeningSplitter
     {
-        private enum Kind { Vertical, Lacer, Starter }
+        private enum Kind { Vertical, Lacer, Starter, Clip }
 
         public static void Apply(RebarOutput output, WallRebarInput input)
         {
@@ -30,7 +31,7 @@ namespace RenvaRix.Core.Rules
             {
                 var pieces = new List<(double Lo, double Hi)> { span };
                 foreach (var o in openings)
-                    if (Blocks(o, kind == Kind.Vertical, x, cov, out double a, out double b))
+                    if (Blocks(o, kind != Kind.Lacer, x, cov, out double a, out double b))
                         pieces = pieces.SelectMany(p => Piece(p.Lo, Math.Min(p.Hi, a)).Concat(Piece(Math.Max(p.Lo, b), p.Hi))).ToList();
                 return pieces;
             });
@@ -45,17 +46,20 @@ namespace RenvaRix.Core.Rules
             if (output?.Bars == null || steps == null || steps.Count < 2) return;
             double cov = input.Cover.CoverNominal;
 
-            int n = Split(output, input, "s", true, k => k != Kind.Lacer, (kind, u, span) =>
+            WallBaseStep StepAt(double u) => steps.FirstOrDefault(p => u >= p.UStartMm && u <= p.UEndMm);
+            int n = Split(output, input, "s", true, k => true, (kind, u, span) =>
             {
-                var step = steps.FirstOrDefault(p => u >= p.UStartMm && u <= p.UEndMm);
+                // A lacer row (at v = u) keeps the stretches whose base lies cover or more below it.
+                if (kind == Kind.Lacer) return Where(span, cov, x => StepAt(x) is not { } p || p.VAtU(x) + cov <= u + 1e-6);
+                var step = StepAt(u);
                 if (step == null) return new() { span };
                 double v = step.VAtU(u);
                 if (kind == Kind.Starter) return new() { (v, v) };
-                // The wall base is the lowest step: verticals only ever start higher.
+                // The wall base is the lowest step: verticals and clips only ever start higher.
                 return Piece(Math.Max(span.Lo, v + cov), span.Hi);
             });
             if (n > 0)
-                output.Warnings.Add($"Stepped wall base: {steps.Count} step(s) — {n} vertical/starter set(s) split "
+                output.Warnings.Add($"Stepped wall base: {steps.Count} step(s) — {n} bar set(s) split "
                     + "per step (\"-s\"), each run starting at its step's level.");
         }
 
@@ -65,20 +69,24 @@ namespace RenvaRix.Core.Rules
             if (output?.Bars == null || top == null || top.All(t => t.Kind == WallTopKind.Flat)) return;
             double cov = input.Cover.CoverNominal;
 
-            int n = Split(output, input, "t", true, k => k == Kind.Vertical, (kind, u, span) =>
+            WallTopSegment SegAt(double u) => top.FirstOrDefault(t => u >= t.U0Mm && u <= t.U1Mm);
+            int n = Split(output, input, "t", true, k => k != Kind.Starter, (kind, u, span) =>
             {
-                var seg = top.FirstOrDefault(t => u >= t.U0Mm && u <= t.U1Mm);
+                // A lacer row (at v = u) keeps the stretches whose top lies cover or more above it.
+                if (kind == Kind.Lacer) return Where(span, cov, x => SegAt(x) is not { } t || TopAt(t, x) - cov >= u - 1e-6);
+                var seg = SegAt(u);
                 return seg == null ? new() { span } : Piece(span.Lo, Math.Min(span.Hi, TopAt(seg, u) - cov));
             });
             if (n > 0)
-                output.Warnings.Add($"Top-follow: {n} vertical set(s) cut to the {top.Count}-segment top profile "
+                output.Warnings.Add($"Top-follow: {n} bar set(s) cut to the {top.Count}-segment top profile "
                     + "(\"-t\"), each bar ending cover below the top over it.");
         }
 
         /// <summary>
-        /// Re-emits each selected bar whose pieces change: every position (u of a vertical or
-        /// starter, v of a lacer row, as the wall placement lays them out) gets its pieces, and
-        /// neighbouring positions with the same piece form one set. Returns the bars split.
+        /// Re-emits each selected bar whose pieces change: every position (u of a vertical, starter
+        /// or clip column, v of a lacer row, as the wall placement lays them out) gets its pieces, and
+        /// neighbouring positions with the same piece form one set; a clip piece is the clip rows in it.
+        /// Returns the bars split.
         /// </summary>
         private static int Split(
             RebarOutput output, WallRebarInput input, string tag, bool keepTopHook,
@@ -98,21 +106,35 @@ namespace RenvaRix.Core.Rules
                 if (z.Contains("Vertical")) kind = Kind.Vertical;
                 else if (z.Contains("Lacer")) kind = Kind.Lacer;
                 else if (z.Contains("Starter")) kind = Kind.Starter;
+                else if (z.StartsWith("Web Clips")) kind = Kind.Clip;
                 else continue;
                 if (!selects(kind)) continue;
 
                 double zb = s.LiftZBottomMm ?? 0, zt = s.LiftZTopMm ?? input.HeightMm;
+                // Clip rows: the first and last row of the grid within lo..hi (none when hi < lo).
+                (double Lo, double Hi) Rows((double Lo, double Hi) p) =>
+                    (zb + cov + Math.Ceiling((p.Lo - zb - cov) / s.Spacing - 1e-6) * s.Spacing,
+                     zb + cov + Math.Floor((p.Hi - zb - cov) / s.Spacing + 1e-6) * s.Spacing);
                 List<double> pos;
                 (double Lo, double Hi) span;
                 if (kind == Kind.Lacer)
                 {
-                    // Rows from cover above the lift bottom up to cover below its top, within the bar's band.
-                    pos = Enumerable.Range(0, Math.Max(1, s.Count)).Select(k => zb + cov + k * s.Spacing)
-                        .Where(v => v <= zt - cov + 1e-6
-                                    && v >= (s.WallVBottomMm ?? double.MinValue) - 1e-6
+                    // Rows from cover above the lift bottom up to cover below its top: Count of them from the bar's band.
+                    pos = Enumerable.Range(0, (int)Math.Floor((zt - zb - 2 * cov) / s.Spacing + 1e-6) + 1).Select(k => zb + cov + k * s.Spacing)
+                        .Where(v => v >= (s.WallVBottomMm ?? double.MinValue) - 1e-6
                                     && v <= (s.WallVTopMm ?? double.MaxValue) + 1e-6)
-                        .ToList();
+                        .Take(Math.Max(1, s.Count)).ToList();
                     span = (s.WallUStartMm ?? cov, s.WallUEndMm ?? len - cov);
+                }
+                else if (kind == Kind.Clip)
+                {
+                    // Columns over the web from the end zones, rows from cover above the lift bottom, within the box.
+                    double w0 = s.WallBeLengthMm > 0 ? s.WallBeLengthMm : cov, web = len - 2 * w0;
+                    int cols = Math.Max(1, (int)Math.Ceiling(web / s.Spacing));
+                    pos = Enumerable.Range(0, cols).Select(i => cols > 1 ? w0 + i * web / (cols - 1) : w0)
+                        .Where(u => u >= (s.WallUStartMm ?? double.MinValue) - 1e-6 && u <= (s.WallUEndMm ?? double.MaxValue) + 1e-6)
+                        .ToList();
+                    span = Rows((s.WallVBottomMm ?? zb + cov, s.WallVTopMm ?? zt - cov));
                 }
                 else
                 {
@@ -124,9 +146,11 @@ namespace RenvaRix.Core.Rules
                     span = (lo, kind == Kind.Starter ? lo : s.WallVTopMm ?? lo + s.A);
                 }
 
+                // A clip piece is the rows in it, cut from the span widened by half a row (a single row is no empty piece).
                 var runs = new List<(int First, int Last, double Lo, double Hi)>();
                 for (int i = 0; i < pos.Count; i++)
-                    foreach (var p in piecesAt(kind, pos[i], span))
+                    foreach (var p in kind != Kind.Clip ? piecesAt(kind, pos[i], span)
+                                 : piecesAt(kind, pos[i], (span.Lo - s.Spacing / 2, span.Hi + s.Spacing / 2)).Select(Rows).Where(r => r.Hi > r.Lo - 1.0))
                     {
                         int r = runs.FindIndex(x => x.Last == i - 1 && Math.Abs(x.Lo - p.Lo) < 1.0 && Math.Abs(x.Hi - p.Hi) < 1.0);
                         if (r >= 0) runs[r] = (runs[r].First, i, runs[r].Lo, runs[r].Hi);
@@ -169,6 +193,11 @@ namespace RenvaRix.Core.Rules
                             seg.A = hi - lo;
                             seg.CuttingLength = seg.A + seg.B;
                         }
+                        else if (kind == Kind.Clip)
+                        {
+                            seg.WallVTopMm = hi;
+                            seg.Count *= (int)Math.Round((hi - lo) / s.Spacing) + 1;
+                        }
                     }
                     additions.Add(seg);
                 }
@@ -182,8 +211,23 @@ namespace RenvaRix.Core.Rules
         /// <summary>The piece lo..hi, or none when it is not longer than 1 mm.</summary>
         private static List<(double Lo, double Hi)> Piece(double lo, double hi) => hi - lo > 1.0 ? new() { (lo, hi) } : new();
 
+        /// <summary>The pieces of span, sampled at 1 mm or finer, over which ok holds within the cover either side.</summary>
+        private static List<(double Lo, double Hi)> Where((double Lo, double Hi) span, double cov, Func<double, bool> ok)
+        {
+            int n = Math.Max(1, (int)Math.Ceiling(span.Hi - span.Lo));
+            double step = (span.Hi - span.Lo) / n;
+            var pieces = new List<(double Lo, double Hi)>();
+            for (int i = 0, first = -1; i <= n + 1; i++)
+            {
+                double x = span.Lo + i * step;
+                if (i <= n && ok(x - cov) && ok(x) && ok(x + cov)) { if (first < 0) first = i; }
+                else if (first >= 0) { pieces.AddRange(Piece(span.Lo + first * step, span.Lo + (i - 1) * step)); first = -1; }
+            }
+            return pieces;
+        }
+
         /// <summary>
-        /// The stretch a..b of the bar line at x (u of a vertical, v of a lacer row) taken by the
+        /// The stretch a..b of the bar line at x (u of a vertical or clip column, v of a lacer row) taken by the
         /// opening grown by the cover; false when the line misses it.
         /// </summary>
         private static bool Blocks(WallOpeningInput o, bool vertical, double x, double cov, out double a, out double b)
