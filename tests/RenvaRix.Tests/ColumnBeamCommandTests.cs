@@ -14,16 +14,11 @@ namespace RenvaRix.Tests;
 // Column Rebar and Beam Rebar, run behind their dialogs: geometry → view model → engine → RebarCreator on the stand-in.
 public class ColumnBeamCommandTests
 {
-    // As the commands do after the dialog: place the engine's bars in one transaction; the marks now in the host.
+    // The marks of the bars now in the host.
     private static List<string> Place(Document doc, RebarOutput output, Element host)
     {
-        using (var t = new Transaction(doc, "Create Rebar"))
-        {
-            t.Start();
-            new RebarCreator(doc).CreateFromOutput(output, host);
-            t.Commit();
-        }
-        return new FilteredElementCollector(doc).OfClass(typeof(Rebar)).Cast<Rebar>().Where(r => r.GetHostId() == host.Id)
+        StandInModel.Place(doc, host, output);
+        return HostMetricsHelper.GetExistingRebars(doc, host)
             .Select(r => r.get_Parameter(BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK).AsString()).ToList();
     }
 

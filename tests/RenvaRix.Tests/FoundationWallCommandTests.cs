@@ -15,15 +15,6 @@ namespace RenvaRix.Tests;
 // view model, its input goes through the engine and the splitters, and RebarCreator places the bars in the model.
 public class FoundationWallCommandTests
 {
-    private static List<Rebar> Place(Document doc, Element host, RebarOutput output)
-    {
-        using var t = new Transaction(doc, "Create Rebar");
-        t.Start();
-        var ids = new RebarCreator(doc).CreateFromOutput(output, host);
-        t.Commit();
-        return ids.Select(id => (Rebar)doc.GetElement(id)).ToList();
-    }
-
     private static string Mark(Rebar r) => r.get_Parameter(BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK).AsString();
     private static string TypeName(Rebar r) => r.Document.GetElement(r.GetTypeId()).Name;
 
@@ -45,7 +36,7 @@ public class FoundationWallCommandTests
         {
             DetectedSubtype = ElementGeometryExtractor.ClassifyFoundation(pad), ColWidthMm = above.WidthMm, ColHeightMm = above.DepthMm,
         };
-        var placed = Place(doc, pad, new FoundationRebarEngine().Design(vm.ToInput()));
+        var placed = StandInModel.Place(doc, pad, new FoundationRebarEngine().Design(vm.ToInput()));
 
         // 2000 x 1500 pad: Ø16 @ 200 both ways; four column starters; the fixing stirrup round the 400 column's bars.
         Assert.Equal(new[] { ("B1", pad.Id, "Y16", 8), ("B2", pad.Id, "Y16", 10), ("FS", pad.Id, "Y8", 6) },
@@ -91,7 +82,7 @@ public class FoundationWallCommandTests
         input.StripBaseProfile = ElementGeometryExtractor.GetStripSoffitProfile(strip);
         var output = new FoundationRebarEngine().Design(input);
         FoundationStepSplitter.SplitSteppedStrip(output, input);
-        var placed = Place(doc, strip, output).ToLookup(Mark);
+        var placed = StandInModel.Place(doc, strip, output).ToLookup(Mark);
 
         Assert.Equal(FoundationSubtype.Strip, kind);
         foreach (var m in new[] { "B1", "B2", "W1S", "W2S", "WL" })
@@ -149,7 +140,7 @@ public class FoundationWallCommandTests
         WallOpeningSplitter.Apply(output, input);
         WallOpeningSplitter.SplitSteppedBase(output, input);
         WallOpeningSplitter.SplitSlopedTop(output, input);
-        var placed = Place(doc, wall, output);
+        var placed = StandInModel.Place(doc, wall, output);
 
         Assert.All(placed, r => Assert.Equal(Mark(r).StartsWith("V-START") ? footing.Id : wall.Id, r.GetHostId()));
         var verticals = placed.Where(r => Mark(r).StartsWith("V1-") || Mark(r).StartsWith("V2-")).ToList();

@@ -50,15 +50,6 @@ public class RebarCreatorTests
         _ => (Box(doc, BuiltInCategory.OST_StructuralFraming, StructuralType.Beam, 6000, 300, 500), new BeamRebarEngine().Design(new BeamRebarInput())),
     };
 
-    private static List<Rebar> Place(Document doc, Element host, RebarOutput output)
-    {
-        using var t = new Transaction(doc, "Rebar");
-        t.Start();
-        var ids = new RebarCreator(doc).CreateFromOutput(output, host);
-        t.Commit();
-        return ids.Select(id => (Rebar)doc.GetElement(id)).ToList();
-    }
-
     // Centre-line points of a set's first and last bar.
     private static List<XYZ> Points(Rebar r) => new[] { 0, r.NumberOfBarPositions - 1 }
         .SelectMany(i => r.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, i))
@@ -86,7 +77,7 @@ public class RebarCreatorTests
         var doc = NewDoc();
         var (host, output) = Case(doc, kind);
 
-        var placed = Place(doc, host, output);
+        var placed = StandInModel.Place(doc, host, output);
 
         Assert.Equal(elements, placed.Count);
         Assert.Equal(output.Bars.Select(b => b.BarMark).ToHashSet(), placed.Select(r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK)).ToHashSet());
@@ -116,7 +107,7 @@ public class RebarCreatorTests
             TopCondition = ColumnTopCondition.EndCondition, MiddleBarCountLong = 2, MiddleBarCountShort = 1,
         });
 
-        var placed = Place(doc, column, output).ToLookup(r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK));
+        var placed = StandInModel.Place(doc, column, output).ToLookup(r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK));
 
         double inset = (35 + 8 + 8) * Ft;   // cover, link, half the bar
         // V2 on the long faces (x = const, spread along Y), V3 on the short faces (y = const).
@@ -141,7 +132,7 @@ public class RebarCreatorTests
             TopCondition = ColumnTopCondition.EndCondition,
         });
 
-        var placed = Place(doc, column, output).ToLookup(r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK));
+        var placed = StandInModel.Place(doc, column, output).ToLookup(r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK));
 
         var centre = new XYZ(250 * Ft, 250 * Ft, 0);
         var radii = placed["V1"].Select(r => Points(r)[1]).Select(p => new XYZ(p.X, p.Y, 0).DistanceTo(centre) / Ft).ToList();
@@ -161,7 +152,7 @@ public class RebarCreatorTests
         clips.WallTopV0Mm = 3000;
         clips.WallTopV1Mm = 1000;   // the top falls from 3000 to 1000 mm along the 5000 mm wall
 
-        var placed = Place(doc, Wall(doc), output);
+        var placed = StandInModel.Place(doc, Wall(doc), output);
 
         Assert.NotEmpty(placed);
         Assert.True(placed.Sum(r => r.Quantity) < clips.Count);
@@ -180,7 +171,7 @@ public class RebarCreatorTests
         var output = new WallRebarEngine().Design(new WallRebarInput { NominalMode = true, HasWallAbove = false });
         output.Bars.Add(new RebarDefinition { BarMark = "ZZ9", Zone = "Unheard-Of", ShapeCode = "20", Diameter = BarDiameter.D12, Grade = SteelGrade.Y450, Count = 3, A = 1000 });
 
-        var placed = Place(doc, Wall(doc), output);
+        var placed = StandInModel.Place(doc, Wall(doc), output);
 
         Assert.DoesNotContain(placed, r => Str(r, BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK) == "ZZ9");
         Assert.Equal(11, placed.Count);

@@ -27,13 +27,7 @@ public class ScheduleCommandTests
         StandInModel.SansShapes(doc);
         column.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("C1");
         var output = ColumnOutput();
-        List<Rebar> placed;
-        using (var t = new Transaction(doc, "Rebar"))
-        {
-            t.Start();
-            placed = new RebarCreator(doc).CreateFromOutput(output, column).Select(id => (Rebar)doc.GetElement(id)).ToList();
-            t.Commit();
-        }
+        var placed = StandInModel.Place(doc, column, output);
         var bars = GenerateBBSCommand.CollectRebar(doc, BbsScopeMode.WholeModel, new List<ElementId>(), null);
         var rows = BbsScheduleGenerator.Rows(GenerateBBSCommand.OutputsFromRebar(doc, bars));
         string path = GenerateBBSCommand.GenerateSchedules(doc, bars);

@@ -2,6 +2,8 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using RenvaRix.Core.Models;
+using RenvaRix.Revit.Creation;
 
 namespace RenvaRix.Tests;
 
@@ -86,5 +88,15 @@ internal static class StandInModel
             Max = new XYZ(x1Mm, widthMm / 2, topMm) * Ft
         });
         return beam;
+    }
+
+    /// <summary>As the rebar commands do after their dialog: the engine's bars placed by RebarCreator in one transaction.</summary>
+    public static List<Rebar> Place(Document doc, Element host, RebarOutput output)
+    {
+        using var t = new Transaction(doc, "Create Rebar");
+        t.Start();
+        var ids = new RebarCreator(doc).CreateFromOutput(output, host);
+        t.Commit();
+        return ids.Select(id => (Rebar)doc.GetElement(id)).ToList();
     }
 }

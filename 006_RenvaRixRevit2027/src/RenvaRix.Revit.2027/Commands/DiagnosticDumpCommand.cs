@@ -7,6 +7,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
+using RenvaRix.Revit.Selection;
 using RenvaRix.UI.Views;
 
 namespace RenvaRix.Revit.Commands
@@ -93,8 +94,7 @@ namespace RenvaRix.Revit.Commands
                     sb.AppendLine($"│  BBox Min : ({bb.Min.X*304.8:F1}, {bb.Min.Y*304.8:F1}, {bb.Min.Z*304.8:F1}) mm");
                     sb.AppendLine($"│  BBox Max : ({bb.Max.X*304.8:F1}, {bb.Max.Y*304.8:F1}, {bb.Max.Z*304.8:F1}) mm");
                 }
-                var bars = new FilteredElementCollector(doc).OfClass(typeof(Rebar))
-                    .Cast<Rebar>().Where(b => b.GetHostId() == host.Id).ToList();
+                var bars = HostMetricsHelper.GetExistingRebars(doc, host);
                 sb.AppendLine($"│  Rebar    : {bars.Count}");
                 sb.AppendLine("└────────────────────────────────────────────────────────────────");
                 sb.AppendLine();
