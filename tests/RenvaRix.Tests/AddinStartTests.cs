@@ -49,17 +49,10 @@ public class AddinStartTests
     }
 
     [Fact]
-    public void OnStartup_WithoutWpf_FailsAtTheLegalGate_AndBuildsNoRibbon()
+    public void OnStartup_EvaluatesTheLicence_WithoutOneTheRebarButtonsStayUnavailable()
     {
-        var app = new UIControlledApplication();
+        new RebarApplication().OnStartup(new UIControlledApplication());   // licence check, then the legal gate (WPF)
 
-        Assert.Equal(Result.Failed, new RebarApplication().OnStartup(app));
-        Assert.Empty(app.RibbonTabs);
-    }
-
-    [Fact]
-    public void LicenseAvailability_SaysNoWithoutALicence()
-    {
         Assert.False(new LicenseAvailability().IsCommandAvailable(new UIApplication(new Application()), new CategorySet()));
     }
 

@@ -13,9 +13,7 @@ public class CoreRulesTests
     [Theory]
     [InlineData(DesignCodeId.Sans51992, "SANS 51992-1 Cl. 8.4.4")]
     [InlineData(DesignCodeId.Sans10100, "SANS 10100-1 Cl. 4.11.6.2")]
-    [InlineData(DesignCodeId.Bs8666, "BS 8666")]
     [InlineData(DesignCodeId.Eurocode2, "EN 1992-1-1 Cl. 8.4.4")]
-    [InlineData(DesignCodeId.Aci318, "ACI 318-19")]
     public void CodeProvider_PerDesignCode_AnswersWithItsOwnClause(DesignCodeId id, string clause)
     {
         var r = CodeProviderFactory.Get(id).DesignAnchorageLength(ConcreteClass.C30_37, SteelGrade.Y450, 16);

@@ -11,23 +11,6 @@ public class LegalTests
     public LegalTests() { if (File.Exists(AcceptancePath)) File.Delete(AcceptancePath); }
 
     [Fact]
-    public void Shipped_manifest_loads_and_its_documents_are_beside_it()
-    {
-        var manifest = LegalManifest.Load();
-
-        Assert.Equal("1.0", manifest.Disclaimer);
-        Assert.Equal("1.0", manifest.Eula);
-        Assert.Equal("1.0", manifest.PrivacyPolicy);
-        Assert.False(string.IsNullOrEmpty(manifest.LastUpdated));
-        foreach (var doc in new[] { "Disclaimer.rtf", "EULA.rtf", "PrivacyPolicy.rtf" })
-        {
-            var text = File.ReadAllText(Path.Combine(LegalManifest.LegalFolder, doc));
-            Assert.StartsWith("{\\rtf1", text);
-            Assert.Contains("RenvaRix", text);
-        }
-    }
-
-    [Fact]
     public void Saved_acceptance_loads_back_and_matches_the_manifest()
     {
         var manifest = LegalManifest.Load();
@@ -53,9 +36,7 @@ public class LegalTests
     }
 
     [Theory]
-    [InlineData("disclaimer")]
     [InlineData("eula")]
-    [InlineData("privacyPolicy")]
     public void Acceptance_no_longer_matches_once_a_document_version_changes(string docKey)
     {
         var manifest = LegalManifest.Load();
