@@ -58,10 +58,15 @@ namespace Autodesk.Revit.DB
 
         public bool Close(bool saveModified) => true;
 
+        public void SaveAs(string filepath) => SaveAs(filepath, new SaveAsOptions());
+
         /// <summary>Writes the document to <paramref name="filepath"/>: one line per element (class, name and, for
-        /// rebar bar/hook types and shapes, what <see cref="Application.OpenDocumentFile"/> needs to make them again).</summary>
-        public void SaveAs(string filepath)
+        /// rebar bar/hook types and shapes, what <see cref="Application.OpenDocumentFile"/> needs to make them again).
+        /// As Revit, refuses an existing file unless the options allow overwriting it.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
         {
+            if (File.Exists(filepath) && !options.OverwriteExistingFile)
+                throw new Autodesk.Revit.Exceptions.FileArgumentAlreadyExistsException("The file already exists.", nameof(filepath));
             var inv = CultureInfo.InvariantCulture;
             File.WriteAllLines(filepath, Elements.Select(e => e switch
             {
@@ -326,6 +331,11 @@ namespace Autodesk.Revit.DB
     }
 
     public class OpenOptions { }
+
+    public class SaveAsOptions
+    {
+        public bool OverwriteExistingFile { get; set; }
+    }
 }
 
 namespace Autodesk.Revit.DB.Events

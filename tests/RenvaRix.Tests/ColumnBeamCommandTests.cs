@@ -1,6 +1,7 @@
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using RenvaRix.Core.Codes;
 using RenvaRix.Core.Engines;
 using RenvaRix.Core.Models;
 using RenvaRix.Revit.Commands;
@@ -42,6 +43,28 @@ public class ColumnBeamCommandTests
         Assert.Equal(v1, circular ? input.DiameterMm : input.WidthMm, 6);
         Assert.Equal(v2, circular ? input.DiameterMm : input.DepthMm, 6);
         Assert.Equal(output.Bars.Select(b => b.BarMark).ToHashSet(), placed.ToHashSet());
+    }
+
+    [Fact]
+    public void Column_SuccessPopup_ShowsTheDensityAndAsAcOfTheDensityReport()
+    {
+        ActiveSettings.DesignCode = DesignCodeId.Sans51992;
+        var doc = new Application().NewProjectDocument(UnitSystem.Metric);
+        StandInModel.SansShapes(doc);
+        var column = StandInModel.Column(doc, "Concrete-Rectangular-Column", 0, 0, 400, 400, 3000, ("b", 400), ("h", 400));
+        column.AddParameter(new Parameter("Volume", StorageType.Double, 0.48 / Math.Pow(0.3048, 3), BuiltInParameter.HOST_VOLUME_COMPUTED));
+
+        var output = new ColumnRebarEngine().Design(new ColumnRebarViewModel(ElementGeometryExtractor.GetColumnGeometry(column)).ToInput());
+        Place(doc, output, column);
+        HostMetricsHelper.StampHostMetrics(output, column);
+        var vm = new RebarSummaryViewModel(output);
+        var report = HostMetricsHelper.ComputeDensity(doc, column);
+
+        Assert.Equal((143.4, 0.785), (Math.Round(vm.DensityKgM3, 1), Math.Round(vm.ReinfPctProvided, 3)));    // 68.85 kg / 0.48 m³; 4 Y20 / 400²
+        Assert.Equal(report.ReinfPctProvided, vm.ReinfPctProvided, 6);                  // the placed bars' As/Ac, as the Density report reads it
+        Assert.Contains("Reinforcement density:   143 kg/m³", vm.Metrics);
+        Assert.Contains("Code min  : 0.20 %", vm.Metrics);
+        Assert.Contains("Status    : OK — within code limits\n    Reference : SANS 51992-1 Cl. 9.5.2", vm.Metrics);
     }
 
     [Fact]

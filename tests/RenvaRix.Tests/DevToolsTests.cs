@@ -50,17 +50,19 @@ public class DevToolsTests
     }
 
     [Fact]
-    public void BuildSeed_SavesTheRebarTypesNextToTheModel()
+    public void BuildSeed_SavesTheRebarTypesNextToTheModel_AndABuildAgainOverwritesTheSeed()
     {
         var (_, doc, _, _) = ModelWithRebarTypes();
         string dir = Directory.CreateTempSubdirectory("renvarix-seed-").FullName;
         doc.SaveAs(Path.Combine(dir, "Model.rvt"));
 
         string path = BuildSeedCommand.BuildSeed(doc);
+        StandInModel.BarType(doc, "Y20", 20);
 
+        Assert.Equal(path, BuildSeedCommand.BuildSeed(doc));                   // Revit saves over a file only when told to
         Assert.Equal(Path.Combine(dir, "RenvaRix_Seed_2027.rvt"), path);
         var seed = doc.Application.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(path), new OpenOptions());
-        Assert.Equal(new[] { "RebarBarType Y16", "RebarHookType Standard - 90 deg", "RebarShape 37", "RebarShape Rebar Shape 2" },
+        Assert.Equal(new[] { "RebarBarType Y16", "RebarBarType Y20", "RebarHookType Standard - 90 deg", "RebarShape 37", "RebarShape Rebar Shape 2" },
             new FilteredElementCollector(seed).Select(e => $"{e.GetType().Name} {e.Name}"));
     }
 }

@@ -2,6 +2,7 @@ using RenvaRix.Core.Codes;
 using RenvaRix.Core.Engines;
 using RenvaRix.Core.Models;
 using RenvaRix.Licensing;
+using RenvaRix.Revit.Codes;
 using RenvaRix.UI.ViewModels;
 using Xunit;
 
@@ -132,9 +133,7 @@ public class UiViewModelTests
     [Theory]
     [InlineData(0, DesignCodeId.Sans51992)]
     [InlineData(1, DesignCodeId.Sans10100)]
-    [InlineData(2, DesignCodeId.Bs8666)]
-    [InlineData(3, DesignCodeId.Eurocode2)]
-    [InlineData(4, DesignCodeId.Aci318)]
+    [InlineData(2, DesignCodeId.Eurocode2)]
     public void Settings_Apply_WritesDesignCodeAndDefaultsIntoActiveSettings(int codeIndex, DesignCodeId expected)
     {
         var before = new SettingsViewModel(null);
@@ -147,6 +146,21 @@ public class UiViewModelTests
             Assert.Equal((expected, 45.0, "C35/45"), (ActiveSettings.DesignCode, ActiveSettings.CoverWallMm, ActiveSettings.DefaultConcrete));
         }
         finally { before.Apply(); }
+    }
+
+    [Fact]
+    public void Settings_OffersOnlyTheCodesTheProjectStoreKeeps()
+    {
+        var doc = new Autodesk.Revit.DB.Document();
+        var offered = new SettingsViewModel(null).DesignCodes;
+
+        foreach (var title in offered)
+        {
+            ActiveSettingsStore.Save(doc, ActiveSettings.Parse(title));
+            ActiveSettingsStore.Load(doc);
+            Assert.Equal(title, CodeProviderFactory.Get(ActiveSettings.DesignCode).CodeTitle);
+        }
+        Assert.DoesNotContain(CodeProviderFactory.Get(DesignCodeId.Aci318).CodeTitle, offered);   // a stub the store refuses
     }
 
     [Fact]

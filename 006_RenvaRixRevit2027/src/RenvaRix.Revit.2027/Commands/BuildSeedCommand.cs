@@ -64,7 +64,7 @@ namespace RenvaRix.Revit.Commands
                 }
                 string path = Path.Combine(Path.GetDirectoryName(doc.PathName),
                     $"RenvaRix_Seed_{doc.Application.VersionNumber}.rvt");
-                seed.SaveAs(path);
+                seed.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });
                 return path;
             }
             finally

@@ -11,8 +11,8 @@ namespace RenvaRix.Revit.Commands
     /// <summary>
     /// Batch by Filter: the user ticks levels and categories, the matching
     /// elements are handed to <see cref="BatchNominalCommand"/> as its
-    /// preselection (with the ticked levels as its lift filter) and the
-    /// nominal batch runs on them.
+    /// preselection (with the ticked levels as its lift filter and the
+    /// Follow above / Starter bars switches) and the nominal batch runs on them.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
@@ -54,6 +54,8 @@ namespace RenvaRix.Revit.Commands
 
             BatchNominalCommand.PreselectedElements = picked;
             BatchNominalCommand.PreselectedLevelFilter = new HashSet<string>(dlg.SelectedLevels, StringComparer.OrdinalIgnoreCase);
+            BatchNominalCommand.PreselectedFollowAbove = dlg.FollowAbove;
+            BatchNominalCommand.PreselectedStarterBars = dlg.StarterBars;
             return new BatchNominalCommand().Execute(commandData, ref message, elements);
         }
 

@@ -31,11 +31,11 @@ namespace RenvaRix.UI.ViewModels
 
         public string ProjectTitle { get; }
 
-        /// <summary>One title per design code; <see cref="ActiveSettings.Parse"/> maps it back.</summary>
+        /// <summary>One title per design code the project store keeps (not the stub providers BS 8666 and ACI 318);
+        /// <see cref="ActiveSettings.Parse"/> maps it back.</summary>
         public IReadOnlyList<string> DesignCodes { get; } = new[]
         {
-            DesignCodeId.Sans51992, DesignCodeId.Sans10100, DesignCodeId.Bs8666,
-            DesignCodeId.Eurocode2, DesignCodeId.Aci318,
+            DesignCodeId.Sans51992, DesignCodeId.Sans10100, DesignCodeId.Eurocode2,
         }.Select(id => CodeProviderFactory.Get(id).CodeTitle).ToArray();
 
         public IReadOnlyList<string> ConcreteClasses { get; } = new[] { "C20/25", "C25/30", "C30/37", "C35/45", "C40/50", "C45/55", "C50/60" };

@@ -6,7 +6,8 @@ namespace RenvaRix.UI.Views
 {
     /// <summary>
     /// Batch by Filter: ticks the levels and the categories whose elements go
-    /// to the nominal batch. All categories start ticked, no level does.
+    /// to the nominal batch, and its Follow above / Starter bars switches.
+    /// All categories and both switches start ticked, no level does.
     /// </summary>
     public partial class BatchFilterDialog : Window
     {
@@ -21,6 +22,9 @@ namespace RenvaRix.UI.Views
 
         public List<string> SelectedLevels { get; private set; } = new List<string>();
         public List<string> SelectedCategories { get; private set; } = new List<string>();
+        /// <summary>The Follow above and Starter bars switches, handed to the propagation dialog.</summary>
+        public bool FollowAbove => FollowAboveBox.IsChecked == true;
+        public bool StarterBars => StarterBarsBox.IsChecked == true;
 
         public BatchFilterDialog(IEnumerable<string> levelNames, IEnumerable<string> categoryNames)
         {

@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using RenvaRix.UI.ViewModels;
 
 namespace RenvaRix.UI.Views
@@ -12,6 +14,10 @@ namespace RenvaRix.UI.Views
             DataContext = vm;
         }
 
-        private void Ok_Click(object sender, RoutedEventArgs e) => DialogResult = true;
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();   // a value typed, then Enter
+            DialogResult = true;
+        }
     }
 }

@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using RenvaRix.UI.ViewModels;
 
 namespace RenvaRix.UI.Views
@@ -16,6 +18,7 @@ namespace RenvaRix.UI.Views
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
+            (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();   // a value typed, then Enter
             _vm.Apply();
             DialogResult = true;
         }
