@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
         public void SaveAs(string filepath, SaveAsOptions options)
         {
             if (File.Exists(filepath) && !options.OverwriteExistingFile)
-                throw new Autodesk.Revit.Exceptions.FileArgumentAlreadyExistsException("The file already exists.", nameof(filepath));
+                throw new ArgumentException("The file already exists.", nameof(filepath));
             var inv = CultureInfo.InvariantCulture;
             File.WriteAllLines(filepath, Elements.Select(e => e switch
             {

@@ -292,10 +292,4 @@ namespace Autodesk.Revit.Exceptions
         public OperationCanceledException() { }
         public OperationCanceledException(string message) : base(message) { }
     }
-
-    /// <summary>Thrown when a file named by an argument already exists.</summary>
-    public class FileArgumentAlreadyExistsException : ArgumentException
-    {
-        public FileArgumentAlreadyExistsException(string message, string paramName) : base(message, paramName) { }
-    }
 }

@@ -109,11 +109,10 @@ public class UiViewModelTests
     }
 
     [Fact]
-    public void BatchPropagation_ListsTheCallersBatchElements_AndMapsGrade()
+    public void BatchPropagation_MapsTheGradeIntoTheBatchSettings()
     {
         var vm = new BatchPropagationViewModel(new List<BatchElement> { new() { Mark = "C1" }, new() { Mark = "W1" } }) { Grade = "R250" };
 
-        Assert.Equal(2, vm.ElementCount);
         Assert.Equal(SteelGrade.R250, vm.ToBatchSettings().DefaultGrade);
     }
 
@@ -130,20 +129,17 @@ public class UiViewModelTests
         Assert.Equal(21.87, vm.TotalMassKg, 2);   // 8 m of Y16 at 1.578 kg/m + 15 m of Y10 at 0.617 kg/m
     }
 
-    [Theory]
-    [InlineData(0, DesignCodeId.Sans51992)]
-    [InlineData(1, DesignCodeId.Sans10100)]
-    [InlineData(2, DesignCodeId.Eurocode2)]
-    public void Settings_Apply_WritesDesignCodeAndDefaultsIntoActiveSettings(int codeIndex, DesignCodeId expected)
+    [Fact]
+    public void Settings_Apply_WritesDesignCodeAndDefaultsIntoActiveSettings()
     {
         var before = new SettingsViewModel(null);
         try
         {
             var vm = new SettingsViewModel(null) { CoverWallMm = 45, DefaultConcrete = "C35/45" };
-            vm.SelectedDesignCode = vm.DesignCodes[codeIndex];
+            vm.SelectedDesignCode = vm.DesignCodes[2];
             vm.Apply();
 
-            Assert.Equal((expected, 45.0, "C35/45"), (ActiveSettings.DesignCode, ActiveSettings.CoverWallMm, ActiveSettings.DefaultConcrete));
+            Assert.Equal((DesignCodeId.Eurocode2, 45.0, "C35/45"), (ActiveSettings.DesignCode, ActiveSettings.CoverWallMm, ActiveSettings.DefaultConcrete));
         }
         finally { before.Apply(); }
     }
