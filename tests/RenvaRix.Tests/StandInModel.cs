@@ -72,20 +72,21 @@ internal static class StandInModel
         return col;
     }
 
-    /// <summary>A beam along X from x0 to x1 mm, its top at topMm; its type carries b and h.</summary>
-    public static FamilyInstance Beam(Document doc, double x0Mm, double x1Mm, double topMm, double widthMm, double depthMm)
+    /// <summary>A beam along X (or along Y) from x0 to x1 mm, its top at topMm; its type carries b and h.</summary>
+    public static FamilyInstance Beam(Document doc, double x0Mm, double x1Mm, double topMm, double widthMm, double depthMm, bool alongY = false)
     {
+        XYZ At(double along, double across, double z) => (alongY ? new XYZ(across, along, z) : new XYZ(along, across, z)) * Ft;
         var sym = new FamilySymbol(doc, new Family(doc, "Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming), $"{widthMm} x {depthMm}mm");
         sym.AddParameter(new Parameter("b", StorageType.Double, widthMm * Ft));
         sym.AddParameter(new Parameter("h", StorageType.Double, depthMm * Ft));
         var beam = new FamilyInstance(doc, sym, StructuralType.Beam)
         {
-            Location = new LocationCurve(Line.CreateBound(new XYZ(x0Mm, 0, topMm) * Ft, new XYZ(x1Mm, 0, topMm) * Ft))
+            Location = new LocationCurve(Line.CreateBound(At(x0Mm, 0, topMm), At(x1Mm, 0, topMm)))
         };
         beam.SetBoundingBox(new BoundingBoxXYZ
         {
-            Min = new XYZ(x0Mm, -widthMm / 2, topMm - depthMm) * Ft,
-            Max = new XYZ(x1Mm, widthMm / 2, topMm) * Ft
+            Min = At(x0Mm, -widthMm / 2, topMm - depthMm),
+            Max = At(x1Mm, widthMm / 2, topMm)
         });
         return beam;
     }

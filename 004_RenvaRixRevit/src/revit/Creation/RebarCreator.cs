@@ -323,8 +323,7 @@ namespace RenvaRix.Revit.Creation
             while (cnt > 1 && (cnt - 1) * spacing > span + 0.001) cnt--;
             if (cnt > 1 && spacing > MIN_L)
             {
-                bool normalSide = ctx.SpansX;
-                if (flipNormal) normalSide = !normalSide;
+                bool normalSide = rb.GetShapeDrivenAccessor().Normal.DotProduct(ctx.SpansX ? XYZ.BasisX : XYZ.BasisY) >= 0;
                 rb.GetShapeDrivenAccessor().SetLayoutAsNumberWithSpacing(cnt, spacing, normalSide, true, true);
                 Logger.Info(string.Format("DistSpan: {0} cnt={1} spacing={2:F0}mm normalSide={3} (SpansX={4}, flipNormal={5})",
                     bar.BarMark, cnt, spacing * 304.8, normalSide, ctx.SpansX, flipNormal));

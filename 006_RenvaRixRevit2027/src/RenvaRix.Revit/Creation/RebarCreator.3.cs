@@ -427,7 +427,7 @@ public partial class RebarCreator
             double lengthMm = layout.bar.A + layout.bar.B + layout.bar.C;
             if (lengthMm <= 0) lengthMm = Math.Max(1000.0, layout.bar.A);
             IList<Curve> straight = new List<Curve> {
-                Line.CreateBound(markPt, markPt + XYZ.BasisZ * (lengthMm * MM2FT)) };
+                Line.CreateBound(markPt, isVertTopAnchored ? new XYZ(posX, posY, layout.ctx.Min.Z + layout.cv) : markPt + XYZ.BasisZ * (lengthMm * MM2FT)) };
             bar = MakeBar(layout.host, layout.bType, layout.sh, straight, nrmDir);
         }
         if (bar == null) return;

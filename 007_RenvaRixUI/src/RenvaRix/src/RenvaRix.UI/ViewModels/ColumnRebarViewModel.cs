@@ -342,5 +342,5 @@ public class ColumnRebarViewModel : ElementRebarViewModelBase
     {
         try { return (T?)t.GetProperty(name)?.GetValue(obj); } catch { return default; }
     }
-    private static double NonZero(double v, double fallback) => v > 0 ? v : fallback;
+    private static double NonZero(double v, double fallback) => v > 0 ? System.Math.Round(v, 0) : fallback;
 }
