@@ -124,6 +124,7 @@ public class FoundationWallCommandTests
             HasFoundationBelow = HostMetricsHelper.HasFoundationBelowWall(doc, wall),
             HasWallAbove = HostMetricsHelper.HasWallAbove(doc, wall),
             WallAboveFootprintU = HostMetricsHelper.WallAboveFootprintU(doc, wall),
+            CoverNominalMm = 40,                                     // not the placement's fixed 35
             Lifts = HostMetricsHelper.GetWallLifts(doc, wall).Select(L => new WallLiftInput
             {
                 Index = L.Index, ZBottomMm = L.ZBottomMm, ZTopMm = L.ZTopMm, IsBottomLift = L.IsBottomLift, IsTopLift = L.IsTopLift,
@@ -165,12 +166,15 @@ public class FoundationWallCommandTests
         var rows = lacers.Where(r => Mark(r).Contains("-L1")).SelectMany(Points).ToLookup(p => Math.Round(p.Z));
         Assert.Equal(Enumerable.Range(0, 15).Select(k => 35.0 + 200 * k), rows.Select(g => g.Key).OrderBy(z => z));
         Assert.All(rows.Where(g => g.Key > 1000 && g.Key < 2200), g => Assert.True(g.Any(p => p.X < 1000) && g.Any(p => p.X > 2000)));
+        // Every clip the splitters set out is placed: at 35 mm cover four more, in the row at 635 over the step.
+        Assert.Equal((77, 77), (output.Bars.Where(b => b.BarMark.StartsWith("WC")).Sum(b => b.Count), placed.Where(r => Mark(r).StartsWith("WC")).Sum(r => r.NumberOfBarPositions)));
 
-        // Lower lift: the verticals start cover above their step. Upper lift: they end cover under the sloped top.
+        // Lower lift: the verticals start cover above the step (on the wall base, at the placement's 35). Upper lift: they end cover
+        // under the sloped top, else where the engine's L-bar leg (3000 - 40 - 50) from the placement's 35 ends.
         foreach (var p in verticals.Where(r => Mark(r).Contains("-L1")).SelectMany(Points).GroupBy(p => Math.Round(p.X)).Select(g => g.MinBy(q => q.Z)))
-            Assert.Equal(p.X < 2500 ? 35 : 635, p.Z, 3);
+            Assert.Equal(p.X < 2500 ? 35 : 640, p.Z, 3);
         foreach (var p in verticals.Where(r => Mark(r).Contains("-L2")).SelectMany(Points).GroupBy(p => Math.Round(p.X)).Select(g => g.MaxBy(q => q.Z)))
-            Assert.Equal(Math.Min(5950, 6000 - 600 * p.X / 5000 - 35), p.Z, 3);
-        Assert.All(lacers.Where(r => Mark(r).Contains("-L2")).SelectMany(Points), p => Assert.True(p.Z <= 6000 - 600 * p.X / 5000 - 35 + 1e-6));
+            Assert.Equal(Math.Min(5945, 6000 - 600 * p.X / 5000 - 40), p.Z, 3);
+        Assert.All(lacers.Where(r => Mark(r).Contains("-L2")).SelectMany(Points), p => Assert.True(p.Z <= 6000 - 600 * p.X / 5000 - 40 + 1e-6));
     }
 }

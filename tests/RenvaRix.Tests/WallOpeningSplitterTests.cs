@@ -1,18 +1,21 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using RenvaRix.Core.Engines;
 using RenvaRix.Core.Models;
 using RenvaRix.Core.Rules;
 using Xunit;
+using static RenvaRix.Tests.StandInModel;
 
 namespace RenvaRix.Tests;
 
 public class WallOpeningSplitterTests
 {
-    private const double Cov = 35;   // WallRebarInput default nominal cover
+    private const double Cov = 40;   // the input's nominal cover; the placement lays its rows and columns from its fixed 35 mm
 
     // A plain 5000 x 3000 wall on a footing with no wall above, through the real engine.
     private static RebarOutput Design(Action<WallRebarInput> profile)
     {
-        var input = new WallRebarInput { HasWallAbove = false, HasFoundationBelow = true };
+        var input = new WallRebarInput { HasWallAbove = false, HasFoundationBelow = true, Cover = new CoverSpec { CoverNominal = Cov } };
         var output = new WallRebarEngine().Design(input);
         profile(input);
         WallOpeningSplitter.Apply(output, input);
@@ -21,39 +24,28 @@ public class WallOpeningSplitterTests
         return output;
     }
 
-    // Each bar of a set as the wall placement lays it out: (u0, v0, u1, v1), defaults as the add-in's.
-    private static IEnumerable<(double U0, double V0, double U1, double V1)> Lines(RebarDefinition b)
+    // The output placed on a 200 mm stand-in wall along x (u = x, v = z): each placed bar by mark as the end points (mm) of
+    // its curves; a web clip as the point of its column and row (its lowest point plus half its 100 mm leg).
+    private static ILookup<string, List<XYZ>> Place(RebarOutput output)
     {
-        double zb = b.LiftZBottomMm ?? 0, zt = b.LiftZTopMm ?? 3000;
-        if (b.Zone.StartsWith("Web Clips"))
+        var (_, doc, _) = ColumnOnLevel();
+        SansShapes(doc);
+        Footing(doc, new XYZ(-200, -400, -400), new XYZ(5200, 400, 0));
+        var wall = new Wall(doc, new Autodesk.Revit.DB.WallType(doc, "Concrete 200", 200 * Ft))
+            { Location = new LocationCurve(Line.CreateBound(XYZ.Zero, new XYZ(5000, 0, 0) * Ft)) };
+        wall.SetBoundingBox(new BoundingBoxXYZ { Min = new XYZ(0, -100, 0) * Ft, Max = new XYZ(5000, 100, 3000) * Ft });
+        return StandInModel.Place(doc, wall, output).SelectMany(r => Enumerable.Range(0, r.NumberOfBarPositions).Select(i =>
         {
-            // A clip (a point) at each column of the web and row of the lift inside the set's box.
-            int cols = (int)Math.Ceiling((5000 - 2 * Cov) / b.Spacing);
-            for (int c = 0; c < cols; c++)
-                for (double u = Cov + c * (5000 - 2 * Cov) / (cols - 1), v = zb + Cov; v <= zt - Cov; v += b.Spacing)
-                    if (u >= (b.WallUStartMm ?? 0) - 1e-6 && u <= (b.WallUEndMm ?? 5000) + 1e-6
-                        && v >= (b.WallVBottomMm ?? 0) - 1e-6 && v <= (b.WallVTopMm ?? zt) + 1e-6)
-                        yield return (u, v, u, v);
-            yield break;
-        }
-        if (b.Zone.Contains("Lacer"))
-        {
-            double top = b.WallVTopMm ?? zt - Cov;
-            for (double v = b.WallVBottomMm ?? zb + Cov; v <= top + 1e-6; v += b.Spacing)
-                yield return (b.WallUStartMm ?? Cov, v, b.WallUEndMm ?? 5000 - Cov, v);
-            yield break;
-        }
-        double u0 = b.WallUStartMm ?? Cov, u1 = b.WallUEndMm ?? 5000 - u0;
-        double lo = b.WallVBottomMm ?? zb + Cov, hi = b.WallVTopMm ?? lo + b.A;
-        for (int i = 0; i < b.Count; i++)
-        {
-            double u = b.Count > 1 ? u0 + i * (u1 - u0) / (b.Count - 1) : u0;
-            yield return (u, lo, u, hi);
-        }
+            string mark = r.get_Parameter(BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK).AsString();
+            var pts = r.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, i)
+                .SelectMany(c => new[] { c.GetEndPoint(0) / Ft, c.GetEndPoint(1) / Ft }).ToList();
+            var clip = new XYZ(pts[0].X, 0, pts.Min(p => p.Z) + 50);
+            return (mark, mark.StartsWith("WC") ? new List<XYZ> { clip, clip } : pts);
+        })).ToLookup(b => b.mark, b => b.Item2);
     }
 
-    private static IEnumerable<(double U0, double V0, double U1, double V1)> Verticals(RebarOutput o) =>
-        o.Bars.Where(b => b.Zone.StartsWith("Web-Vertical")).SelectMany(Lines);
+    private static IEnumerable<List<XYZ>> Of(ILookup<string, List<XYZ>> placed, params string[] prefixes) =>
+        placed.Where(g => prefixes.Any(g.Key.StartsWith)).SelectMany(g => g);
 
     [Theory]
     [InlineData(false)]
@@ -64,22 +56,25 @@ public class WallOpeningSplitterTests
             ? new WallOpeningInput { IsCircular = true, CentreUMm = 2500, CentreVMm = 1500, RadiusMm = 500 }
             : new WallOpeningInput { U0Mm = 2000, U1Mm = 3000, V0Mm = 900, V1Mm = 2100 };
         var output = Design(i => i.Openings = new() { op });
+        var placed = Place(output);
 
         bool Inside(double u, double v) => circular
             ? (u - 2500) * (u - 2500) + (v - 1500) * (v - 1500) < 500 * 500
             : u > 2000 && u < 3000 && v > 900 && v < 2100;
-        foreach (var b in output.Bars.Where(b => b.Zone.StartsWith("Web-") || b.Zone.StartsWith("Web Clips")))
-            foreach (var (u0, v0, u1, v1) in Lines(b))
-                for (double t = 0; t <= 1; t += 0.01)
-                    Assert.False(Inside(u0 + t * (u1 - u0), v0 + t * (v1 - v0)), $"{b.BarMark} passes through the opening");
+        foreach (var g in placed)
+            foreach (var pts in g)
+                for (int i = 0; i < pts.Count; i += 2)
+                    for (double t = 0; t <= 1; t += 0.01)
+                        Assert.False(Inside(pts[i].X + t * (pts[i + 1].X - pts[i].X), pts[i].Z + t * (pts[i + 1].Z - pts[i].Z)), $"{g.Key} passes through the opening");
 
-        var atOpening = Verticals(output).Where(l => l.U0 > 2300 && l.U0 < 2700).ToList();
-        Assert.Contains(atOpening, l => l.V1 < 1000);   // piece under the opening
-        Assert.Contains(atOpening, l => l.V0 > 2000);   // piece over it
-        Assert.Contains(output.Bars, b => b.BarMark == "V1-L1-o1");
-        Assert.Contains(output.Bars, b => b.BarMark.StartsWith("H1-L1-o") && b.WallUEndMm < 2000);
-        // Of the 9 x 5 clips, the two at u = 2500 and v = 1235, 1835 are dropped.
-        Assert.Equal(43, output.Bars.Where(b => b.Zone.StartsWith("Web Clips")).Sum(b => b.Count));
+        var atOpening = Of(placed, "V1-", "V2-").Where(b => b[0].X > 2300 && b[0].X < 2700).ToList();
+        Assert.Contains(atOpening, b => b.Max(p => p.Z) < 1000);   // piece under the opening
+        Assert.Contains(atOpening, b => b.Min(p => p.Z) > 2000);   // piece over it
+        Assert.Contains("V1-L1-o1", placed.Select(g => g.Key));
+        Assert.Contains(Of(placed, "H1-L1-o"), b => b.Max(p => p.X) < 2000);
+        // Every lacer row (35 + 200 k) is placed; of the 9 x 5 clips, the two at u = 2500 and v = 1235, 1835 are dropped.
+        Assert.Equal(15, Of(placed, "H1").SelectMany(b => b).Select(p => Math.Round(p.Z)).Distinct().Count());
+        Assert.Equal(43, Of(placed, "WC").Count());
     }
 
     [Fact]
@@ -90,15 +85,17 @@ public class WallOpeningSplitterTests
             new WallBaseStep { UStartMm = 0, UEndMm = 2500, BaseVMm = 0 },
             new WallBaseStep { UStartMm = 2500, UEndMm = 5000, BaseVMm = 600 },
         });
+        var placed = Place(output);
 
-        Assert.All(Verticals(output), l => Assert.Equal(l.U0 <= 2500 ? Cov : 600 + Cov, l.V0, 3));
-        Assert.Contains(Verticals(output), l => l.U0 > 2500);
+        // On the wall base the placement's 35 mm stands; over the raised step bars start cover above it.
+        var verticals = Of(placed, "V1-", "V2-").ToList();
+        Assert.All(verticals, b => Assert.Equal(b[0].X <= 2500 ? 35 : 600 + Cov, b.Min(p => p.Z), 3));
+        Assert.Contains(verticals, b => b[0].X > 2500);
         var starters = output.Bars.Where(b => b.BarMark.StartsWith("V-START-F1")).ToList();
         Assert.Equal(new double?[] { 0, 600 }, starters.Select(b => b.WallVBottomMm).OrderBy(v => v));
-        // Lacers and clips keep cover above the step under them; every lacer row stays where the base leaves room.
-        var web = output.Bars.Where(b => b.Zone.StartsWith("Web-Lacer") || b.Zone.StartsWith("Web Clips")).SelectMany(Lines).ToList();
-        Assert.All(web, l => Assert.True(l.V0 >= (Math.Max(l.U0, l.U1) <= 2500 ? 0 : 600) + Cov - 1e-6, $"{l} under the step"));
-        Assert.Equal(15, web.Where(l => l.U1 > l.U0).Select(l => l.V0).Distinct().Count());
+        // Lacers and clips keep the same clearance over the step under them; every lacer row stays where the base leaves room.
+        Assert.All(Of(placed, "H1", "H2", "WC"), b => Assert.True(b.Min(p => p.Z) >= (b.Max(p => p.X) <= 2500 + 1e-6 ? 35 : 600 + Cov) - 1e-6, $"{b[0]} under the step"));
+        Assert.Equal(15, Of(placed, "H1").SelectMany(b => b).Select(p => Math.Round(p.Z)).Distinct().Count());
         Assert.Contains(output.Warnings, w => w.StartsWith("Stepped wall base"));
     }
 
@@ -119,26 +116,25 @@ public class WallOpeningSplitterTests
                 CentreUMm = 2500, CentreVMm = -625, RadiusMm = 3625,
             },
         });
+        var placed = Place(output);
 
-        // The engine ends the top-lift L-bars 50 mm under the lift top; under the top they end cover below it.
-        var verticals = Verticals(output).ToList();
+        // The top-lift L-bars' leg (3000 - cover - 50 mm from the engine) stands on the placement's 35 mm; under the top they end cover below it.
+        var verticals = Of(placed, "V1-", "V2-").ToList();
         Assert.Equal(2 * 26, verticals.Count);
-        Assert.All(verticals, l => Assert.Equal(Math.Min(2950, Top(l.U0) - Cov), l.V1, 3));
-        // Lacers and clips stay cover under the top too; every lacer row and the top clip row are kept where it leaves room.
-        var lacers = output.Bars.Where(b => b.Zone.StartsWith("Web-Lacer")).SelectMany(Lines).ToList();
-        var clipSets = output.Bars.Where(b => b.Zone.StartsWith("Web Clips")).ToList();
-        var clips = clipSets.SelectMany(Lines).ToList();
-        Assert.All(lacers.Concat(clips), l => Assert.True(l.V0 <= Math.Min(Top(l.U0), Top(l.U1)) - Cov + 1e-6, $"{l} above the top"));
-        Assert.Equal(15, lacers.Select(l => l.V0).Distinct().Count());
-        Assert.Equal(2435, clips.Max(l => l.V0));
-        Assert.Equal(clips.Count, clipSets.Sum(b => b.Count));
+        Assert.All(verticals, b => Assert.Equal(Math.Min(35 + 3000 - Cov - 50, Top(b[0].X) - Cov), b.Max(p => p.Z), 3));
+        // Lacers and clips stay cover under the top too; every lacer row, the top clip row and every clip set out are placed.
+        var clips = Of(placed, "WC").ToList();
+        Assert.All(Of(placed, "H1", "H2").Concat(clips), b => Assert.True(b.Max(p => p.Z) <= Math.Min(Top(b.Min(p => p.X)), Top(b.Max(p => p.X))) - Cov + 1e-6, $"{b[0]} above the top"));
+        Assert.Equal(15, Of(placed, "H1").SelectMany(b => b).Select(p => Math.Round(p.Z)).Distinct().Count());
+        Assert.Equal(2435, clips.Max(b => b[0].Z), 3);
+        Assert.Equal(output.Bars.Where(b => b.BarMark.StartsWith("WC")).Sum(b => b.Count), clips.Count);
         Assert.Contains(output.Warnings, w => w.StartsWith("Top-follow"));
     }
 
     [Fact]
     public void NoOpening_SingleStep_FlatTop_OutputUnchanged()
     {
-        var plain = new WallRebarEngine().Design(new WallRebarInput { HasWallAbove = false, HasFoundationBelow = true });
+        var plain = new WallRebarEngine().Design(new WallRebarInput { HasWallAbove = false, HasFoundationBelow = true, Cover = new CoverSpec { CoverNominal = Cov } });
         var output = Design(i =>
         {
             i.BaseProfile = new() { new WallBaseStep { UStartMm = 0, UEndMm = 5000, BaseVMm = 0 } };

@@ -47,16 +47,18 @@ namespace RenvaRix.Core.Rules
             double cov = input.Cover.CoverNominal;
 
             WallBaseStep StepAt(double u) => steps.FirstOrDefault(p => u >= p.UStartMm && u <= p.UEndMm);
+            // The wall base is the lowest step: over it the placement's own rows and columns stand.
+            double low = steps.Min(p => Math.Min(p.VAtU(p.UStartMm), p.VAtU(p.UEndMm))) + 1e-6;
             int n = Split(output, input, "s", true, k => true, (kind, u, span) =>
             {
-                // A lacer row (at v = u) keeps the stretches whose base lies cover or more below it.
-                if (kind == Kind.Lacer) return Where(span, cov, x => StepAt(x) is not { } p || p.VAtU(x) + cov <= u + 1e-6);
+                // A lacer row (at v = u) keeps the stretches whose raised base lies cover or more below it.
+                if (kind == Kind.Lacer) return Where(span, cov, x => StepAt(x) is not { } p || p.VAtU(x) <= low || p.VAtU(x) + cov <= u + 1e-6);
                 var step = StepAt(u);
                 if (step == null) return new() { span };
                 double v = step.VAtU(u);
                 if (kind == Kind.Starter) return new() { (v, v) };
-                // The wall base is the lowest step: verticals and clips only ever start higher.
-                return Piece(Math.Max(span.Lo, v + cov), span.Hi);
+                // Verticals and clips only ever start higher, cover above a raised step.
+                return v <= low ? new() { span } : Piece(Math.Max(span.Lo, v + cov), span.Hi);
             });
             if (n > 0)
                 output.Warnings.Add($"Stepped wall base: {steps.Count} step(s) — {n} bar set(s) split "
@@ -93,7 +95,7 @@ namespace RenvaRix.Core.Rules
             Func<Kind, bool> selects,
             Func<Kind, double, (double Lo, double Hi), List<(double Lo, double Hi)>> piecesAt)
         {
-            double cov = input.Cover.CoverNominal;
+            double cov = 35; // the placement lays its rows and columns from its fixed 35 mm cover, whatever the input's
             double len = input.LengthMm;
             var removals = new List<RebarDefinition>();
             var additions = new List<RebarDefinition>();
