@@ -47,9 +47,6 @@ public class FilteredElementCollector : IEnumerable<Element>
     public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
     public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
-
-    public IList<Element> ToElements() => this.ToList();
-    public Element FirstElement() => this.FirstOrDefault();
     public int GetElementCount() => this.Count();
 
     /// <summary>Walks a snapshot, so callers may delete elements while they enumerate.</summary>

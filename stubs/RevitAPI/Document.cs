@@ -41,7 +41,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
-        public Element GetElement(Reference reference) => GetElement(reference?.ElementId);
 
         public ICollection<ElementId> Delete(ElementId elementId)
         {
@@ -128,18 +127,18 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private int _mark;
 
-        public UndoScope(Document document) { _document = document; }
+        internal UndoScope(Document document) { _document = document; }
 
-        public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
+        internal TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
-        public TransactionStatus Start()
+        internal TransactionStatus Start()
         {
             if (Status == TransactionStatus.Started) throw new InvalidOperationException("It has already been started.");
             _mark = _document.BeginScope();
             return Status = TransactionStatus.Started;
         }
 
-        public TransactionStatus End(bool commit)
+        internal TransactionStatus End(bool commit)
         {
             if (Status != TransactionStatus.Started) throw new InvalidOperationException("It has not been started.");
             if (!commit) _document.UndoTo(_mark);
@@ -169,21 +168,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SubTransaction : IDisposable
-    {
-        private readonly UndoScope _scope;
-        public SubTransaction(Document document) { _scope = new UndoScope(document); }
-        public TransactionStatus Start() => _scope.Start();
-        public TransactionStatus Commit() => _scope.End(true);
-        public TransactionStatus RollBack() => _scope.End(false);
-        public TransactionStatus GetStatus() => _scope.Status;
-
-        public void Dispose()
-        {
-            if (_scope.Status == TransactionStatus.Started) RollBack();
-        }
-    }
-
     public class TransactionGroup : IDisposable
     {
         private readonly UndoScope _scope;
@@ -191,11 +175,10 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name) { _scope = new UndoScope(document); }
 
         public TransactionStatus Start() => _scope.Start();
-        public TransactionStatus Commit() => _scope.End(true);
         /// <summary>Commits, merging the group's transactions into one.</summary>
         public TransactionStatus Assimilate() => _scope.End(true);
-        public TransactionStatus RollBack() => _scope.End(false);
-        public TransactionStatus GetStatus() => _scope.Status;
+        internal TransactionStatus RollBack() => _scope.End(false);
+        internal TransactionStatus GetStatus() => _scope.Status;
 
         public void Dispose()
         {
@@ -207,9 +190,6 @@ namespace Autodesk.Revit.DB
     {
         private bool _clearAfterRollback;
         private IFailuresPreprocessor _preprocessor;
-
-        public bool GetClearAfterRollback() => _clearAfterRollback;
-        public IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
 
         public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback)
         {
@@ -235,7 +215,7 @@ namespace Autodesk.Revit.DB
         private readonly FailureSeverity _severity;
         private readonly ICollection<ElementId> _failingElementIds;
 
-        public FailureMessageAccessor(string description, FailureSeverity severity, ICollection<ElementId> failingElementIds)
+        internal FailureMessageAccessor(string description, FailureSeverity severity, ICollection<ElementId> failingElementIds)
         {
             _description = description;
             _severity = severity;
@@ -253,7 +233,7 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         private readonly List<FailureMessageAccessor> _messages;
 
-        public FailuresAccessor(Document document, IEnumerable<FailureMessageAccessor> messages)
+        internal FailuresAccessor(Document document, IEnumerable<FailureMessageAccessor> messages)
         {
             _document = document;
             _messages = messages.ToList();
@@ -342,7 +322,7 @@ namespace Autodesk.Revit.DB.Events
 {
     public class DocumentOpenedEventArgs : EventArgs
     {
-        public DocumentOpenedEventArgs(Document document) { Document = document; }
+        internal DocumentOpenedEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
 }

@@ -4,13 +4,12 @@ namespace Autodesk.Revit.DB;
 
 public class ElementId : IEquatable<ElementId>
 {
-    public ElementId(long id) { Value = id; }
+    internal ElementId(long id) { Value = id; }
     public ElementId(int id) { Value = id; }
     public ElementId(BuiltInCategory category) { Value = (long)category; }
     public ElementId(BuiltInParameter parameterId) { Value = (long)parameterId; }
 
     public long Value { get; }
-    public int IntegerValue => (int)Value;
     public static ElementId InvalidElementId => new(-1L);
 
     public bool Equals(ElementId other) => other is not null && other.Value == Value;
@@ -34,21 +33,19 @@ public class Category
         [BuiltInCategory.OST_GenericModel] = "Generic Models",
     };
 
-    public Category(BuiltInCategory category)
+    internal Category(BuiltInCategory category)
     {
-        BuiltInCategory = category;
         Id = new ElementId(category);
         Name = Names[category];
     }
 
-    public BuiltInCategory BuiltInCategory { get; }
     public ElementId Id { get; }
     public string Name { get; }
 }
 
 public class Definition
 {
-    public Definition(string name) { Name = name; }
+    internal Definition(string name) { Name = name; }
     public string Name { get; }
 }
 
@@ -100,7 +97,6 @@ public class Parameter
     };
 
     public bool Set(double value) => Store(StorageType.Double, value);
-    public bool Set(int value) => StorageType == StorageType.Double ? Store(StorageType.Double, (double)value) : Store(StorageType.Integer, value);
     public bool Set(string value) => Store(StorageType.String, value);
     public bool Set(ElementId value) => Store(StorageType.ElementId, value);
 
@@ -135,7 +131,7 @@ public class Element
     private Dictionary<Guid, ExtensibleStorage.Entity> _entities = new();
 
     /// <summary>Makes the element and adds it to <paramref name="document"/>, which gives it its id.</summary>
-    public Element(Document document)
+    internal Element(Document document)
     {
         Document = document;
         Id = document.AddElement(this);
@@ -212,12 +208,12 @@ public class Element
 
 public class ElementType : Element
 {
-    public ElementType(Document document) : base(document) { }
+    internal ElementType(Document document) : base(document) { }
 }
 
 public class View : Element
 {
-    public View(Document document) : base(document) { }
+    internal View(Document document) : base(document) { }
 }
 
 public class Level : Element
@@ -233,7 +229,7 @@ public class Level : Element
 
 public class Material : Element
 {
-    public Material(Document document, string name, string materialClass = "") : base(document)
+    internal Material(Document document, string name, string materialClass = "") : base(document)
     {
         Name = name;
         MaterialClass = materialClass;
@@ -251,7 +247,7 @@ public class Family : Element
         FamilyCategory = new Category(category);
     }
 
-    public Category FamilyCategory { get; }
+    internal Category FamilyCategory { get; }
 }
 
 public class FamilySymbol : ElementType
@@ -317,7 +313,6 @@ public class WallType : ElementType
 
     public double Width { get; }
     public CompoundStructure GetCompoundStructure() => _structure;
-    public void SetCompoundStructure(CompoundStructure structure) => _structure = structure;
 }
 
 public class Wall : Element
@@ -360,16 +355,13 @@ public class WallFoundation : Element
 {
     public WallFoundation(Document document, ElementId wallId) : base(document)
     {
-        WallId = wallId;
         Category = new Category(BuiltInCategory.OST_StructuralFoundation);
     }
-
-    public ElementId WallId { get; }
 }
 
 public class CompoundStructureLayer
 {
-    public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
+    internal CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
     {
         Width = width; Function = function; MaterialId = materialId;
     }
@@ -383,7 +375,6 @@ public class CompoundStructure
 {
     private readonly List<CompoundStructureLayer> _layers;
     private CompoundStructure(IEnumerable<CompoundStructureLayer> layers) { _layers = layers.ToList(); }
-    public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new(layers);
     public IList<CompoundStructureLayer> GetLayers() => _layers.ToList();
 }
 
@@ -405,6 +396,6 @@ public class LocationCurve : Location
 
 public class Reference
 {
-    public Reference(Element element) { ElementId = element.Id; }
+    internal Reference(Element element) { ElementId = element.Id; }
     public ElementId ElementId { get; }
 }

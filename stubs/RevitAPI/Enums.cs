@@ -22,7 +22,6 @@ namespace Autodesk.Revit.DB
         DOOR_NUMBER,
         FAMILY_BASE_LEVEL_OFFSET_PARAM,
         FAMILY_TOP_LEVEL_OFFSET_PARAM,
-        FLOOR_ATTR_DEFAULT_THICKNESS_PARAM,
         FLOOR_ATTR_THICKNESS_PARAM,
         HOST_VOLUME_COMPUTED,
         REBAR_BAR_DIAMETER,
@@ -30,26 +29,23 @@ namespace Autodesk.Revit.DB
         REBAR_ELEM_QUANTITY_OF_BARS,
         REBAR_NUMBER,
         RIGID_TYPE_BAR_DIAMETER,
-        SCHEDULE_BASE_LEVEL_OFFSET_PARAM,
-        SCHEDULE_TOP_LEVEL_OFFSET_PARAM,
         WALL_USER_HEIGHT_PARAM,
 
         // Also cast from these numbers by the add-in (the partition, the rebar schedule mark, the rebar shape).
         NUMBER_PARTITION_PARAM = -1154614,
-        NUMBERING_PARTITION = NUMBER_PARTITION_PARAM,
         REBAR_ELEM_SCHEDULE_MARK = -1017032,
         REBAR_SCHEDULE_MARK = REBAR_ELEM_SCHEDULE_MARK,
         REBAR_SHAPE = -1017015,
     }
 
-    public enum StorageType { None, Integer, Double, String, ElementId }
+    public enum StorageType { Integer, Double, String, ElementId }
     public enum ViewDetailLevel { Coarse, Medium, Fine }
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
     public enum FailureSeverity { Warning, Error }
     public enum FailureProcessingResult { Continue, ProceedWithCommit }
     public enum DuplicateTypeAction { UseDestinationTypes }
-    public enum MaterialFunctionAssignment { Structure, Finish1 }
-    public enum UnitSystem { Metric, Imperial }
+    public enum MaterialFunctionAssignment { Structure }
+    public enum UnitSystem { Metric }
 }
 
 namespace Autodesk.Revit.DB.Structure
@@ -87,5 +83,5 @@ namespace Autodesk.Revit.UI.Selection
 namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Manual, ReadOnly }
-    public enum RegenerationOption { Manual, Automatic }
+    public enum RegenerationOption { Manual }
 }

@@ -14,7 +14,7 @@ public class Schema
         Registered.Add(this);
     }
 
-    public Guid GUID { get; }
+    internal Guid GUID { get; }
     public string SchemaName { get; }
     internal List<string> FieldNames { get; }
 
@@ -57,10 +57,10 @@ public class Entity
     private readonly Dictionary<string, object> _values = new();
 
     /// <summary>An invalid entity (what GetEntity returns when the element holds none of the schema).</summary>
-    public Entity() { }
+    internal Entity() { }
     public Entity(Schema schema) { Schema = schema; }
 
-    public Schema Schema { get; }
+    internal Schema Schema { get; }
     public bool IsValid() => Schema != null;
 
     public void Set<FieldType>(string fieldName, FieldType value)

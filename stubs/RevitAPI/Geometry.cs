@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB;
 
 public class XYZ
 {
-    public XYZ() { }
     public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
     public double X { get; }
@@ -19,9 +18,9 @@ public class XYZ
     public static XYZ BasisZ => new(0, 0, 1);
 
     public XYZ Add(XYZ source) => new(X + source.X, Y + source.Y, Z + source.Z);
-    public XYZ Subtract(XYZ source) => new(X - source.X, Y - source.Y, Z - source.Z);
+    internal XYZ Subtract(XYZ source) => new(X - source.X, Y - source.Y, Z - source.Z);
     public XYZ Multiply(double value) => new(X * value, Y * value, Z * value);
-    public XYZ Divide(double value) => new(X / value, Y / value, Z / value);
+    internal XYZ Divide(double value) => new(X / value, Y / value, Z / value);
     public XYZ Negate() => new(-X, -Y, -Z);
     public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
     public XYZ CrossProduct(XYZ source) =>
@@ -37,8 +36,8 @@ public class XYZ
         return len < 1e-12 ? Zero : Divide(len);
     }
 
-    public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
-    public bool IsAlmostEqualTo(XYZ source, double tolerance) =>
+    internal bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
+    internal bool IsAlmostEqualTo(XYZ source, double tolerance) =>
         Math.Abs(X - source.X) <= tolerance && Math.Abs(Y - source.Y) <= tolerance && Math.Abs(Z - source.Z) <= tolerance;
 
     public static XYZ operator +(XYZ left, XYZ right) => left.Add(right);
@@ -55,17 +54,17 @@ public class XYZ
 /// <summary>An affine transform: point p goes to Origin + BasisX*p.X + BasisY*p.Y + BasisZ*p.Z.</summary>
 public class Transform
 {
-    public XYZ Origin { get; set; } = XYZ.Zero;
+    internal XYZ Origin { get; set; } = XYZ.Zero;
     public XYZ BasisX { get; set; } = XYZ.BasisX;
     public XYZ BasisY { get; set; } = XYZ.BasisY;
-    public XYZ BasisZ { get; set; } = XYZ.BasisZ;
+    internal XYZ BasisZ { get; set; } = XYZ.BasisZ;
 
     public static Transform Identity => new();
-    public bool IsIdentity =>
+    internal bool IsIdentity =>
         Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
-    public static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
-    public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
+    internal static Transform CreateTranslation(XYZ vector) => new() { Origin = vector };
+    internal static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
     /// <summary>Rotation by <paramref name="angle"/> (right hand) about the axis through <paramref name="origin"/>.</summary>
     public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
@@ -111,8 +110,8 @@ public class Outline
 {
     public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
 
-    public XYZ MinimumPoint { get; set; }
-    public XYZ MaximumPoint { get; set; }
+    internal XYZ MinimumPoint { get; set; }
+    internal XYZ MaximumPoint { get; set; }
 
     internal bool Intersects(Outline outline, double tolerance) =>
         MinimumPoint.X <= outline.MaximumPoint.X + tolerance && outline.MinimumPoint.X <= MaximumPoint.X + tolerance &&
@@ -149,7 +148,7 @@ public class Line : Curve
         return new Line(endpoint1, endpoint2);
     }
 
-    public XYZ Origin => _start;
+    internal XYZ Origin => _start;
     public XYZ Direction => (_end - _start).Normalize();
     public override double Length => _start.DistanceTo(_end);
     public override XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end : throw new ArgumentOutOfRangeException(nameof(index));
@@ -207,18 +206,15 @@ public class Arc : Curve
 public class Edge : GeometryObject
 {
     private readonly Curve _curve;
-    public Edge(Curve curve) { _curve = curve; }
+    internal Edge(Curve curve) { _curve = curve; }
     public Curve AsCurve() => _curve;
 }
 
 public class EdgeArray : IEnumerable<Edge>
 {
     private readonly List<Edge> _items;
-    public EdgeArray(IEnumerable<Edge> edges) { _items = edges.ToList(); }
+    internal EdgeArray(IEnumerable<Edge> edges) { _items = edges.ToList(); }
     public int Size => _items.Count;
-    public Edge get_Item(int index) => _items[index];
-    [System.Runtime.CompilerServices.IndexerName("Items")] // keeps get_Item free for the method
-    public Edge this[int index] => _items[index];
     public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -226,11 +222,11 @@ public class EdgeArray : IEnumerable<Edge>
 public class EdgeArrayArray : IEnumerable<EdgeArray>
 {
     private readonly List<EdgeArray> _items;
-    public EdgeArrayArray(IEnumerable<EdgeArray> loops) { _items = loops.ToList(); }
+    internal EdgeArrayArray(IEnumerable<EdgeArray> loops) { _items = loops.ToList(); }
     public int Size => _items.Count;
     public EdgeArray get_Item(int index) => _items[index];
     [System.Runtime.CompilerServices.IndexerName("Items")] // keeps get_Item free for the method
-    public EdgeArray this[int index] => _items[index];
+    internal EdgeArray this[int index] => _items[index];
     public IEnumerator<EdgeArray> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -282,7 +278,7 @@ public class CylindricalFace : Face
 {
     private readonly double _area;
 
-    public CylindricalFace(XYZ origin, XYZ axis, double area, params IList<Curve>[] loops) : base(loops)
+    internal CylindricalFace(XYZ origin, XYZ axis, double area, params IList<Curve>[] loops) : base(loops)
     {
         Origin = origin; Axis = axis.Normalize(); _area = area;
     }
@@ -295,11 +291,8 @@ public class CylindricalFace : Face
 public class FaceArray : IEnumerable<Face>
 {
     private readonly List<Face> _items;
-    public FaceArray(IEnumerable<Face> faces) { _items = faces.ToList(); }
+    internal FaceArray(IEnumerable<Face> faces) { _items = faces.ToList(); }
     public int Size => _items.Count;
-    public Face get_Item(int index) => _items[index];
-    [System.Runtime.CompilerServices.IndexerName("Items")] // keeps get_Item free for the method
-    public Face this[int index] => _items[index];
     public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -347,7 +340,7 @@ public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
 public class GeometryInstance : GeometryObject
 {
     private readonly GeometryElement _geometry;
-    public GeometryInstance(GeometryElement instanceGeometry) { _geometry = instanceGeometry; }
+    internal GeometryInstance(GeometryElement instanceGeometry) { _geometry = instanceGeometry; }
     public GeometryElement GetInstanceGeometry() => _geometry;
 }
 

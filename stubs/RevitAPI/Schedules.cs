@@ -20,7 +20,7 @@ public class ScheduleDefinition
     /// <summary>Adds a column showing the parameter <paramref name="parameterId"/>.</summary>
     public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId)
     {
-        var field = new ScheduleField(fieldType, parameterId);
+        var field = new ScheduleField();
         _fields.Add(field);
         return field;
     }
@@ -28,14 +28,7 @@ public class ScheduleDefinition
 
 public class ScheduleField
 {
-    internal ScheduleField(ScheduleFieldType fieldType, ElementId parameterId)
-    {
-        FieldType = fieldType;
-        ParameterId = parameterId;
-    }
-
-    internal ScheduleFieldType FieldType { get; }
-    internal ElementId ParameterId { get; }
+    internal ScheduleField() { }
 }
 
 public enum ScheduleFieldType

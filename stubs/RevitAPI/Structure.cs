@@ -15,9 +15,8 @@ public class RebarBarType : ElementType
     public static RebarBarType Create(Document doc) => new(doc);
 
     public double BarNominalDiameter { get; set; }
-    public double BarModelDiameter { get; set; }
+    internal double BarModelDiameter { get; set; }
     public double StandardBendDiameter { get; set; }
-    public double StandardHookBendDiameter { get; set; }
 }
 
 public class RebarHookType : ElementType
@@ -39,7 +38,6 @@ public class RebarShape : ElementType
     public RebarShape(Document document, RebarShapeDefinition definition = null) : base(document) { _definition = definition; }
 
     public RebarStyle RebarStyle { get; set; }
-    public RebarStyle GetRebarStyle() => RebarStyle;
     public RebarShapeDefinition GetRebarShapeDefinition() => _definition;
 }
 
@@ -63,7 +61,6 @@ public class RebarShapeSegment
     private List<RebarShapeConstraint> _constraints = new();
     internal RebarShapeSegment() { }
     public IList<RebarShapeConstraint> GetConstraints() => _constraints.ToList();
-    public void SetConstraints(IList<RebarShapeConstraint> constraints) => _constraints = constraints.ToList();
 }
 
 public abstract class RebarShapeConstraint
@@ -76,7 +73,7 @@ public abstract class RebarShapeConstraint
 /// <summary>A segment length driven by the shape parameter <c>paramId</c>.</summary>
 public class RebarShapeConstraintSegmentLength : RebarShapeConstraint
 {
-    public RebarShapeConstraintSegmentLength(ElementId paramId) : base(paramId) { }
+    internal RebarShapeConstraintSegmentLength(ElementId paramId) : base(paramId) { }
 }
 
 public class Rebar : Element
@@ -157,14 +154,13 @@ public class Rebar : Element
         }.ScaleToBox(origin, xVec, yVec);
 
     public int NumberOfBarPositions { get; private set; }
-    public double MaxSpacing { get; private set; }
-    public bool BarsOnNormalSide { get; private set; } = true;
-    public bool IncludeFirstBar { get; private set; } = true;
-    public bool IncludeLastBar { get; private set; } = true;
+    internal double MaxSpacing { get; private set; }
+    internal bool BarsOnNormalSide { get; private set; } = true;
+    internal bool IncludeFirstBar { get; private set; } = true;
+    internal bool IncludeLastBar { get; private set; } = true;
     /// <summary>Bars in the set: the positions less the ends left out.</summary>
     public int Quantity => NumberOfBarPositions <= 1 ? NumberOfBarPositions
         : NumberOfBarPositions - (IncludeFirstBar ? 0 : 1) - (IncludeLastBar ? 0 : 1);
-    public double ArrayLength => _freeForm ? 0 : MaxSpacing * (NumberOfBarPositions - 1);
     /// <summary>Length of all bars in the set (their centre lines), less the ends left out.</summary>
     public double TotalLength => Enumerable.Range(0, NumberOfBarPositions)
         .Where(i => NumberOfBarPositions <= 1 || (i > 0 || IncludeFirstBar) && (i < NumberOfBarPositions - 1 || IncludeLastBar))
@@ -174,7 +170,6 @@ public class Rebar : Element
     public ElementId GetHostId() => _hostId;
     public ElementId GetShapeId() => _shapeId;
     public ElementId GetHookTypeId(int end) => _hookTypeIds[end];
-    public RebarHookOrientation GetHookOrientation(int end) => _hookOrientations[end];
     public RebarTerminationOrientation GetTerminationOrientation(int end) =>
         _hookOrientations[end] == RebarHookOrientation.Left ? RebarTerminationOrientation.Left : RebarTerminationOrientation.Right;
     public bool IsRebarShapeDriven() => !_freeForm;

@@ -8,14 +8,12 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable
     {
         private readonly List<Element> _items = new();
-        public bool Insert(Element element) { _items.Add(element); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public class CategorySet : IEnumerable
     {
         private readonly List<Category> _items = new();
-        public bool Insert(Category category) { _items.Add(category); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 }
@@ -70,7 +68,7 @@ namespace Autodesk.Revit.UI
         private readonly List<RibbonPanel> _panels = new();
 
         public UIControlledApplication() : this(new ControlledApplication()) { }
-        public UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
+        internal UIControlledApplication(ControlledApplication controlledApplication) { ControlledApplication = controlledApplication; }
 
         public ControlledApplication ControlledApplication { get; }
         public IReadOnlyList<string> RibbonTabs => _tabs;
@@ -98,7 +96,7 @@ namespace Autodesk.Revit.UI
 
         internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; }
 
-        public string TabName { get; }
+        internal string TabName { get; }
         public string Name { get; }
 
         public RibbonItem AddItem(RibbonItemData itemData)
@@ -114,8 +112,8 @@ namespace Autodesk.Revit.UI
     public class RibbonItemData
     {
         protected RibbonItemData(string name) { Name = name; }
-        public string Name { get; }
-        public string Text { get; set; }
+        internal string Name { get; }
+        internal string Text { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
     }
@@ -132,60 +130,42 @@ namespace Autodesk.Revit.UI
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
 
-        public string AssemblyName { get; set; }
-        public string ClassName { get; set; }
+        internal string ClassName { get; set; }
         public string AvailabilityClassName { get; set; }
     }
 
     public class RibbonItem
     {
-        private ContextualHelp _help;
-
         internal RibbonItem(RibbonItemData data)
         {
             Name = data.Name;
             ItemText = data.Text;
-            ToolTip = data.ToolTip;
-            LongDescription = data.LongDescription;
         }
 
         public string Name { get; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
 
-        public void SetContextualHelp(ContextualHelp contextualHelp) => _help = contextualHelp;
-        public ContextualHelp GetContextualHelp() => _help;
+        public void SetContextualHelp(ContextualHelp contextualHelp) { }
     }
 
     public class PushButton : RibbonItem
     {
         internal PushButton(PushButtonData data) : base(data)
         {
-            AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
             AvailabilityClassName = data.AvailabilityClassName;
-            Image = data.Image;
-            LargeImage = data.LargeImage;
         }
 
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
-        public object Image { get; set; }
-        public object LargeImage { get; set; }
     }
 
     public class ContextualHelp
     {
-        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
-        public ContextualHelpType HelpType { get; }
-        public string HelpPath { get; }
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { }
     }
 
     /// <summary>A message box. Show writes its texts to the console and returns the default result: DefaultButton
@@ -196,7 +176,7 @@ namespace Autodesk.Revit.UI
 
         public TaskDialog(string title) { Title = title; }
 
-        public string Title { get; }
+        internal string Title { get; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public bool AllowCancellation { get; set; }
@@ -245,12 +225,10 @@ namespace Autodesk.Revit.UI.Selection
     {
         private List<ElementId> _selected = new();
 
-        public Queue<Reference> Picks { get; } = new();
+        internal Queue<Reference> Picks { get; } = new();
 
         public ICollection<ElementId> GetElementIds() => _selected.ToList();
         public void SetElementIds(ICollection<ElementId> elementIds) => _selected = elementIds.ToList();
-
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
 
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
             Picks.Count > 0 ? Picks.Dequeue() : throw new Exceptions.OperationCanceledException("The user aborted the pick operation.");
@@ -272,15 +250,13 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 
@@ -289,7 +265,6 @@ namespace Autodesk.Revit.Exceptions
     /// <summary>Thrown when the user cancels an operation, e.g. presses Esc while picking.</summary>
     public class OperationCanceledException : Exception
     {
-        public OperationCanceledException() { }
-        public OperationCanceledException(string message) : base(message) { }
+        internal OperationCanceledException(string message) : base(message) { }
     }
 }
