@@ -121,7 +121,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>What Transaction, SubTransaction and TransactionGroup share: start, commit, roll back.</summary>
+    /// <summary>What Transaction and TransactionGroup share: start, commit, roll back.</summary>
     internal sealed class UndoScope
     {
         private readonly Document _document;
