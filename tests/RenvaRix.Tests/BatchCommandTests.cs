@@ -30,7 +30,7 @@ public class BatchCommandTests
         var level = (Level)doc.GetElement(column.LevelId);
         column.Symbol.AddParameter(new Parameter("b", StorageType.Double, 400 * Ft));
         column.Symbol.AddParameter(new Parameter("d", StorageType.Double, 400 * Ft));
-        var pad = Instance(doc, BuiltInCategory.OST_StructuralFoundation, StructuralType.Footing, "Pad", level, Mm(-750, -750, -500), Mm(750, 750, 0));
+        var pad = Instance(doc, BuiltInCategory.OST_StructuralFoundation, StructuralType.Footing, "Pad", level, Mm(-1200, -800, -500), Mm(1200, 800, 0));
         var beam = Instance(doc, BuiltInCategory.OST_StructuralFraming, StructuralType.Beam, "B", level, Mm(3000, -150, 2500), Mm(7000, 150, 3000));
         beam.Location = new LocationCurve(Line.CreateBound(Mm(3000, 0, 3000), Mm(7000, 0, 3000)));
         beam.Symbol.AddParameter(new Parameter("b", StorageType.Double, 300 * Ft));
@@ -43,7 +43,7 @@ public class BatchCommandTests
             el.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set(mark);
 
         var batch = hosts.Select(ElementGeometryExtractor.ToBatchElement).ToList();
-        Assert.Equal(new[] { ("Foundation", "F1", 1500.0, 500.0), ("Column", "C1", 400.0, 400.0), ("Wall", "W1", 200.0, 0.0), ("Beam", "B1", 300.0, 500.0) },
+        Assert.Equal(new[] { ("Foundation", "F1", 2400.0, 500.0), ("Column", "C1", 400.0, 400.0), ("Wall", "W1", 200.0, 0.0), ("Beam", "B1", 300.0, 500.0) },
             batch.Select(b => (b.ElementType, b.Mark, Math.Round(b.Width), Math.Round(b.Depth))));
         var results = new BatchPropagationEngine().Process(batch, new BatchSettings());
         Assert.All(results, r => Assert.True(r.Success, r.Error));
@@ -59,6 +59,9 @@ public class BatchCommandTests
         }
         var placed = new FilteredElementCollector(doc).OfClass(typeof(Rebar)).Cast<Rebar>().ToList();
         Assert.All(hosts, h => Assert.Contains(placed, b => b.GetHostId() == h.Id));
+        // The 2400 x 1600 pad is designed on its plan: B1 spread over the 1600 side, B2 over the 2400 one, at most 200 apart.
+        Assert.Equal(new[] { ("B1", 9), ("B2", 13), ("T1", 9), ("T2", 13) }, placed.Where(b => b.GetHostId() == pad.Id)
+            .Select(b => (b.get_Parameter(BuiltInParameter.REBAR_ELEM_SCHEDULE_MARK).AsString(), b.NumberOfBarPositions)).OrderBy(x => x.Item1));
     }
 
     [Theory]

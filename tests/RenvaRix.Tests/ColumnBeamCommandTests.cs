@@ -30,9 +30,11 @@ public class ColumnBeamCommandTests
         var doc = new Application().NewProjectDocument(UnitSystem.Metric);
         StandInModel.SansShapes(doc);
         var column = StandInModel.Column(doc, family, 0, 0, v1, v2, 3000, (p1, v1), (p2, v2));
+        StandInModel.Footing(doc, new XYZ(-1000, -1000, -500), new XYZ(1000, 1000, 0));
 
         var vm = new ColumnRebarViewModel(ElementGeometryExtractor.GetColumnGeometry(column));
         vm.HasFoundationBelow = HostMetricsHelper.HasFoundationBelow(doc, column);
+        vm.ManualMainBarCount = 8;
         var input = vm.ToInput();
         var output = new ColumnRebarEngine().Design(input);
         var placed = Place(doc, output, column);
@@ -42,6 +44,7 @@ public class ColumnBeamCommandTests
         Assert.Equal(v1, circular ? input.DiameterMm : input.WidthMm, 6);
         Assert.Equal(v2, circular ? input.DiameterMm : input.DepthMm, 6);
         Assert.Equal(output.Bars.Select(b => b.BarMark).ToHashSet(), placed.ToHashSet());
+        Assert.Equal((8, 8), (placed.Count(m => m == "V1"), placed.Count(m => m == "V1S")));   // on the pad: one starter per main bar
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public class FoundationRebarEngineTests
     private static RebarDefinition Bar(RebarOutput o, string zone) => Assert.Single(o.Bars, b => b.Zone == zone);
 
     [Theory]
-    [InlineData(FoundationSubtype.Pad, "Pad", 4)]
+    [InlineData(FoundationSubtype.Pad, "Pad", 10)]
     [InlineData(FoundationSubtype.Raft, "Foundation", 0)]
     public void PadAndRaftGetMatsBothWaysAndOnlyThePadGetsColumnStarters(FoundationSubtype subtype, string prefix, int starters)
     {
@@ -18,14 +18,15 @@ public class FoundationRebarEngineTests
         {
             Subtype = subtype, PadLengthMm = 2000, PadWidthMm = 1500, PadDepthMm = 500,
             Cover = new CoverSpec { CoverNominal = 50, CoverBottom = 75 },
+            MiddleBarCountLong = 4, MiddleBarCountShort = 2,   // with the 4 corner starters: the column's 10 main bars, as the command totals them
         });
 
         var b1 = Bar(o, $"{prefix}-Bottom-Mat-B1");
         var b2 = Bar(o, $"{prefix}-Bottom-Mat-B2");
         Assert.Equal(("38", BarDiameter.D16, 8, 1900.0, 375.0), (b1.ShapeCode, b1.Diameter, b1.Count, b1.B, b1.A));
-        Assert.Equal((10, 1400.0, 16.0, 359.0), (b2.Count, b2.B, b2.LinkDiaMm, b2.A));   // on B1: ends turned 16 shorter
+        Assert.Equal((11, 190.0, 1400.0, 16.0, 359.0), (b2.Count, b2.Spacing, b2.B, b2.LinkDiaMm, b2.A));   // cover to cover at <= 200; on B1: ends turned 16 shorter
         Assert.True(b1.CuttingLength > b2.CuttingLength);
-        Assert.Contains("covBot=75", b1.Note);
+        Assert.Contains("covBot=75 inset=15", b1.Note);   // the placer's 35 mm pulled in to the 50 mm cover
         Assert.Equal(starters, o.Bars.Where(b => b.Zone == "Starter-Bars-FromFoundation" && b.ShapeCode == "37").Sum(b => b.Count));
         Assert.Contains(o.CalcAudit, c => c.Symbol == "As,min");
         Assert.NotEmpty(o.CodeReferences);
@@ -46,7 +47,7 @@ public class FoundationRebarEngineTests
         var t = Bar(o, transverseZone);
         var lon = Bar(o, "Strip-Bottom-Longitudinal");
         Assert.Equal((shape, BarDiameter.D16, 30, 700.0), (t.ShapeCode, t.Diameter, t.Count, t.B));
-        Assert.Equal(("20", 4, 5900.0, 16.0), (lon.ShapeCode, lon.Count, lon.A, lon.LinkDiaMm));
+        Assert.Equal(("20", 5, 5900.0, 16.0), (lon.ShapeCode, lon.Count, lon.A, lon.LinkDiaMm));   // 684 wide: 5 lacers, 171 apart
         Assert.True(lon.CuttingLength > t.CuttingLength);
         Assert.Equal(stirrup, !o.Bars.Any(b => b.Zone == "Strip-Top-Transverse"));
         Assert.Contains("wallFace=-59", Bar(o, "Strip-Wall-Starters-F2").Note);

@@ -35,19 +35,27 @@ public class FoundationWallCommandTests
         var vm = new FoundationRebarViewModel(geometry)
         {
             DetectedSubtype = ElementGeometryExtractor.ClassifyFoundation(pad), ColWidthMm = above.WidthMm, ColHeightMm = above.DepthMm,
+            CoverNominalMm = 50, HasTopReinforcement = true, StarterBarCount = 8,
         };
         var placed = StandInModel.Place(doc, pad, new FoundationRebarEngine().Design(vm.ToInput()));
 
-        // 2000 x 1500 pad: Ø16 @ 200 both ways; four column starters; the fixing stirrup round the 400 column's bars.
-        Assert.Equal(new[] { ("B1", pad.Id, "Y16", 8), ("B2", pad.Id, "Y16", 10), ("FS", pad.Id, "Y8", 6) },
+        // 2000 x 1500 pad: Ø16 (top Ø12) @ 200 both ways, at most 200 apart from cover to cover; the fixing stirrup round the 400 column's bars.
+        Assert.Equal(new[] { ("B1", pad.Id, "Y16", 8), ("B2", pad.Id, "Y16", 11), ("FS", pad.Id, "Y8", 6), ("T1", pad.Id, "Y12", 8), ("T2", pad.Id, "Y12", 11) },
             placed.Where(r => Mark(r) != "V1S").Select(r => (Mark(r), r.GetHostId(), TypeName(r), r.NumberOfBarPositions)).OrderBy(x => x.Item1));
+        // The eight starters typed in the dialog, one per main bar: four along each X face of the column.
         var starters = placed.Where(r => Mark(r) == "V1S").ToList();
-        Assert.Equal(4, starters.Count);
+        Assert.Equal(8, starters.Count);
         Assert.All(starters, r => Assert.Equal(column.Id, r.GetHostId()));
-        Assert.All(starters.SelectMany(r => Points(r)).Where(p => p.Z > 0), p => Assert.True(Math.Abs(p.X) < 200 && Math.Abs(p.Y) < 200));
+        var tops = starters.SelectMany(r => Points(r)).Where(p => p.Z > 0).ToList();
+        Assert.All(tops, p => Assert.True(Math.Abs(p.X) < 200 && Math.Abs(p.Y) < 200));
+        Assert.Equal((4, 4, 8), (tops.Count(p => p.Y < 0), tops.Count(p => p.Y > 0), tops.Select(p => (Math.Round(p.X), Math.Round(p.Y))).Distinct().Count()));
         Assert.All(Points(placed.Single(r => Mark(r) == "FS")), p => Assert.Equal((165.0, 165.0), (Math.Abs(Math.Round(p.X)), Math.Abs(Math.Round(p.Y)))));
         var (b1, b2) = (Points(placed.Single(r => Mark(r) == "B1")), Points(placed.Single(r => Mark(r) == "B2")));
         Assert.Equal(-500 + 75 + 8, b1.Min(p => p.Z), 3);
+        // Both mats at the dialog's 50 mm cover (legs on the cover line) on every side, the top mat 50 under the top.
+        foreach (var m in new[] { b1, b2, Points(placed.Single(r => Mark(r) == "T1")) })
+            Assert.Equal((-950.0, 950.0, -700.0, 700.0), (Math.Round(m.Min(p => p.X)), Math.Round(m.Max(p => p.X)), Math.Round(m.Min(p => p.Y)), Math.Round(m.Max(p => p.Y))));
+        Assert.Equal(-50 - 6, Points(placed.Single(r => Mark(r) == "T1")).Max(p => p.Z), 3);
         Assert.Equal(b1.Max(p => p.Z), b2.Max(p => p.Z), 3);   // B2 lies on B1: its ends stop level with B1's
 
         Assert.False(PopulatedCheck.RunSimple(doc, pad, PopulatedCheck.GetElementLabel(geometry, pad, "Foundation")).Proceed);
@@ -100,6 +108,10 @@ public class FoundationWallCommandTests
         var starterTops = new[] { "W1S", "W2S" }.Select(m => placed[m].SelectMany(Points).MaxBy(p => p.Z)).ToList();
         Assert.Equal(new[] { 77.0, -77.0 }, starterTops.Select(p => Math.Round(p.Y)));
         Assert.All(new[] { "W1S", "W2S" }.SelectMany(m => placed[m]).SelectMany(Points), p => Assert.True(Math.Abs(p.Y) <= 400 - 40 + 1e-6));   // feet inside the strip
+        // The starters stand the designed lap above each run's top (0, 300); the lacers lie no more than their 200 apart.
+        double lap = double.Parse(System.Text.RegularExpressions.Regex.Match(output.Bars.First(b => b.BarMark == "W1S").Note, @"(\d+) lap above").Groups[1].Value);
+        Assert.Equal(new[] { lap, 300 + lap, lap, 300 + lap }, new[] { "W1S", "W1S-s", "W2S", "W2S-s" }.Select(m => Math.Round(placed[m].SelectMany(Points).Max(p => p.Z))));
+        Assert.All(placed["B2"].Concat(placed["B2-s"]), r => Assert.True(r.MaxSpacing / Ft <= 200 + 1e-6));
     }
 
     [Fact]

@@ -540,7 +540,7 @@ namespace RenvaRix.Core.Engines
             else  // Pad
             {
                 padLengthMm = Math.Max(el.Length, el.Span);
-                padWidthMm  = el.Width;
+                padWidthMm  = Math.Min(el.Length, el.Width);
                 stripLengthMm = 0;
             }
 

@@ -6,7 +6,7 @@ namespace RenvaRix.Core.Engines;
 
 /// <summary>
 /// Designs pad, strip, pile-cap and raft reinforcement. Zones, shape codes, dimensions and the
-/// note fields (covBot=, covSide=, swapXY=1, footDrop=, wallFace=, zAbove=, range5=, along=,
+/// note fields (covBot=, covSide=, inset=, swapXY=1, footDrop=, wallFace=, zAbove=, range5=, along=,
 /// cross=, poly=, perim=, dir=, anchor=) are the ones the add-in's RebarCreator places from;
 /// a stepped strip is split afterwards per soffit level by FoundationStepSplitter.
 /// </summary>
@@ -38,7 +38,8 @@ public class FoundationRebarEngine
         double lP = primaryAlongX ? input.PadLengthMm : input.PadWidthMm;
         double lS = primaryAlongX ? input.PadWidthMm : input.PadLengthMm;
         double leg = RndDn(input.PadDepthMm - covBot - cov, 5);
-        string tags = $"covBot={covBot:F0}" + (swap ? " swapXY=1" : "");
+        // inset= pulls the mat in from the placer's fixed 35 mm cover to the designed one (sides, and the top mat's top).
+        string tags = $"covBot={covBot:F0} inset={Math.Max(0, cov - 35):F0}" + (swap ? " swapXY=1" : "");
 
         bool circ = input.IsCircularColumn || input.ColumnAboveIsCircular;
         double colP = circ ? ColDia(input) : primaryAlongX ? input.ColWidthMm : input.ColDepthMm;
@@ -52,10 +53,12 @@ public class FoundationRebarEngine
             int d2 = Or(top ? input.TopBarDiaSecondaryMm : input.BottomBarDiaSecondaryMm, d1);
             double s2 = Or(top ? input.TopSpacingSecondaryMm : input.BottomSpacingSecondaryMm, s1);
 
-            output.Bars.Add(Bar(input, l + "1", $"{zone}-{l}1", d1, "38", Count(lS - 2 * cov, s1), s1, leg, lP - 2 * cov, leg,
+            var (n1, p1) = Fill(lS - 2 * cov, s1);
+            var (n2, p2) = Fill(lP - 2 * cov, s2);
+            output.Bars.Add(Bar(input, l + "1", $"{zone}-{l}1", d1, "38", n1, p1, leg, lP - 2 * cov, leg,
                 $"{l}1 primary mat Ø{d1} @ {s1:F0}, ends turned {(top ? "down" : "up")} {leg:F0}. {tags}"));
             // B2 (T2) sits on B1 (under T1): its ends are turned a bar diameter shorter so they stop at the same cover.
-            var b2 = Bar(input, l + "2", $"{zone}-{l}2", d2, "38", Count(lP - 2 * cov, s2), s2, leg - d1, lS - 2 * cov, leg - d1,
+            var b2 = Bar(input, l + "2", $"{zone}-{l}2", d2, "38", n2, p2, leg - d1, lS - 2 * cov, leg - d1,
                 $"{l}2 secondary mat Ø{d2} @ {s2:F0} on {l}1. {tags}");
             b2.LinkDiaMm = d1;
             output.Bars.Add(b2);
@@ -109,8 +112,9 @@ public class FoundationRebarEngine
             int d = Or(top ? input.TopBarDiaSecondaryMm : input.BottomBarDiaSecondaryMm, top ? dT : dB);
             int under = input.StripUseStirrup || !top ? dB : dT;
             double s = Or(top ? input.TopSpacingSecondaryMm : input.BottomSpacingSecondaryMm, top ? input.TopSpacingMm : sB);
+            var (nL, pL) = Fill(w - 2 * cov - d, s);   // the placer spreads the count over the width
             var lon = Bar(input, top ? "T2" : "B2", top ? "Strip-Top-Longitudinal" : "Strip-Bottom-Longitudinal", d, "20",
-                Count(w - 2 * cov - d, s), s, nAlong, 0, 0, $"{(top ? "T2 top" : "B2 bottom")} longitudinal lacers Ø{d} inside the transverse bars. {tags}");
+                nL, pL, nAlong, 0, 0, $"{(top ? "T2 top" : "B2 bottom")} longitudinal lacers Ø{d} inside the transverse bars. {tags}");
             lon.LinkDiaMm = under;
             if (nAlong > input.StripSpliceLengthMm)
             {
@@ -144,7 +148,8 @@ public class FoundationRebarEngine
                 double need = Foot(d, lap.ValueMm, drop), foot = Math.Min(need, RndDn(w / 2 - cov - Math.Abs(face), 5));
                 if (foot < need)
                     output.Warnings.Add($"Strip {input.MemberMark}: W{f}S starter foot cut to {foot:F0} mm at the strip's side cover ({need:F0} mm wanted) — widen the strip or use smaller starters.");
-                var st = Bar(input, $"W{f}S", two ? $"Strip-Wall-Starters-F{f}" : "Strip-Wall-Starters", d, "37", Count(nAlong, s), s, foot, up, 0,
+                // B as the placer reads it: the body stands B above cover + Ø/2 under the strip's top.
+                var st = Bar(input, $"W{f}S", two ? $"Strip-Wall-Starters-F{f}" : "Strip-Wall-Starters", d, "37", Count(nAlong, s), s, foot, up + cov + d / 2.0, 0,
                     $"Wall starters (SC-37) Ø{d} @ {s:F0}: foot {foot:F0} on the bottom mat, {up:F0} lap above the footing. wallFace={face:F0} {tags}");
                 st.CuttingLength = ShapeCodeLibrary.ComputeCuttingLength("37", d, drop + up, foot, 0, 0, 0, input.Grade, 0);
                 output.Bars.Add(st);
@@ -244,8 +249,8 @@ public class FoundationRebarEngine
         if (!circ)
         {
             int dm = Or(input.MiddleStarterDiaMm, input.StarterBarDiaMm);
-            if (input.MiddleBarCountLong > 0) sets.Add(("V2S", dm, 2 * input.MiddleBarCountLong));
-            if (input.MiddleBarCountShort > 0) sets.Add(("V3S", dm, 2 * input.MiddleBarCountShort));
+            if (input.MiddleBarCountLong > 0) sets.Add(("V2S", dm, input.MiddleBarCountLong));   // totals, as the command passes them
+            if (input.MiddleBarCountShort > 0) sets.Add(("V3S", dm, input.MiddleBarCountShort));
         }
         foreach (var (mark, d, n) in sets)
         {
@@ -326,6 +331,12 @@ public class FoundationRebarEngine
     private static string Xy(IEnumerable<(double X, double Y)> pts) => string.Join(";", pts.Select(p => FormattableString.Invariant($"{p.X:F0},{p.Y:F0}")));
     private static double ColDia(FoundationRebarInput input) => input.ColDiameterMm > 0 ? input.ColDiameterMm : input.ColWidthMm;
     private static int Count(double span, double spacing) => Math.Max(1, (int)Math.Floor(span / Math.Max(1.0, spacing)) + 1);
+    /// <summary>Bars from cover line to cover line at no more than the spacing: their count and even pitch.</summary>
+    private static (int N, double S) Fill(double span, double spacing)
+    {
+        int n = Math.Max(2, (int)Math.Ceiling(span / Math.Max(1.0, spacing) - 1e-6) + 1);
+        return (n, span / (n - 1));
+    }
     private static int Or(int v, int fallback) => v > 0 ? v : fallback;
     private static double Or(double v, double fallback) => v > 0 ? v : fallback;
     private static double RndUp(double v, double m) => Math.Ceiling(v / m) * m;

@@ -161,10 +161,10 @@ public partial class RebarCreator
         }
         else if (V1)
         {
-            pts.Add((xMin, yMin, new XYZ(+1,+1,0).Normalize()));
-            pts.Add((xMax, yMin, new XYZ(-1,+1,0).Normalize()));
-            pts.Add((xMin, yMax, new XYZ(+1,-1,0).Normalize()));
-            pts.Add((xMax, yMax, new XYZ(-1,-1,0).Normalize()));
+            // One per main bar, as PlaceVertical lays V1: half along each X face, corners included.
+            foreach (var (yy, n, sy) in new[] { (yMin, Math.Max(2, (bar.Count + 1) / 2), +1), (yMax, Math.Max(2, bar.Count / 2), -1) })
+                for (int i = 0; i < n; i++)
+                    pts.Add((xMin + i * xD / (n - 1), yy, new XYZ(i == 0 ? +1 : i == n - 1 ? -1 : 0, sy, 0).Normalize()));
         }
         else
         {

@@ -288,7 +288,7 @@ namespace RenvaRix.Revit.Creation
             }
             double legHFt = bar.A > 0 ? bar.A * MM2FT : Math.Max(0.5, thick - cOverlayBot - cv - 20 * MM2FT);
             double linkDiaFt = secondary ? (bar.LinkDiaMm > 0 ? bar.LinkDiaMm * MM2FT : barD) : 0;
-            double zLeg = isTopMat ? ctx.Max.Z - cv - barD / 2 - linkDiaFt
+            double zLeg = isTopMat ? ctx.Max.Z - cv - inset - barD / 2 - linkDiaFt
                                    : ctx.Min.Z + cOverlayBot + barD / 2 + linkDiaFt;
             double sideSign = isTopMat ? -1.0 : 1.0;                          // hooks point up for the bottom mat, down for the top
 
