@@ -154,7 +154,7 @@ public class Rebar : Element
         }.ScaleToBox(origin, xVec, yVec);
 
     public int NumberOfBarPositions { get; private set; }
-    internal double MaxSpacing { get; private set; }
+    public double MaxSpacing { get; private set; }
     internal bool BarsOnNormalSide { get; private set; } = true;
     internal bool IncludeFirstBar { get; private set; } = true;
     internal bool IncludeLastBar { get; private set; } = true;

@@ -49,6 +49,7 @@ public class ColumnBeamCommandTests
 
         var vm = new ColumnRebarViewModel(ElementGeometryExtractor.GetColumnGeometry(column));
         ColumnRebarCommand.Prefill(doc, column, vm);
+        vm.ManualMainBarCount = 8;
         var input = ColumnRebarCommand.ToInputs(doc, column, vm).Single();
         var output = new ColumnRebarEngine().Design(input);
         var placed = Place(doc, output, column);
@@ -61,6 +62,7 @@ public class ColumnBeamCommandTests
             input.FoundationDepthMm, input.FoundationCoverMm));
         if (!circular) Assert.Equal((380.0, 530.0), output.Bars.Where(b => b.BarMark == "L1").Select(b => (b.A, b.B)).Single());   // 450 − 2·35, not 385
         Assert.Equal(output.Bars.Select(b => b.BarMark).ToHashSet(), placed.Select(p => p.Mark).ToHashSet());
+        Assert.Equal((8, 8), (output.Bars.Single(b => b.BarMark == "V1").Count, output.Bars.Single(b => b.BarMark == "V1S").Count));   // one starter per main bar
         foreach (var bar in output.Bars)
         {
             var sets = placed.Where(p => p.Mark == bar.BarMark).ToList();
