@@ -186,22 +186,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    /// <summary>The stand-in's transactions post no failures, so the options are taken and nothing reads them.</summary>
     public class FailureHandlingOptions
     {
-        private bool _clearAfterRollback;
-        private IFailuresPreprocessor _preprocessor;
-
-        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback)
-        {
-            _clearAfterRollback = clearAfterRollback;
-            return this;
-        }
-
-        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor)
-        {
-            _preprocessor = preprocessor;
-            return this;
-        }
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) => this;
     }
 
     public interface IFailuresPreprocessor

@@ -303,8 +303,6 @@ public class FamilyInstance : Element
 
 public class WallType : ElementType
 {
-    private CompoundStructure _structure;
-
     public WallType(Document document, string name, double width) : base(document)
     {
         Name = name;
@@ -312,7 +310,7 @@ public class WallType : ElementType
     }
 
     public double Width { get; }
-    public CompoundStructure GetCompoundStructure() => _structure;
+    public CompoundStructure GetCompoundStructure() => null;   // walls made here have no layers
 }
 
 public class Wall : Element
