@@ -23,6 +23,14 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void Sans10100_PlainMildSteelAnchorage_IsTheTableValueNotDouble()
+    {
+        var r = CodeProviderFactory.Get(DesignCodeId.Sans10100).DesignAnchorageLength(ConcreteClass.C20_25, SteelGrade.R250, 12);
+
+        Assert.Equal(40 * 12, r.ValueMm);   // 0.87·250 / (4·0.28·√25) ≈ 39φ
+    }
+
+    [Fact]
     public void Sans51992_AnchorageAudit_PrintsMaterialStrengthsInMPa()
     {
         var r = CodeProviderFactory.Get(DesignCodeId.Sans51992).DesignAnchorageLength(ConcreteClass.C30_37, SteelGrade.Y450, 16);

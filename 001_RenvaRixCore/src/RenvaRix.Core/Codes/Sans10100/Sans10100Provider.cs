@@ -39,6 +39,9 @@ public sealed class Sans10100Provider : ICodeProvider
         int    fcu = FcuMpa(cc);
         double Kd = grade == SteelGrade.Y450
                   ? (fcu <= 25 ? 40 : fcu <= 30 ? 38 : fcu <= 37 ? 35 : fcu <= 45 ? 32 : fcu <= 50 ? 29 : 27)
+                  : grade == SteelGrade.R250
+                  ? (fcu <= 25 ? 40 : fcu <= 30 ? 38 :
+                     fcu <= 45 ? 32 : 29)
                   : (fcu <= 25 ? 80 : fcu <= 30 ? 76 :
                      fcu <= 45 ? 64 : 58);
 
