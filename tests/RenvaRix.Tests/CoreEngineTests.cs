@@ -1,5 +1,6 @@
 using RenvaRix.Core.Engines;
 using RenvaRix.Core.Models;
+using RenvaRix.Core.Rules;
 using Xunit;
 
 namespace RenvaRix.Tests;
@@ -55,6 +56,17 @@ public class CoreEngineTests
         var stirrups = o.Bars.Single(b => b.ShapeCode == "60");
         Assert.True(stirrups.Count * stirrups.Spacing >= 6000);
         Assert.NotEmpty(o.CalcAudit);
+    }
+
+    [Fact]
+    public void Beam_SplicedBottomBars_LapAndStillReachBothSupports()
+    {
+        var o = new BeamRebarEngine().Design(new BeamRebarInput { BottomBarShapeCode = "37S" });
+        var full = new BeamRebarEngine().Design(new BeamRebarInput()).Bars.Single(b => b.BarMark == "B1");
+        var (shortBar, longBar) = (o.Bars.Single(b => b.BarMark == "B1a"), o.Bars.Single(b => b.BarMark == "B1b"));
+        double lap = Math.Ceiling(AnchorageRules.LapLength(ConcreteClass.C30_37, shortBar.Grade, (int)shortBar.Diameter) / 25) * 25;
+
+        Assert.True(shortBar.A + longBar.A - lap >= full.A);   // support to support, as the unspliced bar
     }
 
     [Fact]

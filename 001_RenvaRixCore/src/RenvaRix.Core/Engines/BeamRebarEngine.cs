@@ -113,7 +113,7 @@ public class BeamRebarEngine
             double shortLen = extBot + lSp;
 
             double lSpLeft = RoundUp(extBot + lSp, 25.0);
-            double longLen = RoundUp(input.SpanMm - shortLen + extBot, 25.0);
+            double longLen = RoundUp(input.SpanMm - shortLen + 2 * extBot + lSp, 25.0);
 
             output.Bars.Add(new RebarDefinition
             {
@@ -163,7 +163,7 @@ public class BeamRebarEngine
                 B       = legRaw,
                 C = Math.Max(0, input.SlabAboveMm),
                 D = Math.Max(0, input.SlabBelowMm),
-                CuttingLength = barLengthBot,
+                CuttingLength = botShape == "20" ? barLengthBot : botShape == "38" ? barLengthBot + 2 * legRaw : barLengthBot + legRaw,
                 Note    = $"Full span bottom bars. lbd = {lbd:F0} mm. B (leg) = {legRaw:F0} mm."
             });
         }
@@ -350,7 +350,7 @@ public class BeamRebarEngine
         // ── Side face reinforcement (SA Standard §9.2.4 / BS 8110 §3.12.5) ──
         // Emitted when requested, or in batch mode when h exceeds 750 mm
         // (SANS 10100) / 1000 mm (EC2).
-        bool isSansBeam = input.DesignCode == DesignCodeId.Sans10100;
+        bool isSansBeam = codeId == DesignCodeId.Sans10100;
         double sideFaceThreshold = isSansBeam ? 750.0 : 1000.0;
         if (input.MiddleBarCount > 0 || (input.BatchMode && h > sideFaceThreshold))
         {
@@ -486,7 +486,7 @@ public class BeamRebarEngine
         output.GrossAcMm2 = bw * h;
         output.MinAsPctRequired = asMin / (bw * h) * 100.0;
         output.MaxAsPctAllowed  = asMax / (bw * h) * 100.0;
-        output.AsPctClauseRef   = input.DesignCode == DesignCodeId.Sans10100
+        output.AsPctClauseRef   = codeId == DesignCodeId.Sans10100
             ? "SANS 10100-1 Cl. 4.11.4 (tension reinforcement)"
             : "SANS 51992-1 Cl. 9.2.1.1 (0.13 % min – 4 % max)";
 
