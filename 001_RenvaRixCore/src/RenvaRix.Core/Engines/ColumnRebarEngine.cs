@@ -80,7 +80,7 @@ public class ColumnRebarEngine
                     linkDiaHere = (int)b.Diameter;
                 continue;
             }
-            if (!b.BarMark.StartsWith("V")) continue; // only this lift's column bars
+            if (!b.BarMark.StartsWith("V") || b.BarMark.EndsWith("S")) continue; // only this lift's column bars
             if (mainDia == 0)
             {
                 mainDia   = (int)b.Diameter;
@@ -385,6 +385,10 @@ public class ColumnRebarEngine
             OuterLinkShapeCode = src.OuterLinkShapeCode,
             StockLength       = src.StockLength,
             HasFoundationBelow = src.HasFoundationBelow,
+            FoundationCoverMm  = src.FoundationCoverMm,
+            FoundationLengthMm = src.FoundationLengthMm,
+            FoundationWidthMm  = src.FoundationWidthMm,
+            FoundationDepthMm  = src.FoundationDepthMm,
             // Carry V-numbers through so the design output records the
             // lift index.
             LiftZBottomMm  = src.LiftZBottomMm,
@@ -979,7 +983,7 @@ public class ColumnRebarEngine
 
         // Inner ring link — wraps the inner-row bars when the inner row is
         // active, at the outer link spacing.
-        if (input.InnerRowEnabled && input.InnerBarCount > 0 && input.InnerOffsetMm > 0)
+        if (input.InnerRowEnabled && input.InnerOffsetMm > 0)
         {
             double innerInset = input.InnerOffsetMm;
             double innerLinkA = RoundUp(b - 2 * (cov + innerInset), 5.0);
