@@ -466,7 +466,7 @@ namespace RenvaRix.Core.Engines
                     ZBottomMm         = baseZ,
                     ZTopMm            = baseZ + el.Height,
                     IsBottomLift      = true,
-                    IsTopLift         = !el.HasColumnAbove,
+                    IsTopLift         = true,
                     SlabAboveThicknessMm = 0,
                     Skip              = false,
                 });

@@ -29,7 +29,7 @@ public class WallRebarEngine
                         ZBottomMm = 0,
                         ZTopMm = input.HeightMm,
                         IsBottomLift = true,
-                        IsTopLift = !input.HasWallAbove
+                        IsTopLift = true
                     }
                 };
             }
@@ -972,6 +972,8 @@ public class WallRebarEngine
             SplicingEngine.Apply(output, input.StockLength.Value, input.Concrete, input.Grade, input.LengthMm);
 
         StampReinforcementRatio(input, output, inVMainSpc, inVMainDia, thk);
+        output.LongAsMm2 = 1000.0 / Math.Max(1.0, inVMainSpc) * Math.PI / 4.0 * inVMainDia * inVMainDia
+                         + 1000.0 / Math.Max(1.0, outVMainSpc) * Math.PI / 4.0 * outVMainDia * outVMainDia;
         return output;
     }
 
