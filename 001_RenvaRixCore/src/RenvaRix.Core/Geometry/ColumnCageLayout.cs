@@ -17,7 +17,7 @@ public static class ColumnCageLayout
         double need = 0.002 * ac;
         foreach (int n in Standard)
             if (n * bi >= need) return circular ? Math.Max(6, n) : n;
-        return circular ? 8 : 4;
+        return Standard[Standard.Length - 1];
     }
 
     /// <summary>Nominal LONG BAR DIAMETER: smallest of {12,16,20,25,32,40} whose
@@ -75,7 +75,7 @@ public static class ColumnCageLayout
         {
             int extra = totalCount - 4;
             double perim = 2.0 * u2 + 2.0 * v2;
-            int onU = (int)Math.Round(extra * (2.0 * u2) / Math.Max(1, perim));
+            int onU = 2 * (int)Math.Round(extra * u2 / Math.Max(1, perim));
             int onV = extra - onU;
             eachU = Math.Max(0, onU / 2); eachV = Math.Max(0, onV / 2);
         }
