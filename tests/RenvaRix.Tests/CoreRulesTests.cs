@@ -65,6 +65,7 @@ public class CoreRulesTests
         var output = new RebarOutput();
         output.Bars.Add(new RebarDefinition { BarMark = "B1", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 15000, A = 15000 });
         output.Bars.Add(new RebarDefinition { BarMark = "B2", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 4000, A = 4000 });
+        output.Bars.Add(new RebarDefinition { BarMark = "B3", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 11200, A = 11200 });
         output.Bars.Add(new RebarDefinition { BarMark = "L1", Zone = "Links-Outer", ShapeCode = "60", Diameter = BarDiameter.D8, Count = 10, CuttingLength = 7000 });
 
         SplicingEngine.Apply(output, StockLength.L6m, ConcreteClass.C30_37, SteelGrade.Y450);
@@ -73,6 +74,8 @@ public class CoreRulesTests
         Assert.All(spliced, b => Assert.True(b.PieceCuttingLength <= 6000));
         Assert.True(spliced.Sum(b => b.PiecesPerBar) >= 3);
         Assert.Equal(1, output.Bars.Single(b => b.BarMark == "B2").PiecesPerBar);
+        var last = output.Bars.Last(b => b.BarMark.StartsWith("B3"));
+        Assert.Equal(11200, last.StartOffsetMm + last.CuttingLength);   // the last piece still reaches the bar's end
         Assert.Contains(output.Warnings, w => w.StartsWith("Bar L1"));
     }
 

@@ -183,8 +183,8 @@ public static class SplicingEngine
         var z = zone.ToUpperInvariant();
 
         // Links
-        if (shapeCode == "60" || shapeCode == "72" || shapeCode == "41" || shapeCode == "67" || shapeCode == "44" || shapeCode == "51" ||
-            z.Contains("LINK") || z.Contains("STIR") || z.Contains("TIE") || z.Contains("CLIP") || z.Contains("ST-"))
+        if (shapeCode == "60" || shapeCode == "72" || shapeCode == "67" || shapeCode == "44" || shapeCode == "51" ||
+            z.Contains("LINK") || z.Contains("STIR") || z.Contains("TIE") || z.Contains("CLIP") || z.Replace("DIST-", string.Empty).Contains("ST-"))
             return BarZoneType.Link;
 
         // Top
@@ -214,7 +214,7 @@ public static class SplicingEngine
         var positions = new List<SpliceLocation>();
         double lastPos = 0;
         int safety = 0;
-        while (totalLength - lastPos > stockMm && safety++ < 20)
+        while (totalLength - lastPos + (positions.Count > 0 ? lapLength * 0.5 : 0) > stockMm && safety++ < 20)
         {
             double desired = lastPos + advance;
             double minPos = lastPos + lapLength;
