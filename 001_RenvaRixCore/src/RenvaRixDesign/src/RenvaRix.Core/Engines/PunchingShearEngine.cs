@@ -146,7 +146,7 @@ public class PunchingShearEngine
         var legsPerPerim = 2; // 2 stirrups per perimeter (front and back, SANS 51992 Fig 55)
         var asTotal = asStirrupOnePerim * legsPerPerim * n;
 
-        var vRdS = vRdC + 1.5 * (d / outerSpacing) * (asTotal * fyd_ef / (u0 * d));
+        var vRdS = 0.75 * vRdC + 1.5 * (d / outerSpacing) * (asTotal / n * fyd_ef / (u0 * d));
         output.VRdS_kN = Math.Round(vRdS * u0 * d / 1e6, 1);
         output.CodeRefs.Add($"SANS 51992-1 Cl. 6.4.5 — VRd,s = {output.VRdS_kN:F1} kN with {n} perimeter(s) of ø{dia} stirrups");
 
