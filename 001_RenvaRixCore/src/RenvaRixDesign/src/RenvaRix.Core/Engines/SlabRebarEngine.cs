@@ -138,6 +138,9 @@ public class SlabRebarEngine
             AddTopBars(input, output, dT, nTop, sTop, lbD, 1);
         }
 
+        if (input.StockLength.HasValue)
+            SplicingEngine.Apply(output, input.StockLength.Value, input.Concrete, input.Grade);   // bars run both ways: none is capped at one span
+
         output.CodeReferences.Add("SANS 51992-1 Cl. 9.3.3 — two-way slab");
         var asUsed = nX * Math.PI / 4.0 * dX * dX;
         output.LongAsMm2 = asUsed;
