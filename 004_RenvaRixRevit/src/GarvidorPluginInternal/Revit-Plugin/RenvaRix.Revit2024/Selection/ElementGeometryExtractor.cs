@@ -1207,7 +1207,7 @@ namespace RenvaRix.Revit.Selection
                         }
                     }
 
-                    if (concreteStructIdx < 0)
+                    if (concreteStructIdx < 0 || (!hasNonConcreteLayer && !typeNameSuggestsCavityConcrete))
                     {
                         Logger.Info($"DetectCompoundConcreteLayer: wall {wall.Id} ('{wtName}') — compound concrete pattern NOT matched (concreteIdx={concreteStructIdx}, hasNonConcrete={hasNonConcreteLayer}). Falls back to shear-wall path." + layerLog);
                         return;
