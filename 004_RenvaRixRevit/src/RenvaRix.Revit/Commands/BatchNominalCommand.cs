@@ -658,10 +658,14 @@ namespace RenvaRix.Revit.Commands
                                     groupEditViolations += delPreproc.GroupEditCount;
                                 }
 
-                                // Re-read so the skip logic below sees an empty host
-                                // and lets the propagation run end-to-end.
+                                // Re-read, counting only generated bars, so the skip
+                                // logic below ignores the kept hand-placed bars and
+                                // lets the propagation run end-to-end.
                                 ownedRebars = HostMetricsHelper.GetExistingRebars(doc, hostElement)
-                                    .Where(rb => !IsForeignStarterBar(rb)).ToList();
+                                    .Where(rb => !IsForeignStarterBar(rb) &&
+                                                 (rb.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "")
+                                                  .StartsWith(hostPrefix, StringComparison.Ordinal))
+                                    .ToList();
                             }
                         }
 
