@@ -539,6 +539,7 @@ namespace RenvaRix.Revit.Creation
                 {
                     Logger.Warn($"PlacePileCapPerimeter: SC-60 CreateFromRebarShape " +
                                 $"failed for {bar.BarMark}: {ex.Message}");
+                    if (placed != null) { try { _doc.Delete(placed.Id); } catch { } }
                     placed = null;
                 }
             }
