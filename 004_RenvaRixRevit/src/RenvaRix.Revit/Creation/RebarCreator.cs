@@ -89,7 +89,7 @@ public partial class RebarCreator
 
             var spacing0 = bar.Spacing > 0 ? bar.Spacing * MM2FT : ((spanLen - 2 * cv) / Math.Max(1, (bar.Count > 0 ? bar.Count : 1) - 1));
 
-            var n37 = (int)Math.Floor((spanLen - 2 * cv) / spacing0) + 1;
+            var n37 = bar.Spacing > 0 ? (int)Math.Floor((spanLen - 2 * cv) / spacing0) + 1 : (bar.Count > 0 ? bar.Count : 1);
             if (n37 < 1) n37 = 1;
             // world coordinates: bottom point = along-wall position w0+cv, offset across the
             // wall by wallFaceOff; the lap top point is a PURE +Z offset from the bottom point.
