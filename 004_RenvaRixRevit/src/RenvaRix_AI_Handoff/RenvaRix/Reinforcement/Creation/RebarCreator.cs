@@ -509,7 +509,7 @@ namespace RenvaRix.Revit.Creation
             {
                 double lengthMm = bar.A + bar.B + bar.C;
                 if (lengthMm <= 0.0) lengthMm = Math.Max(1000.0, bar.A);
-                IList<Curve> line = new List<Curve> { Line.CreateBound(origin, origin + XYZ.BasisZ * (lengthMm * MM2FT)) };
+                IList<Curve> line = new List<Curve> { Line.CreateBound(origin, topDown ? new XYZ(posX, posY, ctx.Min.Z + cv) : origin + XYZ.BasisZ * (lengthMm * MM2FT)) };
                 placedBar = MakeBar(host, barCtx.bType, barCtx.sh, line, nrmDir);
             }
             if (placedBar == null) return;
