@@ -93,6 +93,8 @@ namespace RenvaRix.Revit.Creation
                 catch (Exception ex)
                 {
                     Logger.Warn("PlaceWallBeStarter SC-37 (" + MarkOf(starter.bar) + "): " + ex.Message);
+                    if (rebar != null)
+                        _doc.Delete(rebar.Id);
                     rebar = null;
                 }
             }
