@@ -192,14 +192,22 @@ public static class RebarInfrastructureProvisioner
                 CopyPasteOptions copts = new CopyPasteOptions();
                 copts.SetDuplicateTypeNamesHandler(new UseDestinationOnDuplicate());
 
-                var resulting = new List<ElementId>(ElementTransformUtils.CopyElements(seed, shapeIds, doc, Transform.Identity, copts));
+                var resulting = new List<ElementId>();
+                var resultNames = new List<string>();
+                for (int j = 0; j < shapeIds.Count; j++)
+                {
+                    foreach (var rid in ElementTransformUtils.CopyElements(seed, new List<ElementId> { shapeIds[j] }, doc, Transform.Identity, copts))
+                    {
+                        if (doc.GetElement(rid) is RebarShape) { resulting.Add(rid); resultNames.Add(shapeNames[j]); break; }
+                    }
+                }
 
                 int copied = 0, renamed = 0, failed = 0;
                 for (int i = 0; i < resulting.Count && i < shapeNames.Count; i++)
                 {
                     var cShape = doc.GetElement(resulting[i]) as RebarShape;
                     if (cShape == null) continue;
-                    string name = shapeNames[i];
+                    string name = resultNames[i];
                     try
                     {
                         if (docShapeByName.TryGetValue(name, out var clash) && clash.Id != cShape.Id)
