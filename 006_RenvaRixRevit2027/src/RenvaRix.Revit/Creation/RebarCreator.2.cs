@@ -451,7 +451,7 @@ namespace RenvaRix.Revit.Creation
                 for (int iy = 0; iy < 2; iy++)
                 {
                     var corner = new XYZ(ix == 0 ? min.X : max.X, iy == 0 ? min.Y : max.Y, min.Z);
-                    double reach = Math.Abs((corner - centreOnAxis).DotProduct(thickDir));
+                    double reach = (corner - centreOnAxis).DotProduct(thickDir) * (lateralOffFt < 0 ? -1.0 : 1.0);
                     if (reach > maxReach) maxReach = reach;
                 }
             }

@@ -50,7 +50,8 @@ public partial class RebarCreator
         double seriesBottomFt = Math.Max(cv, 0.13123359580052493);          // 40 mm
         double footPlaneY = thickness / 2.0 - cv - sideFt;
         XYZ wallCenterOnAxis = p0Axis + axisDir * (unionLeftAlong + 0.5 * bottomFt);
-        double maxFootFt = MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, footPlaneY, seriesBottomFt);
+        double maxFootFt = Math.Min(MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, footPlaneY, seriesBottomFt),
+                                    MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, -footPlaneY, seriesBottomFt));   // feet on both faces
         Logger.Info($"PlaceWallBeStarter: {MarkOf(bar)} foot-clamp check — foot={footMm:F0}mm, " +
             $"maxFoot={(double.IsInfinity(maxFootFt) ? -1 : maxFootFt / MM2FT):F0}mm, " +
             $"fdn={(fdnHost != null ? "found" : "NONE")}.");
