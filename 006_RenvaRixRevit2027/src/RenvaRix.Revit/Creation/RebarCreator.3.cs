@@ -397,10 +397,11 @@ public partial class RebarCreator
                     }
                 }
 
+                bool shapeDriven = bar == null;
                 if (bar == null) {
                     bar = TryCreateFromRebarShape(layout.host, layout.bType, layout.sh, markPt, hookDir, "vertical");
                 }
-                if (bar != null && layout.bar.ShapeCode != "41") {
+                if (bar != null && (layout.bar.ShapeCode != "41" || shapeDriven)) {
                     double totalMm = layout.bar.A + layout.bar.B + layout.bar.C;
                     if (totalMm <= 0) totalMm = Math.Max(1000.0, layout.bar.A);
                     double hookMm = layout.bar.B > 0 ? layout.bar.B : 12.0 * (int)layout.bar.Diameter;
