@@ -34,7 +34,7 @@ public partial class RebarCreator
 
         // Configured long leg length, limited to what fits along the wall.
         double ilLongFt = (bar.A > 0 ? bar.A : 2200.0) * MM2FT;
-        double maxLegFt = Math.Max(0.3, axisLen - endClear);
+        double maxLegFt = Math.Max(0.3, axisLen - 2.0 * endClear);
         if (ilLongFt > maxLegFt) ilLongFt = maxLegFt;
 
         var placed = new List<ElementId>();
