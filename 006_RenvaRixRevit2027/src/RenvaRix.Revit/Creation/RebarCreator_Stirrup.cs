@@ -447,7 +447,7 @@ public partial class RebarCreator
             z = centerOffTop - hostD;   // sits below top-main bar
         }
 
-        double centerW = ctx.SpansX ? (ctx.Min.Y + cv + linkClr) : (ctx.Min.X + cv + linkClr);
+        double centerW = ctx.SpansX ? (ctx.Min.Y + cv + linkClr + d * 0.5) : (ctx.Min.X + cv + linkClr + d * 0.5);
 
         // Spliced right bars end at the right support
         bool isSplicedRight = !isTop && isRight && zone.Contains("Spliced");
