@@ -592,6 +592,7 @@ namespace RenvaRix.Revit.Creation
                 catch (Exception ex)
                 {
                     Logger.Warn("U-Bar CreateFromRebarShape(72) failed: " + ex.Message);
+                    if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
                     rebar = null;
                 }
             }
