@@ -575,6 +575,8 @@ namespace RenvaRix.Revit.Commands
                                 }
                                 ownBars = HostMetricsHelper.GetExistingRebars(doc, host)
                                     .Where(rb => !IsForeignStarterBar(rb))
+                                    .Where(rb => (rb.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? "")
+                                        .StartsWith(hostPrefix, StringComparison.Ordinal))
                                     .ToList();
                             }
                         }
