@@ -71,6 +71,10 @@ public partial class RebarCreator
             double rawTheta = theta;
             theta -= Math.Round(theta / quarter) * quarter;
             bool swapped = (int)Math.Round(rawTheta / quarter) % 2 != 0;
+            // Map the (u, v) extents onto world +X/+Y for the edge's quadrant.
+            int quadrant = ((int)Math.Round(rawTheta / quarter) % 4 + 4) % 4;
+            if (quadrant >= 2) { double tmpU = uMin; uMin = -uMax; uMax = -tmpU; }
+            if (quadrant == 1 || quadrant == 2) { double tmpV = vMin; vMin = -vMax; vMax = -tmpV; }
 
             // ── UPRIGHT footing ──────────────────────────────────────────────
             if (Math.Abs(theta) < 0.0087)
