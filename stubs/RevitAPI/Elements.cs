@@ -88,6 +88,7 @@ public class Parameter
 
     public double AsDouble() => Value is double d ? d : 0.0;
     public int AsInteger() => Value is int i ? i : 0;
+    public ElementId AsElementId() => Value as ElementId ?? ElementId.InvalidElementId;
     public string AsString() => StorageType == StorageType.String ? Value as string : null;
     public string AsValueString() => Value switch
     {

@@ -19,6 +19,16 @@ public class RebarBarType : ElementType
     public double StandardBendDiameter { get; set; }
 }
 
+/// <summary>A named cover distance; a host's cover parameters hold its id.</summary>
+public class RebarCoverType : ElementType
+{
+    private RebarCoverType(Document document) : base(document) { }
+
+    public static RebarCoverType Create(Document doc, string name, double coverDistance) => new(doc) { Name = name, CoverDistance = coverDistance };
+
+    public double CoverDistance { get; set; }
+}
+
 public class RebarHookType : ElementType
 {
     private RebarHookType(Document document) : base(document) { }

@@ -88,7 +88,7 @@ public class HostMetricsTests
         var (_, doc, col) = ColumnOnLevel(400, 3000);
         Box(doc, BuiltInCategory.OST_StructuralFoundation, 1000, -750, -500, 2500, 750, 0);   // beside
         var pad = Box(doc, BuiltInCategory.OST_StructuralFoundation, -750, -600, -500, 750, 600, 0);
-        pad.AddParameter(new Parameter("Rebar Cover - Bottom Face", StorageType.Double, 75 * Ft, BuiltInParameter.CLEAR_COVER_BOTTOM));
+        pad.AddParameter(new Parameter("Rebar Cover - Bottom Face", StorageType.ElementId, RebarCoverType.Create(doc, "Cover 75", 75 * Ft).Id, BuiltInParameter.CLEAR_COVER_BOTTOM));
 
         Assert.Same(pad, HostMetricsHelper.FindFoundationBelow(doc, col));
         Assert.False(HostMetricsHelper.HasColumnAbove(doc, col));

@@ -98,9 +98,9 @@ namespace RenvaRix.Revit.Creation
                             try
                             {
                                 Parameter coverParam = fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                                if (coverParam != null && coverParam.HasValue && coverParam.AsDouble() > 0.0)
+                                if (coverParam != null && _doc.GetElement(coverParam.AsElementId()) is RebarCoverType coverType && coverType.CoverDistance > 0.0)
                                 {
-                                    clampCoverFt = coverParam.AsDouble();
+                                    clampCoverFt = coverType.CoverDistance;
                                 }
                             }
                             catch
@@ -303,9 +303,9 @@ namespace RenvaRix.Revit.Creation
                         try
                         {
                             Parameter coverParam = fdnBelow.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                            if (coverParam != null && coverParam.HasValue && coverParam.AsDouble() > 0.0)
+                            if (coverParam != null && _doc.GetElement(coverParam.AsElementId()) is RebarCoverType coverType && coverType.CoverDistance > 0.0)
                             {
-                                coverFt = coverParam.AsDouble();
+                                coverFt = coverType.CoverDistance;
                             }
                         }
                         catch

@@ -153,7 +153,7 @@ public partial class RebarCreator
             bb = fdnHost.get_BoundingBox(null);
             if (bb == null) return 200 * MM2FT;
             double cover = 50 * MM2FT;
-            try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && p.HasValue && p.AsDouble() > 0) cover = p.AsDouble(); } catch { }
+            try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && _doc.GetElement(p.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) cover = ct.CoverDistance; } catch { }
             double padTopAt, padDepthMm;
             // ED-CF-29B: prefer the per-segment soffit as the pad top; otherwise use the cap depth.
             if (!double.IsNaN(segSoffitZftAbs))

@@ -70,7 +70,7 @@ public partial class RebarCreator
                         try
                         {
                             var covP = fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                            if (covP != null && covP.HasValue && covP.AsDouble() > 0) fdnCover = covP.AsDouble();
+                            if (covP != null && _doc.GetElement(covP.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) fdnCover = ct.CoverDistance;
                         }
                         catch { }
                         double ovXMin = ctx.Min.X - fBB.Min.X;
@@ -235,7 +235,7 @@ public partial class RebarCreator
                     try
                     {
                         var covP = fdnEl.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                        if (covP != null && covP.HasValue && covP.AsDouble() > 0) fdnCoverFt = covP.AsDouble();
+                        if (covP != null && _doc.GetElement(covP.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) fdnCoverFt = ct.CoverDistance;
                     }
                     catch { }
                     double b2 = TryFoundationB2TopZ(fdnEl, soffitZ, fdnCoverFt, out bool actualBars);

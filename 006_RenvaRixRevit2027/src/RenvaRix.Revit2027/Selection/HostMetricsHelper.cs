@@ -106,7 +106,7 @@ public static class HostMetricsHelper
         var fdn = FindFoundationBelow(doc, column);
         if (fdn == null) return dims;
         var g = ElementGeometryExtractor.GetSlabGeometry(fdn);
-        double coverFt = fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM)?.AsDouble() ?? 0;
+        double coverFt = (doc.GetElement(fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM)?.AsElementId() ?? ElementId.InvalidElementId) as RebarCoverType)?.CoverDistance ?? 0;
         dims.LengthMm = g.SpanXMm;
         dims.WidthMm = g.SpanYMm;
         dims.DepthMm = g.ThicknessMm;
