@@ -216,7 +216,7 @@ public partial class RebarCreator
             if (set0 == null)
             {
                 try {
-                    var curvesList = new List<System.Collections.Generic.IList<Autodesk.Revit.DB.Curve>> { first };
+                    var curvesList = perBarCurves;
                     Autodesk.Revit.DB.Structure.RebarFreeFormValidationResult _;
                     set0 = RebarApiCompat.CreateFreeForm(_doc, bType, host, curvesList, out _);
                     if (set0 != null) freeFormCount++;
@@ -230,7 +230,7 @@ public partial class RebarCreator
             }
 
             int total = perBarCurves.Count;
-            if (total > 1)
+            if (total > 1 && freeFormCount == 0)
             {
                 try { set0.GetShapeDrivenAccessor().SetLayoutAsNumberWithSpacing(total, spaceFt, true, true, true); }
                 catch (Exception ex)
