@@ -20,12 +20,12 @@ namespace RenvaRix.Revit.Creation
             XYZ st = new XYZ(ctx.Min.X + cv, ctx.Min.Y + cv, z);
             shapes.TryGetValue("20", out var sh);
             var bar_r = MakeBar(host, bType, sh, new List<Curve>
-                { Line.CreateBound(st, st + dir * len) }, XYZ.BasisZ);
+                { Line.CreateBound(st, st + dir * len) }, cross ? XYZ.BasisX : XYZ.BasisY);
             if (bar_r is null) return Array.Empty<ElementId>();
             if (bar.Count > 1)
             {
                 double spc = bar.Spacing > 0 ? bar.Spacing * MM2FT
-                    : (cross ? ctx.Dx : ctx.Dy) / Math.Max(1, bar.Count - 1);
+                    : ((cross ? ctx.Dx : ctx.Dy) - 2 * cv) / Math.Max(1, bar.Count - 1);
                 if (spc > MIN_L)
                     bar_r.GetShapeDrivenAccessor().SetLayoutAsNumberWithSpacing(
                         bar.Count, spc, true, true, true);
