@@ -1107,6 +1107,7 @@ namespace RenvaRix.Revit.Selection
                         {
                             concreteIdx = thickestIdx;
                             concreteWidthFt = thickestWidth;
+                            hasNonConcrete = true;
                             Logger.Info(
                                 $"DetectCompoundConcreteLayer: wall {wall.Id} ('{typeName}') — " +
                                 $"material classes inconclusive but wall TYPE NAME suggests " +
@@ -1114,7 +1115,7 @@ namespace RenvaRix.Revit.Selection
                                 $"#{thickestIdx} ({concreteWidthFt * FtToMm:F0}mm) as the concrete leaf.");
                         }
                     }
-                    if (concreteIdx < 0)
+                    if (concreteIdx < 0 || !hasNonConcrete)
                     {
                         Logger.Info(
                             $"DetectCompoundConcreteLayer: wall {wall.Id} ('{typeName}') — " +
