@@ -95,7 +95,8 @@ namespace RenvaRix.Revit.Creation
 
                 double spacing = bar.Spacing > 0 ? bar.Spacing * MM2FT
                                  : (runLen - 2 * cv) / Math.Max(1, (bar.Count > 0 ? bar.Count : 1) - 1);
-                int cnt = (int)Math.Floor((runLen - 2 * cv) / spacing) + 1;
+                int cnt = bar.Spacing > 0 ? (int)Math.Floor((runLen - 2 * cv) / spacing) + 1
+                                          : (bar.Count > 0 ? bar.Count : 1);
                 if (cnt < 1) cnt = 1;
 
                 XYZ p0    = a + runVec * cv + hostBodyDir * wallFaceFt;
