@@ -17,12 +17,13 @@ public class UiViewModelTests
         vm.SelectedSubtype = "Strip / wall footing";
         vm.ConcreteClass = "C40/50";
         vm.SelectedStockLength = "9 m stock";
+        vm.Grade = "R250";
 
         var input = vm.ToInput();
 
         Assert.Equal((2000.0, 1800.0, 400.0), (input.PadLengthMm, input.PadWidthMm, input.PadDepthMm));
         Assert.Equal(FoundationSubtype.Strip, input.Subtype);
-        Assert.Equal(ConcreteClass.C40_50, input.Concrete);
+        Assert.Equal((ConcreteClass.C40_50, SteelGrade.R250), (input.Concrete, input.Grade));
         Assert.Equal(StockLength.L9m, input.StockLength);
     }
 

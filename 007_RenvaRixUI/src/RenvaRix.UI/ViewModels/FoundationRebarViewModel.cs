@@ -724,7 +724,7 @@ namespace RenvaRix.UI.ViewModels
                 ColWidthMm                  = ColWidthMm,
                 ColDepthMm                  = ColHeightMm,
                 Concrete                    = ParseC(ConcreteClass),
-                Grade                       = SteelGrade.Y450,
+                Grade                       = ParseGrade(Grade),
                 Cover = new CoverSpec
                 {
                     CoverNominal            = CoverNominalMm,
@@ -778,6 +778,12 @@ namespace RenvaRix.UI.ViewModels
                 WallThicknessMm             = (double)WallThicknessMm,
             };
         }
+
+        private static SteelGrade ParseGrade(string s) => s switch
+        {
+            "R250"  => SteelGrade.R250,
+            _       => SteelGrade.Y450,
+        };
 
         private static ConcreteClass ParseC(string s)
         {
