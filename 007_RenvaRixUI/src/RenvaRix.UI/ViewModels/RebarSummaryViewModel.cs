@@ -50,7 +50,7 @@ namespace RenvaRix.UI.ViewModels
             if (o.MinAsPctRequired > 0) sb.AppendLine($"    Code min  : {o.MinAsPctRequired:F2} %");
             if (o.MaxAsPctAllowed > 0) sb.AppendLine($"    Code max  : {o.MaxAsPctAllowed:F2} %");
             sb.Append("    Status    : ").Append(ReinfPctProvided < o.MinAsPctRequired ? "FAIL — below code minimum"
-                : ReinfPctProvided > o.MaxAsPctAllowed ? "FAIL — above code maximum" : "OK — within code limits");
+                : o.MaxAsPctAllowed > 0 && ReinfPctProvided > o.MaxAsPctAllowed ? "FAIL — above code maximum" : "OK — within code limits");
             if (!string.IsNullOrEmpty(o.AsPctClauseRef)) sb.Append($"\n    Reference : {o.AsPctClauseRef}");
             return sb.ToString();
         }
