@@ -67,7 +67,7 @@ bool Available(PushButton b)
 {
     if (string.IsNullOrEmpty(b.AvailabilityClassName)) return true;
     var avail = (IExternalCommandAvailability)Activator.CreateInstance(addin.GetType(b.AvailabilityClassName, true)!)!;
-    return avail.IsCommandAvailable(new UIApplication(revit), new CategorySet());
+    return avail.IsCommandAvailable(uiApp, new CategorySet());
 }
 
 // A column on a pad footing, a wall on a strip, a beam and a floor, between two levels (feet).
