@@ -61,6 +61,7 @@ namespace RenvaRix.Revit.Creation
                 catch (Exception ex)
                 {
                     Logger.Warn($"PlaceWallBeLink SC-{shapeCode} ({MarkOf(bar)}): {ex.Message}");
+                    if (link != null) { try { _doc.Delete(link.Id); } catch { } }
                     link = null;
                 }
             }
@@ -156,6 +157,7 @@ namespace RenvaRix.Revit.Creation
                     {
                         if (t == 0)
                             Logger.Warn("BE-XT CreateFromRebarShape('85') failed (" + MarkOf(bar) + "): " + ex.Message);
+                        if (tie != null) { try { _doc.Delete(tie.Id); } catch { } }
                         tie = null;
                     }
                 }
@@ -541,6 +543,7 @@ namespace RenvaRix.Revit.Creation
                     catch (Exception ex)
                     {
                         Logger.Warn("PlaceWallWebStarter SC-37 (" + MarkOf(bar) + "): " + ex.Message);
+                        if (starter != null) { try { _doc.Delete(starter.Id); } catch { } }
                         starter = null;
                     }
                 }

@@ -61,6 +61,7 @@ public partial class RebarCreator
                 catch (Exception ex)
                 {
                     Logger.Warn("PlaceWallWebLacer (" + MarkOf(bar) + "): " + ex.Message);
+                    if (lacer != null) { try { _doc.Delete(lacer.Id); } catch { } }
                     lacer = null;
                 }
             }
@@ -517,6 +518,7 @@ public partial class RebarCreator
                     catch (Exception ex)
                     {
                         Logger.Warn("PlaceWallBeVertical SC-37 (" + MarkOf(bar) + "): " + ex.Message);
+                        if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
                         rebar = null;
                     }
                 }

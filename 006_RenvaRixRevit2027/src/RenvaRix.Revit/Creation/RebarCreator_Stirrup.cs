@@ -84,6 +84,7 @@ public partial class RebarCreator
             catch (Exception ex)
             {
                 Logger.Warn($"Closing clip CreateFromRebarShape(38) failed: {ex.Message}");
+                if (r38 != null) { try { _doc.Delete(r38.Id); } catch { } }
                 r38 = null;
             }
         }

@@ -88,7 +88,7 @@ public partial class RebarCreator
                         result = Rebar.CreateFromRebarShape(_doc, sh37, bType, baseHost, bottomPt, XYZ.BasisZ, outwardDir);
                         result?.GetShapeDrivenAccessor().ScaleToBox(bottomPt, XYZ.BasisZ * upFt, outwardDir * footFt);
                     }
-                    catch (Exception ex) { Logger.Warn($"PlaceWallBeStarter SC-37 ({MarkOf(bar)}): {ex.Message}"); result = null; }
+                    catch (Exception ex) { Logger.Warn($"PlaceWallBeStarter SC-37 ({MarkOf(bar)}): {ex.Message}"); if (result != null) { try { _doc.Delete(result.Id); } catch { } } result = null; }
                 if (result == null)
                 {
                     XYZ farPt = bottomPt + outwardDir * footFt;              // fallback: foot, then up leg
