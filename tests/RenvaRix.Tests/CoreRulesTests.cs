@@ -23,6 +23,14 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void Sans10100_PlainMildSteelAnchorage_IsTheTableValueNotDouble()
+    {
+        var r = CodeProviderFactory.Get(DesignCodeId.Sans10100).DesignAnchorageLength(ConcreteClass.C20_25, SteelGrade.R250, 12);
+
+        Assert.Equal(40 * 12, r.ValueMm);   // 0.87·250 / (4·0.28·√25) ≈ 39φ
+    }
+
+    [Fact]
     public void Sans51992_AnchorageAudit_PrintsMaterialStrengthsInMPa()
     {
         var r = CodeProviderFactory.Get(DesignCodeId.Sans51992).DesignAnchorageLength(ConcreteClass.C30_37, SteelGrade.Y450, 16);
@@ -57,6 +65,7 @@ public class CoreRulesTests
         var output = new RebarOutput();
         output.Bars.Add(new RebarDefinition { BarMark = "B1", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 15000, A = 15000 });
         output.Bars.Add(new RebarDefinition { BarMark = "B2", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 4000, A = 4000 });
+        output.Bars.Add(new RebarDefinition { BarMark = "B3", Zone = "Bottom-Full", ShapeCode = "20", Diameter = BarDiameter.D16, Count = 2, CuttingLength = 11200, A = 11200 });
         output.Bars.Add(new RebarDefinition { BarMark = "L1", Zone = "Links-Outer", ShapeCode = "60", Diameter = BarDiameter.D8, Count = 10, CuttingLength = 7000 });
 
         SplicingEngine.Apply(output, StockLength.L6m, ConcreteClass.C30_37, SteelGrade.Y450);
@@ -65,6 +74,8 @@ public class CoreRulesTests
         Assert.All(spliced, b => Assert.True(b.PieceCuttingLength <= 6000));
         Assert.True(spliced.Sum(b => b.PiecesPerBar) >= 3);
         Assert.Equal(1, output.Bars.Single(b => b.BarMark == "B2").PiecesPerBar);
+        var last = output.Bars.Last(b => b.BarMark.StartsWith("B3"));
+        Assert.Equal(11200, last.StartOffsetMm + last.CuttingLength);   // the last piece still reaches the bar's end
         Assert.Contains(output.Warnings, w => w.StartsWith("Bar L1"));
     }
 

@@ -34,7 +34,7 @@ public partial class RebarCreator
 
         // Configured long leg length, limited to what fits along the wall.
         double ilLongFt = (bar.A > 0 ? bar.A : 2200.0) * MM2FT;
-        double maxLegFt = Math.Max(0.3, axisLen - endClear);
+        double maxLegFt = Math.Max(0.3, axisLen - 2.0 * endClear);
         if (ilLongFt > maxLegFt) ilLongFt = maxLegFt;
 
         var placed = new List<ElementId>();
@@ -61,6 +61,7 @@ public partial class RebarCreator
                 catch (Exception ex)
                 {
                     Logger.Warn("PlaceWallWebLacer (" + MarkOf(bar) + "): " + ex.Message);
+                    if (lacer != null) { try { _doc.Delete(lacer.Id); } catch { } }
                     lacer = null;
                 }
             }
@@ -517,6 +518,7 @@ public partial class RebarCreator
                     catch (Exception ex)
                     {
                         Logger.Warn("PlaceWallBeVertical SC-37 (" + MarkOf(bar) + "): " + ex.Message);
+                        if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
                         rebar = null;
                     }
                 }

@@ -50,7 +50,8 @@ public partial class RebarCreator
         double seriesBottomFt = Math.Max(cv, 0.13123359580052493);          // 40 mm
         double footPlaneY = thickness / 2.0 - cv - sideFt;
         XYZ wallCenterOnAxis = p0Axis + axisDir * (unionLeftAlong + 0.5 * bottomFt);
-        double maxFootFt = MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, footPlaneY, seriesBottomFt);
+        double maxFootFt = Math.Min(MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, footPlaneY, seriesBottomFt),
+                                    MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, -footPlaneY, seriesBottomFt));   // feet on both faces
         Logger.Info($"PlaceWallBeStarter: {MarkOf(bar)} foot-clamp check — foot={footMm:F0}mm, " +
             $"maxFoot={(double.IsInfinity(maxFootFt) ? -1 : maxFootFt / MM2FT):F0}mm, " +
             $"fdn={(fdnHost != null ? "found" : "NONE")}.");
@@ -87,7 +88,7 @@ public partial class RebarCreator
                         result = Rebar.CreateFromRebarShape(_doc, sh37, bType, baseHost, bottomPt, XYZ.BasisZ, outwardDir);
                         result?.GetShapeDrivenAccessor().ScaleToBox(bottomPt, XYZ.BasisZ * upFt, outwardDir * footFt);
                     }
-                    catch (Exception ex) { Logger.Warn($"PlaceWallBeStarter SC-37 ({MarkOf(bar)}): {ex.Message}"); result = null; }
+                    catch (Exception ex) { Logger.Warn($"PlaceWallBeStarter SC-37 ({MarkOf(bar)}): {ex.Message}"); if (result != null) { try { _doc.Delete(result.Id); } catch { } } result = null; }
                 if (result == null)
                 {
                     XYZ farPt = bottomPt + outwardDir * footFt;              // fallback: foot, then up leg
@@ -152,7 +153,7 @@ public partial class RebarCreator
             bb = fdnHost.get_BoundingBox(null);
             if (bb == null) return 200 * MM2FT;
             double cover = 50 * MM2FT;
-            try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && p.HasValue && p.AsDouble() > 0) cover = p.AsDouble(); } catch { }
+            try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && _doc.GetElement(p.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) cover = ct.CoverDistance; } catch { }
             double padTopAt, padDepthMm;
             // ED-CF-29B: prefer the per-segment soffit as the pad top; otherwise use the cap depth.
             if (!double.IsNaN(segSoffitZftAbs))
