@@ -1,556 +1,618 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RenvaRix.Core.Models;
 
-namespace RenvaRix.Revit.Creation;
-
-/// <summary>
-/// Creates native Revit Rebar elements from RebarDefinition records.
-/// </summary>
-public partial class RebarCreator
+namespace RenvaRix.Revit.Creation
 {
-    /// <summary>
-    /// Wall web lacers: horizontal legs along the wall axis, one per row, with an
-    /// optional crank (SC-37 or a two-segment polyline) into the wall thickness at the
-    /// end the leg starts from. Rows may be limited to a vertical band and clipped per
-    /// row against sloped soffit / top bands.
-    /// </summary>
-    private IReadOnlyList<ElementId> PlaceWallWebLacer(
-        RebarDefinition bar, RebarBarType bType, Autodesk.Revit.DB.Wall wallHost,
-        Ctx ctx, Dictionary<string, RebarShape> shapes, double cv,
-        XYZ axisDir, XYZ thickDir, double axisLen, double thickness,
-        XYZ p0Axis, bool isFace1)
+    public partial class RebarCreator
     {
-        int count = Math.Max(1, bar.Count);
-        // Spacing from the `@ YYY` token; falls back to 0.65 ft.
-        double spacingFt = bar.Spacing > 0 ? bar.Spacing * MM2FT : 0.65;
+        private readonly Document _doc;
+        private const double MM2FT = 1.0 / 304.8;
+        private const double MIN_L = 0.01;
+        private RebarHookType _hook90, _hook135;
 
-        double yMin = ctx.Min.Z + cv;
-        double tHalf = thickness / 2.0 - cv;
-        bool centreHooks = (bar.BarMark ?? "").StartsWith("H-CENTRE");
-        double hookY = centreHooks ? 0.0 : (isFace1 ? -tHalf : +tHalf);
-        double crankInFt = (bar.B > 0 ? bar.B : 80.0) * MM2FT;
-        double endClear = cv;
-
-        // Configured long leg length, limited to what fits along the wall.
-        double ilLongFt = (bar.A > 0 ? bar.A : 2200.0) * MM2FT;
-        double maxLegFt = Math.Max(0.3, axisLen - 2.0 * endClear);
-        if (ilLongFt > maxLegFt) ilLongFt = maxLegFt;
-
-        var placed = new List<ElementId>();
-
-        shapes.TryGetValue("37", out var sh37);
-
-        // Crank points into the wall thickness (towards the centre for H-CENTRE marks).
-        XYZ crankDir = centreHooks ? thickDir : -Math.Sign(hookY) * thickDir;
-
-        XYZ RowPoint(double u, double zOff) =>
-            p0Axis + axisDir * u + thickDir * hookY + new XYZ(0, 0, zOff);
-
-        Rebar? CreateLacer(XYZ origin, XYZ longDir, double legFt, bool doCrank)
+        public RebarCreator(Document doc)
         {
-            Rebar? lacer = null;
-            if (doCrank && sh37 != null)
-            {
-                try
-                {
-                    lacer = Rebar.CreateFromRebarShape(_doc, sh37, bType, wallHost, origin, longDir, crankDir);
-                    if (lacer != null)
-                        lacer.GetShapeDrivenAccessor().ScaleToBox(origin, longDir * legFt, crankDir * crankInFt);
-                }
-                catch (Exception ex)
-                {
-                    Logger.Warn("PlaceWallWebLacer (" + MarkOf(bar) + "): " + ex.Message);
-                    if (lacer != null) { try { _doc.Delete(lacer.Id); } catch { } }
-                    lacer = null;
-                }
-            }
-            if (lacer == null)
-            {
-                XYZ legEnd = origin + longDir * legFt;
-                var curves = new List<Curve>();
-                if (doCrank)
-                    curves.Add(Line.CreateBound(origin + crankDir * crankInFt, origin));
-                curves.Add(Line.CreateBound(origin, legEnd));
-                lacer = MakeBar(wallHost, bType, null, curves, XYZ.BasisZ);
-            }
-            return lacer;
+            _doc = doc ?? throw new ArgumentNullException(nameof(doc));
+            ResolveHooks();
         }
 
-        void PlaceLacerSet(XYZ origin0, XYZ longDir, double legFt, bool doCrank, int setRows)
+        private void ResolveHooks()
         {
-            if (legFt < MIN_L) return;
-            var first = CreateLacer(origin0, longDir, legFt, doCrank);
-            if (first == null) return;
-            Tag(first, bar);
-            placed.Add(first.Id);
-
-            bool laidOut = true;
-            if (setRows > 1 && spacingFt > MIN_L)
-            {
-                try
-                {
-                    var accessor = first.GetShapeDrivenAccessor();
-                    bool flip = accessor.Normal.Z >= 0;
-                    accessor.SetLayoutAsNumberWithSpacing(setRows, spacingFt, flip, true, true);
-                }
-                catch (Exception ex)
-                {
-                    laidOut = false;
-                    Logger.Warn("PlaceWallWebLacer set layout failed (" + MarkOf(bar) + "): " + ex.Message);
-                }
-            }
-            if (!laidOut)
-            {
-                // Fall back to one bar per row.
-                for (int k = 1; k < setRows; k++)
-                {
-                    var extra = CreateLacer(origin0 + new XYZ(0, 0, k * spacingFt), longDir, legFt, doCrank);
-                    if (extra != null)
-                    {
-                        Tag(extra, bar);
-                        placed.Add(extra.Id);
-                    }
-                }
-            }
+            _hook90 = new FilteredElementCollector(_doc).OfClass(typeof(RebarHookType))
+                .Cast<RebarHookType>().FirstOrDefault(h => h.Name.IndexOf("90", StringComparison.OrdinalIgnoreCase) >= 0);
+            _hook135 = new FilteredElementCollector(_doc).OfClass(typeof(RebarHookType))
+                .Cast<RebarHookType>().FirstOrDefault(h => h.Name.IndexOf("135", StringComparison.OrdinalIgnoreCase) >= 0
+                    || h.Name.IndexOf("seismic", StringComparison.OrdinalIgnoreCase) >= 0);
+            Logger.Info("Hooks: 90°=" + (_hook90?.Name ?? "null") + ", 135°=" + (_hook135?.Name ?? "null"));
         }
 
-        // Rows that fit in the wall height, then limited to the bar's own V band.
-        int maxRows = count;
-        if (spacingFt > MIN_L)
-        {
-            int fit = (int)Math.Floor((ctx.Max.Z - cv - yMin) / spacingFt);
-            maxRows = Math.Max(1, Math.Min(count, fit + 1));
-        }
-        double bandLo = bar.WallVBottomMm.HasValue ? bar.WallVBottomMm.Value * MM2FT : double.NegativeInfinity;
-        double bandHi = bar.WallVTopMm.HasValue ? bar.WallVTopMm.Value * MM2FT : double.PositiveInfinity;
-        int firstRow = 0;
-        int lastRow = maxRows - 1;
-        if (spacingFt > MIN_L)
-        {
-            if (!double.IsNegativeInfinity(bandLo))
-                firstRow = Math.Max(0, (int)Math.Ceiling((bandLo - yMin) / spacingFt - 1e-6));
-            if (!double.IsPositiveInfinity(bandHi))
-                lastRow = Math.Min(firstRow + maxRows - 1, (int)Math.Floor((bandHi - yMin) / spacingFt + 1e-6));
-        }
-        if (lastRow < firstRow)
-        {
-            Logger.Info($"PlaceWallWebLacer: {MarkOf(bar)} no rows in band " + $"[{bar.WallVBottomMm}..{bar.WallVTopMm}] — skipped");
-            return placed;
-        }
-        int rows = lastRow - firstRow + 1;
-        double z0 = yMin + firstRow * spacingFt - p0Axis.Z;
+        /// <summary>
+        /// Per-column mapping of placed Revit main bar → its plan position (mm).
+        /// </summary>
+        private readonly Dictionary<ElementId, List<XYZ>> _columnMainPlan
+            = new Dictionary<ElementId, List<XYZ>>();
 
-        // Soffit / top bands (V in mm, U in ft along the axis).
-        bool hasSoffit = bar.WallSoffitV0Mm.HasValue && bar.WallSoffitV1Mm.HasValue;
-        bool hasTop = bar.WallTopV0Mm.HasValue && bar.WallTopV1Mm.HasValue;
-        double soffitV0 = hasSoffit ? bar.WallSoffitV0Mm!.Value : 0.0;
-        double soffitV1 = hasSoffit ? bar.WallSoffitV1Mm!.Value : 0.0;
-        double soffitU0 = bar.WallSoffitU0Mm.HasValue ? bar.WallSoffitU0Mm.Value * MM2FT : 0.0;
-        double soffitU1 = bar.WallSoffitU1Mm.HasValue ? bar.WallSoffitU1Mm.Value * MM2FT : axisLen;
-        double topV0 = hasTop ? bar.WallTopV0Mm!.Value : 0.0;
-        double topV1 = hasTop ? bar.WallTopV1Mm!.Value : 0.0;
-        double topU0 = bar.WallTopU0Mm.HasValue ? bar.WallTopU0Mm.Value * MM2FT : 0.0;
-        double topU1 = bar.WallTopU1Mm.HasValue ? bar.WallTopU1Mm.Value * MM2FT : axisLen;
+        private readonly HashSet<string> _usedInstanceMarks = new HashSet<string>();
+        // Element ids already stamped by an earlier pass; StampMarkParameters skips them.
+        private readonly HashSet<string> _followAboveStamped = new HashSet<string>();
 
-        // Clips one row's [uLo..uHi] against the soffit and top bands; false = row dropped.
-        bool ClipRowToBands(double rowZ, ref double uLo, ref double uHi)
+        private readonly HashSet<string> _perBarMarkStamped = new HashSet<string>();
+        private readonly Dictionary<string, string> _elementIdentityCache = new Dictionary<string, string>();
+
+        /// Bar types whose hooks have already been conformed in this session.
+        private readonly HashSet<ElementId> _conformedBarTypes = new HashSet<ElementId>();
+
+        /// Per-base-mark running counter for instance marks.
+        private readonly Dictionary<string, int> _markCounters = new Dictionary<string, int>();
+
+        public IReadOnlyList<ElementId> CreateFromOutput(
+            RebarOutput output, Element host, Transform a = null /* legacy ignored */)
         {
-            bool keep = true;
-            if (hasSoffit)
+            var bbox = host.get_BoundingBox(null);
+            if (bbox == null) return Array.Empty<ElementId>();
+
+            RenvaRix.Core.Schedules.RebarOutputCollapser.UniquifyVariableMarks(output);
+
+            RebarInfrastructureProvisioner.EnsureAll(_doc);
+
+            // Make sure hooks are resolved
+            if (_hook90 == null || _hook135 == null) ResolveHooks();
+
+            var shapes = RebarShapeRegistrar.GetShapeMap(_doc);
+            var ctx = new Ctx(bbox);
+
+            // Foundation-type runs try the rotated-footing frame first and fall
+            // back to the same axis localizers as every other host.
+            var foundationHost = output.Bars.Any(b =>
             {
-                double rowMm = (rowZ - cv) / MM2FT;
-                if (Math.Abs(soffitV1 - soffitV0) < 1e-6)
-                {
-                    if (soffitV0 > rowMm + 1e-6) keep = false;
-                }
-                else
-                {
-                    double vLo = Math.Min(soffitV0, soffitV1);
-                    double vHi = Math.Max(soffitV0, soffitV1);
-                    if (rowMm < vLo - 1e-6)
-                    {
-                        keep = false;
-                    }
-                    else if (rowMm < vHi - 1e-6)
-                    {
-                        double uSpan = soffitU1 - soffitU0;
-                        double uCut = Math.Abs(uSpan) < 1e-9
-                            ? soffitU0
-                            : soffitU0 + (rowMm - soffitV0) / (soffitV1 - soffitV0) * uSpan;
-                        if (uCut < soffitU0) uCut = soffitU0;
-                        if (uCut > soffitU1) uCut = soffitU1;
-                        if (soffitV1 > soffitV0) uHi = Math.Min(uHi, uCut);
-                        else uLo = Math.Max(uLo, uCut);
-                    }
-                }
-            }
-            if (keep && hasTop)
+                var z = b.Zone ?? "";
+                return z.StartsWith("Foundation", StringComparison.OrdinalIgnoreCase)
+                    || z.StartsWith("Strip",      StringComparison.OrdinalIgnoreCase)
+                    || z.StartsWith("PileCap",    StringComparison.OrdinalIgnoreCase);
+            });
+            if (foundationHost)
             {
-                double rowMm = (rowZ + cv) / MM2FT;
-                if (Math.Abs(topV1 - topV0) < 1e-6)
+                var foundationLocalized = ctx.TryLocalizeRotatedFooting(host);
+                if (!foundationLocalized)
                 {
-                    if (topV0 < rowMm - 1e-6) keep = false;
+                    if (!ctx.TryLocalizeSlantedColumn(host)
+                     && !ctx.TryLocalizeSkewBeam(host)
+                     && !ctx.TryLocalizeRotatedColumn(host))
+                        ctx.ApplyLocationCurve(host);
                 }
-                else
-                {
-                    double vLo = Math.Min(topV0, topV1);
-                    double vHi = Math.Max(topV0, topV1);
-                    if (rowMm > vHi + 1e-6)
-                    {
-                        keep = false;
-                    }
-                    else if (rowMm > vLo + 1e-6)
-                    {
-                        double uSpan = topU1 - topU0;
-                        double uCut = Math.Abs(uSpan) < 1e-9
-                            ? topU0
-                            : topU0 + (rowMm - topV0) / (topV1 - topV0) * uSpan;
-                        if (uCut < topU0) uCut = topU0;
-                        if (uCut > topU1) uCut = topU1;
-                        if (topV1 > topV0) uLo = Math.Max(uLo, uCut);
-                        else uHi = Math.Min(uHi, uCut);
-                    }
-                }
-            }
-            if (keep && uHi <= uLo + MIN_L) keep = false;
-            return keep;
-        }
-
-        if (bar.WallUStartMm.HasValue && bar.WallUEndMm.HasValue)
-        {
-            // Bar limited to its own U range along the wall.
-            double uStart = bar.WallUStartMm.Value * MM2FT;
-            double uEnd = bar.WallUEndMm.Value * MM2FT;
-            double uLen = uEnd - uStart;
-            bool atStart = uStart <= endClear + 0.001;
-            bool atEnd = uEnd >= axisLen - endClear - 0.001;
-
-            if (!hasSoffit && !hasTop)
-            {
-                XYZ origin;
-                XYZ dir;
-                bool crank;
-                if (atEnd && !atStart)
-                {
-                    origin = RowPoint(uEnd, z0);
-                    dir = -axisDir;
-                    crank = true;
-                }
-                else
-                {
-                    origin = RowPoint(uStart, z0);
-                    dir = axisDir;
-                    crank = atStart;
-                }
-                PlaceLacerSet(origin, dir, uLen, crank, rows);
-                Logger.Info($"PlaceWallWebLacer: {MarkOf(bar)} CLIP u[{bar.WallUStartMm}..{bar.WallUEndMm}] " + $"crank={(crank ? (atEnd && !atStart ? "end" : "start") : "none")} rows={rows}");
             }
             else
             {
-                int kept = 0;
-                int dropped = 0;
-                for (int row = firstRow; row <= lastRow; row++)
-                {
-                    double rowZ = yMin + row * spacingFt;
-                    double rowOff = rowZ - p0Axis.Z;
-                    double uLo = uStart;
-                    double uHi = uEnd;
-                    if (!ClipRowToBands(rowZ, ref uLo, ref uHi))
-                    {
-                        dropped++;
-                        continue;
-                    }
+                // Localize the bbox onto the host's actual axis so every
+                // downstream placer reads the localized Min/Max/Dx/Dy/Dz.
+                //
+                // Order:
+                //   1. TryLocalizeSlantedColumn
+                //   2. TryLocalizeSkewBeam
+                //   3. TryLocalizeRotatedColumn
+                //   4. ApplyLocationCurve fallback for everything else.
+                var deckHost = host as FamilyInstance;
+                var isStructuralBeam = deckHost != null
+                    && deckHost.StructuralType == StructuralType.Beam;
+                if (!ctx.TryLocalizeSlantedColumn(host)
+                    && !ctx.TryLocalizeSkewBeam(host)
+                    && !ctx.TryLocalizeRotatedColumn(host))
+                    ctx.ApplyLocationCurve(host);
 
-                    bool crankStart = uLo <= uStart + 0.001 && atStart;
-                    XYZ origin;
-                    XYZ dir;
-                    bool crank;
-                    if (uHi >= uEnd - 0.001 && atEnd && !crankStart)
-                    {
-                        origin = RowPoint(uHi, rowOff);
-                        dir = -axisDir;
-                        crank = true;
-                    }
-                    else
-                    {
-                        origin = RowPoint(uLo, rowOff);
-                        dir = axisDir;
-                        crank = crankStart;
-                    }
-                    var lacer = CreateLacer(origin, dir, uHi - uLo, crank);
-                    if (lacer != null)
-                    {
-                        Tag(lacer, bar);
-                        placed.Add(lacer.Id);
-                        kept++;
-                    }
-                }
-                Logger.Info($"PlaceWallWebLacer: {MarkOf(bar)} CLIP u[{bar.WallUStartMm}..{bar.WallUEndMm}] " + $"raked — {kept} kept, {dropped} cut/dropped (rows={rows}).");
+                // Structural-beam hosts additionally get the beam slope applied.
+                if (isStructuralBeam) ctx.ApplyBeamSlope(host);
             }
-        }
-        else if (!hasSoffit && !hasTop)
-        {
-            // One cranked set from each wall end.
-            XYZ startPt = RowPoint(endClear, z0);
-            XYZ endPt = RowPoint(axisLen - endClear, z0);
-            PlaceLacerSet(startPt, axisDir, ilLongFt, true, rows);
-            PlaceLacerSet(endPt, -axisDir, ilLongFt, true, rows);
-        }
-        else
-        {
-            int fullRows = 0;
-            int clipped = 0;
-            for (int r = 0; r < rows; r++)
+
+            // If the upstream calculator stamped the physical host depth,
+            // clamp the placement range to it. No-op when HostDepthMm is null.
+            if (output.HostDepthMm.HasValue)
+                ctx.ClampToPileCapTop(output.HostDepthMm.Value);
+
+            // Apply the per-lift Z-range AFTER every host-geometry localizer
+            // has run, so none of them can overwrite it. Bars that carry
+            // their own LiftZBottomMm / LiftZTopMm override it per bar below;
+            // bars with null bounds keep this range.
+            if (output.LiftZBottomMm.HasValue && output.LiftZTopMm.HasValue)
             {
-                double rowZ = yMin + (firstRow + r) * spacingFt;
-                double rowOff = rowZ - p0Axis.Z;
-                double uLo = endClear;
-                double uHi = axisLen - endClear;
-                if (!ClipRowToBands(rowZ, ref uLo, ref uHi))
-                {
-                    clipped++;
-                }
-                else if (uLo <= endClear + 0.001 && uHi >= axisLen - endClear - 0.001)
-                {
-                    // Row untouched by the bands: one cranked bar from each end.
-                    var startBar = CreateLacer(RowPoint(endClear, rowOff), axisDir, ilLongFt, true);
-                    if (startBar != null)
-                    {
-                        Tag(startBar, bar);
-                        placed.Add(startBar.Id);
-                    }
-                    var endBar = CreateLacer(RowPoint(axisLen - endClear, rowOff), -axisDir, ilLongFt, true);
-                    if (endBar != null)
-                    {
-                        Tag(endBar, bar);
-                        placed.Add(endBar.Id);
-                    }
-                    fullRows++;
-                }
+                Logger.Info($"  Per-lift placement: lift index {output.LiftIndex} " +
+                            $"Z={output.LiftZBottomMm:F0}–{output.LiftZTopMm:F0} mm");
+                ctx.ApplyLiftRange(output.LiftZBottomMm.Value, output.LiftZTopMm.Value);
+            }
+
+            var created = new List<ElementId>();
+
+            Logger.Info("════════════════════════════════════════════════════════════════");
+            Logger.Info($"  PROPAGATION RUN  host={host.Name}  bars={output.Bars.Count}");
+            if (ctx.HasLocationCurve)
+                Logger.Info($"  Beam LocationCurve: {ctx.SpanStart} → {ctx.SpanEnd}  (Span={ctx.SpanFt*304.8:F0}mm)");
+            else
+                Logger.Info($"  Beam BBox: Min={ctx.Min} Max={ctx.Max}  (Span={ctx.SpanFt*304.8:F0}mm) [no LocationCurve]");
+            Logger.Info($"  Ctx resolved: SpansX={ctx.SpansX}, Dx={ctx.Dx*304.8:F0}mm, " +
+                        $"Dy={ctx.Dy*304.8:F0}mm, Dz={ctx.Dz*304.8:F0}mm, " +
+                        $"Min=({ctx.Min.X*304.8:F0},{ctx.Min.Y*304.8:F0},{ctx.Min.Z*304.8:F0})mm, " +
+                        $"Max=({ctx.Max.X*304.8:F0},{ctx.Max.Y*304.8:F0},{ctx.Max.Z*304.8:F0})mm");
+            Logger.Info("════════════════════════════════════════════════════════════════");
+            foreach (var bb in output.Bars)
+                Logger.Info($"  Engine emit: {bb.BarMark} SC={bb.ShapeCode} ø{(int)bb.Diameter} count={bb.Count}");
+
+            // Per-bar progress log appended to disk so the failing bar can be
+            // identified afterwards. Per-run unique log path so stale logs
+            // from previous runs are never mistaken for the current one.
+            var crashLog = $@"C:\Temp\RenvaRix_BarCrash_{System.DateTime.Now:yyyyMMdd_HHmmss}.log";
+            try { System.IO.Directory.CreateDirectory(@"C:\Temp"); } catch { }
+
+            int barIndex = 0;
+            var hostMinZms = ctx.Min.Z * 304.8;
+            var hostMaxZms = ctx.Max.Z * 304.8;
+            foreach (var bar in output.Bars)
+            {
+                if (bar.LiftZBottomMm.HasValue && bar.LiftZTopMm.HasValue)
+                    ctx.ApplyLiftRange(bar.LiftZBottomMm.Value, bar.LiftZTopMm.Value);
                 else
+                    ctx.ApplyLiftRange(hostMinZms, hostMaxZms);
+                try
                 {
-                    bool fromStart = uLo <= endClear + 0.001;
-                    bool fromEnd = uHi >= axisLen - endClear - 0.001;
-                    XYZ origin;
-                    XYZ dir;
-                    bool crank;
-                    if (fromStart)
-                    {
-                        origin = RowPoint(uLo, rowOff);
-                        dir = axisDir;
-                        crank = true;
-                    }
-                    else if (fromEnd)
-                    {
-                        origin = RowPoint(uHi, rowOff);
-                        dir = -axisDir;
-                        crank = true;
-                    }
-                    else
-                    {
-                        origin = RowPoint(uLo, rowOff);
-                        dir = axisDir;
-                        crank = false;
-                    }
-                    var lacer = CreateLacer(origin, dir, uHi - uLo, crank);
-                    if (lacer != null)
-                    {
-                        Tag(lacer, bar);
-                        placed.Add(lacer.Id);
-                        clipped++;
-                    }
+                    System.IO.File.AppendAllText(crashLog,
+                        $"[{System.DateTime.Now:HH:mm:ss.fff}] STARTING bar #{barIndex} " +
+                        $"{bar.BarMark ?? "?"} | SC={bar.ShapeCode} | Zone={bar.Zone}" +
+                        (bar.LiftZBottomMm.HasValue ? $" | LiftZ=[{bar.LiftZBottomMm:F0}, {bar.LiftZTopMm:F0}]" : "") + "\n");
                 }
-            }
-            Logger.Info($"PlaceWallWebLacer: {MarkOf(bar)} raked-soffit clip — {fullRows} full row(s), {clipped} clipped/dropped.");
-        }
-
-        Logger.Info($"PlaceWallWebLacer: {MarkOf(bar)} placed {placed.Count} elements " + $"({rows} rows, face={(isFace1 ? "F1" : "F2")})");
-        return placed;
-    }
-
-    /// <summary>
-    /// Vertical bars of a wall boundary element at the left or right wall end, on both
-    /// faces. SC-41 is drawn as a cranked free-form bar, SC-37 as a hooked shape-driven
-    /// bar, anything else as a straight vertical bar.
-    /// </summary>
-    private IReadOnlyList<ElementId> PlaceWallBeVertical(
-        RebarDefinition bar, RebarBarType bType, Autodesk.Revit.DB.Wall wallHost,
-        Ctx ctx, Dictionary<string, RebarShape> shapes, double cv,
-        XYZ axisDir, XYZ thickDir, double axisLen, double thickness,
-        XYZ p0Axis, bool isLeftEnd)
-    {
-        double beLenFt = bar.WallBeLengthMm > 0
-            ? bar.WallBeLengthMm * MM2FT
-            : Math.Min(axisLen * 0.3, Math.Max(2.0 * thickness, 1.97));
-        // Offset of the bar centre from the cover face (link diameter + 5 mm).
-        double linkOffsetFt = ((bar.LinkDiaMm > 0 ? bar.LinkDiaMm : Math.Min((int)bar.Diameter * 0.625, 10.0)) + 5.0) * MM2FT;
-        int total = Math.Max(4, bar.Count);
-        int perFace = Math.Max(2, total / 2);
-        double endCover = cv;
-        double spanFt = Math.Max(0.1, beLenFt - 2.0 * (cv + linkOffsetFt));
-        double stepFt = perFace > 1 ? spanFt / (perFace - 1) : 0.0;
-        double startInset = endCover + linkOffsetFt;
-        double uFirst = isLeftEnd ? startInset : axisLen - startInset - spanFt;
-
-        double zBot = ctx.Min.Z + cv;
-        double legFt = (bar.A > 0 ? bar.A : 3450.0) * MM2FT;
-        double zTop = zBot + legFt;
-        if (bar.WallVBottomMm.HasValue && bar.WallVTopMm.HasValue)
-        {
-            zBot = bar.WallVBottomMm.Value * MM2FT;
-            zTop = bar.WallVTopMm.Value * MM2FT;
-        }
-        try
-        {
-            var hostBb = wallHost.get_BoundingBox(null);
-            if (hostBb != null)
-            {
-                double capZ = hostBb.Max.Z + 0.5;
-                if (zTop > capZ) zTop = capZ;
-            }
-        }
-        catch { }
-
-        string shapeCode = bar.ShapeCode ?? "41";
-        shapes.TryGetValue(shapeCode, out var shape);
-        var placed = new List<ElementId>();
-
-        for (int face = 0; face < 2; face++)
-        {
-            bool isFace1 = face == 0;
-            double tHalf = thickness / 2.0 - cv;
-            double crossY = isFace1 ? -(tHalf - linkOffsetFt) : tHalf - linkOffsetFt;
-            bool laidOut = false;
-
-            for (int j = 0; j < perFace; j++)
-            {
-                if (laidOut) break;
-
-                double u = uFirst + j * stepFt;
-                XYZ basePt = p0Axis + axisDir * u + thickDir * crossY;
-                XYZ bottom = new XYZ(basePt.X, basePt.Y, zBot);
-                XYZ top = new XYZ(basePt.X, basePt.Y, zTop);
-                Rebar? rebar = null;
-
-                if (shapeCode == "41")
+                catch { /* log path may be unavailable; never block placement */ }
+                try
                 {
+                    var barIds = Dispatch(bar, host, ctx, shapes);
+                    created.AddRange(barIds);
+                    // Stamp Mark parameters on the just-placed Rebar(s)
+                    // so the BBS generator can read them downstream.
+                    StampMarkParameters(barIds, bar, output.MemberMark, host, output.LiftIndex);
+                    Logger.Info($"Bar {bar.BarMark} ({bar.ShapeCode}): placed {barIds.Count}");
                     try
                     {
-                        XYZ inward = -Math.Sign(crossY) * thickDir;
-                        double straightFt = (bar.A > 0 ? bar.A : 3000.0) * MM2FT;
-                        double crankMm = bar.B > 0 ? bar.B : 184.0;
-                        double offsetMm = bar.D > 0 ? bar.D : 130.0;
-                        double tailFt = (bar.C > 0 ? bar.C : 400.0) * MM2FT;
-                        double riseFt = Math.Sqrt(Math.Max(0.0, crankMm * crankMm - offsetMm * offsetMm)) * MM2FT;
-                        double offsetFt = offsetMm * MM2FT;
-
-                        XYZ p0 = bottom;
-                        XYZ p1 = p0 + XYZ.BasisZ * straightFt;
-                        XYZ p2 = p1 + XYZ.BasisZ * riseFt + inward * offsetFt;
-                        XYZ p3 = p2 + XYZ.BasisZ * tailFt;
-                        XYZ normal = inward.CrossProduct(XYZ.BasisZ);
-                        normal = normal.GetLength() < 0.001 ? XYZ.BasisY : normal.Normalize();
-
-                        var curves = new List<Curve>
-                        {
-                            Line.CreateBound(p0, p1),
-                            Line.CreateBound(p1, p2),
-                            Line.CreateBound(p2, p3)
-                        };
-                        rebar = MakeBarFreeForm(wallHost, bType, curves, normal, "41", shapes);
-                        if (rebar != null)
-                        {
-                            // Give an auto-named shape the SC-41 name.
-                            try
-                            {
-                                var usedShape = _doc.GetElement(rebar.GetShapeId()) as RebarShape;
-                                if (usedShape != null && usedShape.Name.StartsWith("Rebar Shape"))
-                                {
-                                    bool renamed = false;
-                                    try
-                                    {
-                                        usedShape.Name = "41";
-                                        renamed = true;
-                                    }
-                                    catch { }
-                                    if (!renamed)
-                                    {
-                                        for (int n = 1; n < 200; n++)
-                                        {
-                                            try
-                                            {
-                                                usedShape.Name = $"41-{n}";
-                                                break;
-                                            }
-                                            catch { }
-                                        }
-                                    }
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.Warn("SC-41 BE-V shape check (" + MarkOf(bar) + "): " + ex.Message);
-                            }
-                        }
+                        System.IO.File.AppendAllText(crashLog,
+                            $"[{System.DateTime.Now:HH:mm:ss.fff}]   OK ({barIds.Count} placed)\n");
                     }
-                    catch (Exception ex)
-                    {
-                        Logger.Warn("PlaceWallBeVertical SC-41 curve-based (" + MarkOf(bar) + "): " + ex.Message);
-                        rebar = null;
-                    }
+                    catch { }
                 }
-                else if (shape != null && shapeCode == "37")
+                catch (Exception ex)
                 {
+                    Logger.Warn($"Bar {bar.BarMark} ({bar.ShapeCode}) FAILED: {ex.GetType().Name}: {ex.Message}");
                     try
                     {
-                        XYZ inward = -Math.Sign(crossY) * thickDir;
-                        XYZ origin = top;
-                        XYZ down = -XYZ.BasisZ;
-                        rebar = Rebar.CreateFromRebarShape(_doc, shape, bType, wallHost, origin, down, inward);
-                        if (rebar != null)
-                        {
-                            double hookFt = (bar.B > 0 ? bar.B : 200.0) * MM2FT;
-                            double heightFt = zTop - zBot;
-                            rebar.GetShapeDrivenAccessor().ScaleToBox(origin, down * heightFt, inward * hookFt);
-                        }
+                        System.IO.File.AppendAllText(crashLog,
+                            $"[{System.DateTime.Now:HH:mm:ss.fff}]   FAILED: {ex.GetType().Name}: {ex.Message}\n");
                     }
-                    catch (Exception ex)
+                    catch { }
+                    
+                    if (ex is System.AccessViolationException or System.OverflowException or System.Runtime.InteropServices.SEHException)
+                        throw;
+                }
+                barIndex++;
+            }
+
+            // Skew-beam post-rotation: if the beam axis has an XY component,
+            // rotate the world-built bars onto it about the skew centre.
+            // Bars listed in ctx.NoRotate are left in place.
+            if (ctx.SkewAngle != 0.0 && ctx.SkewCenter != null && created.Count > 0)
+            {
+                try
+                {
+                    var rotateIds = created.Count == ctx.NoRotate.Count
+                        ? new List<ElementId>()
+                        : created.Where(id => !ctx.NoRotate.Contains(id)).ToList();
+                    if (rotateIds.Count > 0)
                     {
-                        Logger.Warn("PlaceWallBeVertical SC-37 (" + MarkOf(bar) + "): " + ex.Message);
-                        if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
-                        rebar = null;
+                        var rc  = ctx.SkewCenter;
+                        var pos = new XYZ(rc.X, rc.Y, rc.Z);
+                        var axisLine = Line.CreateBound(pos, pos + XYZ.BasisZ);
+                        ElementTransformUtils.RotateElements(
+                            _doc, rotateIds, axisLine, ctx.SkewAngle);
+                        Logger.Info($"  Skew-beam: rotated {rotateIds.Count} bars by {ctx.SkewAngle * 180.0 / System.Math.PI:F1}° onto beam axis "
+                            + $"({ctx.NoRotate.Count} world-built bars left in place).");
                     }
                 }
-
-                if (rebar == null)
+                catch (Exception ex)
                 {
-                    rebar = MakeBar(wallHost, bType, shape, new List<Curve> { Line.CreateBound(bottom, top) }, axisDir);
+                    Logger.Warn("Skew-beam rotation failed: " + ex.Message);
+                }
+            }
+
+            // Ramped-beam slope rotation: the world-built bars are rotated
+            // about the slope centre onto the sloped axis. Same exclusion
+            // logic as the skew branch above. Flat runs carry SlopeAngle = 0
+            // and skip this entirely.
+            if (ctx.SlopeAngle != 0.0 && ctx.SlopeCenter != null
+                && ctx.SlopeAxis != null && created.Count > 0)
+            {
+                try
+                {
+                    var rotateIds = created.Count == ctx.NoRotate.Count
+                        ? new List<ElementId>()
+                        : created.Where(id => !ctx.NoRotate.Contains(id)).ToList();
+                    if (rotateIds.Count > 0)
+                    {
+                        var rc  = ctx.SlopeCenter;
+                        var pos = new XYZ(rc.X, rc.Y, rc.Z);
+                        var axisLine = Line.CreateBound(pos, pos + ctx.SlopeAxis);
+                        ElementTransformUtils.RotateElements(
+                            _doc, rotateIds, axisLine, ctx.SlopeAngle);
+                        Logger.Info($"  Ramped-beam: tilted {rotateIds.Count} bars by {ctx.SlopeAngle * 180.0 / System.Math.PI:F1}° onto the sloped axis "
+                            + $"({ctx.NoRotate.Count} world-built bars left in place).");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn("Ramped-beam slope tilt failed: " + ex.Message);
+                }
+            }
+
+            try { System.IO.File.AppendAllText(crashLog,
+                $"[{System.DateTime.Now:HH:mm:ss.fff}] ALL BARS PROCESSED. {created.Count} succeeded.\n"); }
+            catch { }
+
+            return created;
+        }
+
+        /// <summary>
+        /// Stamp mark parameters on every just-placed Rebar so the BBS
+        /// generator can read them. If the element has been deleted or the
+        /// parameter is read-only, the stamp is skipped silently.
+        /// </summary>
+        private void StampMarkParameters(IReadOnlyList<ElementId> ids,
+            RenvaRix.Core.Models.RebarDefinition def, string memberMark, Element host, int liftIndex = -1)
+        {
+            if (ids == null || ids.Count == 0) return;
+            var hostId = host?.Id?.ToString() ?? "0";
+            var baseBarMark = def?.BarMark ?? "?";
+            // Stamp lift index if provided (e.g. SC-20 → SC-20-L2)
+            if (liftIndex >= 0) baseBarMark = $"{baseBarMark}-L{liftIndex + 1}";
+            var barMark = baseBarMark;
+            if (!_elementIdentityCache.TryGetValue(hostId, out var identityBase))
+            {
+                try
+                {
+                    identityBase = RenvaRix.Revit.Commands.GenerateBBSCommand.BuildElementPartitionIdentity(
+                        _doc, host.Id);
+                }
+                catch
+                {
+                    identityBase = null;
+                }
+                if (string.IsNullOrWhiteSpace(identityBase))
+                    identityBase = barMark;
+                _elementIdentityCache[hostId] = identityBase!;
+            }
+            // Per-lift partition identity — each lift's rebars get a distinct
+            // element identity.
+            var elementIdentity = liftIndex >= 0 ? $"{identityBase}-L{liftIndex + 1}" : identityBase;
+
+            // Grouping key: shape code plus role.
+            var shapeTypeMark = def != null && !string.IsNullOrEmpty(def.ShapeCode)
+                ? $"SC-{def.ShapeCode}"
+                : string.Empty;
+            var roleTypeMark = def?.Note ?? string.Empty;
+            var typeMark = shapeTypeMark.Length == 0
+                ? (string.IsNullOrEmpty(roleTypeMark) ? barMark : roleTypeMark)
+                : (roleTypeMark.Length == 0 ? shapeTypeMark : shapeTypeMark + " | " + roleTypeMark);
+            for (int i = 0; i < ids.Count; i++)
+            {
+                var el = _doc.GetElement(ids[i]);
+                if (el == null) continue;
+                if (_followAboveStamped.Contains(ids[i].ToString())) continue;
+                if (_perBarMarkStamped.Contains(ids[i].ToString())) continue;
+
+                string suffix = ids.Count > 1 ? $".{i+1}" : string.Empty;
+                var provisionalInstanceMark = hostId + "." + barMark + suffix;
+                if (!_usedInstanceMarks.Add(provisionalInstanceMark))
+                {
+                    var uniqueIter = 2;
+                    string uniqueMark;
+                    do
+                    {
+                        uniqueMark = $"{provisionalInstanceMark}_{uniqueIter++}";
+                    }
+                    while (!_usedInstanceMarks.Add(uniqueMark));
+                    provisionalInstanceMark = uniqueMark;
                 }
 
-                if (rebar != null)
+                // Element identity — per lift, unique per Revit element.
+                TrySetStringParam(el, (BuiltInParameter)(-1154614), elementIdentity);
+                TrySetStringParam(el, (BuiltInParameter)(-1017032), barMark);
+                TrySetStringParam(el, BuiltInParameter.ALL_MODEL_MARK, provisionalInstanceMark);
+                TrySetStringParam(el, BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, typeMark);
+            }
+        }
+
+        private static void TrySetStringParam(Element el, BuiltInParameter bip, string value)
+        {
+            try
+            {
+                var p = el.get_Parameter(bip);
+                if (p == null || p.IsReadOnly) return;
+                if (p.StorageType != StorageType.String) return;
+                p.Set(value ?? string.Empty);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn($"Param {bip} set failed on element {el?.Id}: {ex.Message}");
+            }
+        }
+
+        private IReadOnlyList<ElementId> Dispatch(RebarDefinition bar, Element host,
+            Ctx ctx, Dictionary<string, RebarShape> shapes)
+        {
+            Logger.Info($"Dispatch: Mark={bar.BarMark} SC={bar.ShapeCode} Zone={bar.Zone} Count={bar.Count} A={bar.A:F0} B={bar.B:F0} D={bar.D:F0}");
+            var bType = GetBarType(bar.Diameter, bar.Grade);
+            if (bType == null) { Logger.Warn($"Bar type {bar.Grade}{(int)bar.Diameter} could not be found OR created (RebarBarType.Create failed) — skipping {bar.BarMark}. Check the Revit journal for the underlying API error."); return Array.Empty<ElementId>(); }
+
+            double cv = 35.0 * MM2FT; // fixed 35 mm cover
+            string sc = bar.ShapeCode ?? "20";
+            string zone = bar.Zone ?? "";
+            string mark = bar.BarMark ?? "";
+
+            if (ctx.IsVertical || host is Wall)
+                return PlaceVertical(bar, bType, host, ctx, shapes, cv);
+            if (ctx.IsFlat)
+                return PlaceFlat(bar, bType, host, ctx, shapes, cv);
+
+            bool isBeamStirrup = (sc == "38" || sc == "85") &&
+                                 (zone.Contains("Middle-Bar Closure") || 
+                                  zone.Contains("Intermediate Stirrup Leg") ||
+                                  mark.StartsWith("SC38C") ||
+                                  mark.StartsWith("SC85") ||
+                                  mark.StartsWith("M-CLIP") ||
+                                  mark.StartsWith("LIc"));
+                                  
+            if (sc == "86" || zone == "Helix-SC86")
+                return PlaceHelix(bar, bType, host, ctx, shapes, cv);
+
+            if (isBeamStirrup)
+                return PlaceSC85Clip(bar, bType, host, ctx, shapes, cv);
+
+            bool isFoundationMat = zone.StartsWith("Foundation-Bottom-Mat") || zone.StartsWith("Foundation-Top-Mat") || zone.StartsWith("Pad-Bottom-Mat") || zone.StartsWith("Pad-Top-Mat");
+            if (zone.StartsWith("Strip-"))
+                return PlaceStripFooting(bar, bType, host, ctx, shapes, cv);
+            if (zone.StartsWith("Foundation-Bottom-D1-") || zone.StartsWith("Foundation-Bottom-D2-") || zone.StartsWith("Foundation-Top-D1-") || zone.StartsWith("Foundation-Top-D2-"))
+                return PlaceFoundationRange5(bar, bType, host, ctx, shapes, cv);
+            if (zone.StartsWith("Foundation-Bottom-Mat-Diagonal") || zone.StartsWith("Foundation-Top-Mat-Diagonal"))
+                return PlaceFoundationMatDiagonal(bar, bType, host, ctx, shapes, cv);
+            if (zone.StartsWith("PileCap-Perimeter-3Pile-"))
+                return PlacePileCap3PilePerimeter(bar, bType, host, ctx, shapes, cv);
+            if (isFoundationMat)
+                return PlaceFoundationMat(bar, bType, host, ctx, shapes, cv);
+
+            bool isStarter = !string.IsNullOrEmpty(mark) && mark.EndsWith("S") && sc == "37";
+            if (isStarter)
+                return PlaceColumnStarter(bar, bType, host, ctx, shapes, cv);
+
+            bool isPileMarkOff = sc == "60" && zone.StartsWith("PileCap-Perimeter");
+            if (isPileMarkOff)
+                return PlacePileCapPerimeter(bar, bType, host, ctx, shapes, cv);
+
+            bool isClosuresClip = sc == "38" && zone.Contains("Stirrup Closing Clip");
+            if (isClosuresClip) 
+                return PlaceClosingClip38(bar, bType, host, ctx, shapes, cv);
+
+            bool isBeamClose38 = sc == "38" && zone.Contains("Stirrups");
+            bool isStirrupClose = (sc == "60" || sc == "99-60" || sc == "41");
+            
+            if (isStirrupClose || isBeamClose38)
+                return PlaceStirrup(bar, bType, host, ctx, shapes, cv);
+
+            // SC-72 U-bars.
+            if (sc == "72")
+                return PlaceUBar(bar, bType, host, ctx, shapes, cv);
+
+            // Closing pins are tagged "Closing Pin" in the zone.
+            if (zone.Contains("Closing Pin"))
+                return PlaceClosingPin(bar, bType, host, ctx, shapes, cv);
+
+            return PlaceLongBar(bar, bType, host, ctx, shapes, cv);
+        }
+
+        // ─────────────────────────────────────────────────────────────────────
+        private IReadOnlyList<ElementId> PlaceStirrup(RebarDefinition bar, RebarBarType bType,
+            Element host, Ctx ctx, Dictionary<string, RebarShape> shapes, double cv)
+        {
+            double iw = ctx.IW(cv);
+
+            // bar.B is the engine's stirrup-cage height when emitted;
+            // otherwise ID(cv) gives the inner depth.
+            double slabAbove = bar.C > 0 ? bar.C * MM2FT : 0;
+            double slabBelow = bar.D > 0 ? bar.D * MM2FT : 0;
+            double id = bar.B > 0 ? bar.B * MM2FT : ctx.ID(cv);
+
+            bool integralSlab = slabAbove > 0 || slabBelow > 0;
+
+            double originZ = ctx.Min.Z + cv - slabBelow;
+            var p0 = new XYZ(ctx.Min.X + cv, ctx.Min.Y + cv, originZ);
+
+            if (integralSlab)
+                Logger.Info($"PlaceStirrup: {bar.BarMark} integral-slab cage — " +
+                            $"slabAbove={bar.C:F0}mm, slabBelow={bar.D:F0}mm, " +
+                            $"cage h={id*304.8:F0}mm (vs beam stem {ctx.ID(cv)*304.8:F0}mm). " +
+                            $"Origin Z dropped by slabBelow.");
+
+            XYZ uAxis, vBot, vRight, vTop, vLeft;
+            if (ctx.SpansX)
+            {
+                var p1 = p0;
+                var p2 = new XYZ(p0.X, p0.Y + iw, p0.Z);
+                var p3 = new XYZ(p0.X, p0.Y + iw, p0.Z + id);
+                var p4 = new XYZ(p0.X, p0.Y,      p0.Z + id);
+                // Profile plane = YZ (perpendicular to X-spanning beam).
+                uAxis = XYZ.BasisX; vBot = p1; vRight = p2; vTop = p3; vLeft = p4;
+            }
+            else
+            {
+                var p1 = p0;
+                var p2 = new XYZ(p0.X + iw, p0.Y,      p0.Z);
+                var p3 = new XYZ(p0.X + iw, p0.Y,      p0.Z + id);
+                var p4 = new XYZ(p0.X,      p0.Y,      p0.Z + id);
+                // Profile plane = XZ (perpendicular to Y-spanning beam).
+                uAxis = XYZ.BasisY; vBot = p1; vRight = p2; vTop = p3; vLeft = p4;
+            }
+
+            if ((vRight - vBot).GetLength() < MIN_L || (vTop - vRight).GetLength() < MIN_L)
+            {
+                Logger.Warn("Stirrup too small for cover on " + bar.BarMark);
+                return Array.Empty<ElementId>();
+            }
+
+            string code = bar.ShapeCode ?? "60";
+            shapes.TryGetValue(code, out var shape);
+            if (shape == null) shapes.TryGetValue("60", out shape);
+            if (shape == null) shapes.TryGetValue("38", out shape);
+            Logger.Info("Stirrup [" + code + "] → shape:" + (shape?.Name ?? "null"));
+
+            Rebar rebar = null;
+            if (shape != null)
+            {
+                try
                 {
-                    Tag(rebar, bar);
-                    placed.Add(rebar.Id);
-                    if (j == 0 && perFace > 1 && stepFt > MIN_L)
+                    XYZ normal = ctx.SpansX ? XYZ.BasisY : XYZ.BasisX;
+                    XYZ hand = XYZ.BasisZ;
+                    rebar = Rebar.CreateFromRebarShape(_doc, shape, bType, host, vBot,
+                        normal, hand);
+
+                    // Stage 1: shape-driven + ScaleToBox. If ScaleToBox fails
+                    // the orphaned bar is deleted and Stage 2 takes over.
+                    if (rebar != null)
                     {
                         try
                         {
-                            var accessor = rebar.GetShapeDrivenAccessor();
-                            bool flip = accessor.Normal.DotProduct(axisDir) >= 0;
-                            accessor.SetLayoutAsNumberWithSpacing(perFace, stepFt, flip, true, true);
-                            laidOut = true;
+                            rebar.GetShapeDrivenAccessor().ScaleToBox(vBot, normal * iw, hand * id);
+                            Logger.Info("Stirrup SC-" + code + " placed (Stage 1: shape-driven + ScaleToBox)");
                         }
-                        catch (Exception ex)
+                        catch (Exception scaleEx)
                         {
-                            Logger.Warn("PlaceWallBeVertical set layout failed (" + MarkOf(bar) + "): " + ex.Message);
+                            Logger.Warn($"Stirrup SC-{code} ScaleToBox failed: {scaleEx.Message} " +
+                                        $"— deleting orphaned bar {rebar.Id} and falling back to MakeLink.");
+                            try { _doc.Delete(rebar.Id); } catch { }
+                            rebar = null;
                         }
                     }
                 }
+                catch (Exception ex)
+                {
+                    Logger.Warn("Stirrup CreateFromRebarShape(" + code + ") failed: " + ex.Message);
+                    if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
+                    rebar = null;
+                }
             }
+
+            // STAGE 2 FALLBACK — a closed rectangular tie built from curves.
+            if (rebar == null)
+            {
+                var legacyCurves = Closed4(vBot, vRight, vTop, vLeft);
+
+                rebar = MakeLink(host, bType, shape, legacyCurves, uAxis, code);
+                if (rebar != null)
+                    Logger.Warn("Stirrup SC-" + code + " placed (Stage 2: MakeLink fallback — may schedule as SC-52)");
+            }
+
+            if (rebar == null) return Array.Empty<ElementId>();
+            DistSpan(rebar, bar, ctx, cv, false);
+            Tag(rebar, bar);
+            return new[] { rebar.Id };
         }
 
-        Logger.Info($"PlaceWallBeVertical: {MarkOf(bar)} placed {placed.Count} at {(isLeftEnd ? "LEFT" : "RIGHT")} end (set per face where possible)");
-        return placed;
+        private IReadOnlyList<ElementId> PlaceUBar(RebarDefinition bar, RebarBarType bType,
+            Element host, Ctx ctx, Dictionary<string, RebarShape> shapes, double cv)
+        {
+            // SC-72 U-bar: two vertical limbs joined by a horizontal mouth.
+            //   B = limb length when emitted (otherwise ID(cv))
+            //   D = drop of the origin below the cover line
+            //   A = narrower mouth width for intermediate closures
+            double iw = ctx.IW(cv);
+
+            // Intermediate closures use the engine's narrower mouth (A),
+            // centred in the inner width; end closures use the full inner width.
+            var zoneS = bar.Zone ?? string.Empty;
+            bool isIntermediateClosure = zoneS.Contains("Intermediate Stirrup Leg");
+
+            double hookAnchor = bar.D > 0 ? bar.D * MM2FT : 0;
+            double limbLength = bar.B > 0 && (isIntermediateClosure || bar.D > 0)
+                ? bar.B * MM2FT
+                : ctx.ID(cv);
+
+            bool middleHookCase = zoneS.Contains("Intermediate Stirrup Leg");
+            double mouthWidth = middleHookCase && bar.A > 0 ? bar.A * MM2FT : iw;
+            double mouthOffset = middleHookCase
+                ? (iw - mouthWidth) * 0.5
+                : 0.0;
+
+            var origin = new XYZ(
+                ctx.Min.X + cv,
+                ctx.Min.Y + cv,
+                ctx.Min.Z + cv - hookAnchor);
+
+            XYZ pEnd, pHook, pMouth, pFar, uAxis;
+            if (ctx.SpansX)
+            {
+                double x0 = origin.Y + mouthOffset;
+                pEnd   = new XYZ(origin.X, x0, origin.Z + limbLength);
+                pHook  = new XYZ(origin.X, x0, origin.Z);
+                pMouth = new XYZ(origin.X, x0 + mouthWidth , origin.Z);
+                pFar   = new XYZ(origin.X, x0 + mouthWidth , origin.Z + limbLength);
+                uAxis = XYZ.BasisX;
+            }
+            else
+            {
+                double x0 = origin.X + mouthOffset;
+                pEnd   = new XYZ(x0,      origin.Y, origin.Z + limbLength);
+                pHook  = new XYZ(x0,      origin.Y, origin.Z);
+                pMouth = new XYZ(x0 + mouthWidth, origin.Y, origin.Z);
+                pFar   = new XYZ(x0 + mouthWidth, origin.Y, origin.Z + limbLength);
+                uAxis = XYZ.BasisY;
+            }
+
+            shapes.TryGetValue("72", out var shape);
+            Logger.Info("U-Bar [72] → shape:" + (shape?.Name ?? "null") + (middleHookCase ? $" (intermediate, mouth={mouthWidth*304.8:F0}mm)" : ""));
+
+            Rebar rebar = null;
+            if (shape != null)
+            {
+                try
+                {
+                    XYZ sense = ctx.SpansX ? XYZ.BasisY : XYZ.BasisX;
+                    XYZ hand  = XYZ.BasisZ;
+                    rebar = Rebar.CreateFromRebarShape(_doc, shape, bType, host,
+                        pHook, sense, hand);
+                    if (rebar != null)
+                    {
+                        rebar.GetShapeDrivenAccessor().ScaleToBox(
+                            pHook, sense * mouthWidth, hand * limbLength);
+                        Logger.Info("U-Bar SC-72 placed (Stage 1: shape-driven + ScaleToBox)");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warn("U-Bar CreateFromRebarShape(72) failed: " + ex.Message);
+                    if (rebar != null) { try { _doc.Delete(rebar.Id); } catch { } }
+                    rebar = null;
+                }
+            }
+
+            if (rebar == null)
+            {
+                var curves = new List<Autodesk.Revit.DB.Curve>
+                {
+                    Autodesk.Revit.DB.Line.CreateBound(pEnd,   pHook),
+                    Autodesk.Revit.DB.Line.CreateBound(pHook,  pMouth),
+                    Autodesk.Revit.DB.Line.CreateBound(pMouth, pFar),
+                };
+                rebar = MakeLink(host, bType, shape, curves, uAxis, "72");
+                if (rebar != null) Logger.Warn("U-Bar SC-72 placed (Stage 2: MakeLink fallback)");
+            }
+
+            if (rebar == null) return Array.Empty<ElementId>();
+            DistSpan(rebar, bar, ctx, cv, false);
+            Tag(rebar, bar);
+            return new[] { rebar.Id };
+        }
     }
 }
