@@ -13,7 +13,7 @@ namespace RenvaRix.Revit.Creation
     /// </summary>
     public partial class RebarCreator
     {
-#if false // same ParseInvariantPair/ParsePoly as 006 RenvaRix.Software/.../Creation/RebarCreator.cs, which is built
+#if false // same ParseInvariantPair/ParsePoly as RebarCreator.FoundationRangeAndDiagonalMat.cs, which is built
         private static void ParseInvariantPair(string note, string key, out double a, out double b)
         {
             a = 0;

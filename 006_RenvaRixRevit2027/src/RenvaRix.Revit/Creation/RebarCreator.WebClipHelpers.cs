@@ -9,8 +9,8 @@ namespace RenvaRix.Revit.Creation
     {
         // ---------------------------------------------------------------
         // WEB-CLIP HELPERS called by PlaceWallWebClips: they copy the clip
-        // state into the structs that BuildWcU85 / PosClear (Revit2027
-        // RebarCreator.2.cs) and FlushWebClipRun (C_/RebarCreator.WebClips.cs)
+        // state into the structs that BuildWcU85 / PosClear
+        // (RebarCreator.ColumnStartersAndClipGeometry.cs) and FlushWebClipRun (RebarCreator.WebClips.cs)
         // take by ref, call them, and copy back what those change.
         // ---------------------------------------------------------------
 
