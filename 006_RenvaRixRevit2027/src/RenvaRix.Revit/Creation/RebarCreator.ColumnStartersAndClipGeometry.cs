@@ -541,7 +541,7 @@ public partial class RebarCreator
     double WallTopZ(double alongFt, ref ClipCtx c, ref ClipSlopeSpan spn)
     {
         double tv0=c.bar.WallTopV0Mm!.Value, tv1=c.bar.WallTopV1Mm!.Value;
-        double tu0=c.bar.WallTopU0Mm??0, tu1=c.bar.WallTopU1Mm??spn.LmmPri;
+        double tu0=c.bar.WallTopU0Mm??0, tu1=c.bar.WallTopU1Mm??spn.LengthMm;
         double alongMm=alongFt/MM2FT;
         double f = Math.Abs(tu1-tu0)>1e-6 ? (alongMm-tu0)/(tu1-tu0) : 0;
         if(f<0)f=0; if(f>1)f=1;
@@ -551,7 +551,7 @@ public partial class RebarCreator
     double WallSoffitZ(double alongFt, ref ClipCtx c, ref ClipSlopeSpan spn)
     {
         double sv0=c.bar.WallSoffitV0Mm!.Value, sv1=c.bar.WallSoffitV1Mm!.Value;
-        double su0=c.bar.WallSoffitU0Mm??0, su1=c.bar.WallSoffitU1Mm??spn.LmmPri;
+        double su0=c.bar.WallSoffitU0Mm??0, su1=c.bar.WallSoffitU1Mm??spn.LengthMm;
         double alongMm=alongFt/MM2FT;
         double f = Math.Abs(su1-su0)>1e-6 ? (alongMm-su0)/(su1-su0) : 0;
         if(f<0)f=0; if(f>1)f=1;
@@ -561,7 +561,7 @@ public partial class RebarCreator
     bool PosClear(double alongFtP, double zLacP, ref ClipCtx c, ref ClipSlopeSpan spn)
     {
         double aMm=alongFtP/MM2FT, vMm=zLacP/MM2FT;
-        if(aMm<spn.uSpri-1.0||aMm>spn.uEpri+1.0||vMm<spn.vBpri-1.0||vMm>spn.vTpri+1.0) return false;
+        if(aMm<spn.UStartMm-1.0||aMm>spn.UEndMm+1.0||vMm<spn.VBottomMm-1.0||vMm>spn.VTopMm+1.0) return false;
         if(c.priSoffit && zLacP < WallSoffitZ(alongFtP,ref c,ref spn)+c.cv) return false;
         if(c.priTop && zLacP > WallTopZ(alongFtP,ref c,ref spn)-c.cv) return false;
         return true;

@@ -31,11 +31,11 @@ namespace RenvaRix.Revit.Creation
             ClipCtx c = ClipCtx.Of(st);
             var spn = new ClipSlopeSpan
             {
-                LmmPri = env.LengthMm,
-                uSpri = env.UStartMm,
-                uEpri = env.UEndMm,
-                vBpri = env.VBottomMm,
-                vTpri = env.VTopMm,
+                LengthMm = env.LengthMm,
+                UStartMm = env.UStartMm,
+                UEndMm = env.UEndMm,
+                VBottomMm = env.VBottomMm,
+                VTopMm = env.VTopMm,
             };
             return PosClear(alongFt, midZ, ref c, ref spn);
         }
@@ -43,27 +43,27 @@ namespace RenvaRix.Revit.Creation
         // Places the pending run of clip columns as one set and resets the run.
         private void FlushWebClipRun(WebClipState st, RakedEnvelope env, ClipRun run)
         {
-            var clip = new an
+            var clip = new WebClipRunContext
             {
                 st = st,
-                Lmm_clip = env.LengthMm,
+                WallLengthMm = env.LengthMm,
                 axisDir = st.AxisDir,
                 bar = st.Bar,
                 pitchHFt = st.PitchHFt,
                 placed = st.Placed,
                 webStartFt = st.WebStartFt,
             };
-            var counts = new ap { keptPri = env.Kept, setsPri = env.Sets };
-            var pending = new aq { runStart = run.RunStart, runEnd = run.RunEnd, zOriginP = run.ZOriginFt };
+            var counts = new ClipCounts { Kept = env.Kept, Sets = env.Sets };
+            var pending = new PendingClipRun { runStart = run.RunStart, runEnd = run.RunEnd, zOriginFt = run.ZOriginFt };
             FlushWebClipRun(ref clip, ref counts, ref pending);
-            env.Kept = counts.keptPri;
-            env.Sets = counts.setsPri;
+            env.Kept = counts.Kept;
+            env.Sets = counts.Sets;
             run.RunStart = pending.runStart;
             run.RunEnd = pending.runEnd;
         }
 
         // The clip FlushWebClipRun places at each station of a run.
-        private Rebar ed(double alongFt, double zOrigin, ref an clip)
+        private Rebar PlaceRunClip(double alongFt, double zOrigin, ref WebClipRunContext clip)
         {
             return CreateWebClip(alongFt, zOrigin, clip.st);
         }
@@ -113,11 +113,11 @@ namespace RenvaRix.Revit.Creation
         // The raked envelope PosClear tests against (mm): wall length, u range, v range.
         private struct ClipSlopeSpan
         {
-            public double LmmPri;
-            public double uSpri;
-            public double uEpri;
-            public double vBpri;
-            public double vTpri;
+            public double LengthMm;
+            public double UStartMm;
+            public double UEndMm;
+            public double VBottomMm;
+            public double VTopMm;
         }
 
         // The clip BuildWcU85 is dimensioning.
@@ -127,10 +127,10 @@ namespace RenvaRix.Revit.Creation
         }
 
         // What FlushWebClipRun and WallSoffitFtAt read about the clips being placed.
-        private struct an
+        private struct WebClipRunContext
         {
             public WebClipState st;
-            public double Lmm_clip;
+            public double WallLengthMm;
             public XYZ axisDir;
             public RebarDefinition bar;
             public double pitchHFt;
@@ -139,22 +139,22 @@ namespace RenvaRix.Revit.Creation
         }
 
         // Clips kept and sets made so far.
-        private struct ap
+        private struct ClipCounts
         {
-            public int keptPri;
-            public int setsPri;
+            public int Kept;
+            public int Sets;
         }
 
         // The pending run: first and last column, row origin.
-        private struct aq
+        private struct PendingClipRun
         {
             public int runStart;
             public int runEnd;
-            public double zOriginP;
+            public double zOriginFt;
         }
 
         // What CreateCornerStarter reads: the wall frame, the bar and its legs.
-        private struct at
+        private struct CornerStarterFrame
         {
             public XYZ p0Axis;
             public XYZ axisDir;
@@ -169,9 +169,9 @@ namespace RenvaRix.Revit.Creation
         }
 
         // The wall axis AlongAxisFt measures along: start point and direction.
-        private struct av
+        private struct WallAxisFrame
         {
-            public XYZ ws;
+            public XYZ start;
             public XYZ axis;
         }
     }

@@ -11,20 +11,20 @@ namespace RenvaRix.Revit.Creation
     {
         /// <summary>Place the web clips of one contiguous run as a single set starting at the run's
         ///  first along-station (one bar per station if the set layout fails), then reset the run.</summary>
-        private void FlushWebClipRun(ref RebarCreator.an clip, ref RebarCreator.ap counts, ref RebarCreator.aq run)
+        private void FlushWebClipRun(ref RebarCreator.WebClipRunContext clip, ref RebarCreator.ClipCounts counts, ref RebarCreator.PendingClipRun run)
         {
             if (run.runStart < 0)
                 return;
 
             int runCount = run.runEnd - run.runStart + 1;
             double webPosAlongFt = clip.webStartFt + (double)run.runStart * clip.pitchHFt;
-            Rebar rebar = ed(webPosAlongFt, run.zOriginP, ref clip);
+            Rebar rebar = PlaceRunClip(webPosAlongFt, run.zOriginFt, ref clip);
             if (rebar != null)
             {
                 Tag(rebar, clip.bar);
                 clip.placed.Add(rebar.Id);
-                counts.setsPri++;
-                counts.keptPri++;
+                counts.Sets++;
+                counts.Kept++;
                 if (runCount > 1 && clip.pitchHFt > MIN_L)
                 {
                     bool layoutOk = true;
@@ -33,7 +33,7 @@ namespace RenvaRix.Revit.Creation
                         RebarShapeDrivenAccessor rebarShapeDrivenAccessor = rebar.GetShapeDrivenAccessor();
                         bool leaderOutward = rebarShapeDrivenAccessor.Normal.DotProduct(clip.axisDir) >= 0.0;
                         rebarShapeDrivenAccessor.SetLayoutAsNumberWithSpacing(runCount, clip.pitchHFt, leaderOutward, true, true);
-                        counts.keptPri += (runCount - 1);
+                        counts.Kept += (runCount - 1);
                     }
                     catch (Exception ex)
                     {
@@ -44,12 +44,12 @@ namespace RenvaRix.Revit.Creation
                     {
                         for (int i = run.runStart + 1; i <= run.runEnd; i++)
                         {
-                            Rebar rebar2 = ed(clip.webStartFt + (double)i * clip.pitchHFt, run.zOriginP, ref clip);
+                            Rebar rebar2 = PlaceRunClip(clip.webStartFt + (double)i * clip.pitchHFt, run.zOriginFt, ref clip);
                             if (rebar2 != null)
                             {
                                 Tag(rebar2, clip.bar);
                                 clip.placed.Add(rebar2.Id);
-                                counts.keptPri++;
+                                counts.Kept++;
                             }
                         }
                     }
@@ -61,10 +61,10 @@ namespace RenvaRix.Revit.Creation
 
         /// <summary>Raked wall soffit level at the given along-station, interpolated between the
         ///  start and end soffit values, FEET.</summary>
-        private double WallSoffitFtAt(double alongFt, ref RebarCreator.an clip)
+        private double WallSoffitFtAt(double alongFt, ref RebarCreator.WebClipRunContext clip)
         {
             double alongMm = alongFt / MM2FT;
-            double t = ((clip.Lmm_clip > 1E-06) ? (alongMm / clip.Lmm_clip) : 0.0);
+            double t = ((clip.WallLengthMm > 1E-06) ? (alongMm / clip.WallLengthMm) : 0.0);
             if (t < 0.0)
                 t = 0.0;
             if (t > 1.0)
@@ -77,7 +77,7 @@ namespace RenvaRix.Revit.Creation
 
         /// <summary>One vertical corner starter (shape 37) at base-corner point
         ///  p0Axis + axisDir*alongFt + thickDir*signedOff, foot in outwardDir.</summary>
-        private Rebar CreateCornerStarter(double alongFt, double signedOff, XYZ outwardDir, ref RebarCreator.at starter)
+        private Rebar CreateCornerStarter(double alongFt, double signedOff, XYZ outwardDir, ref RebarCreator.CornerStarterFrame starter)
         {
             XYZ p = starter.p0Axis + starter.axisDir * alongFt + starter.thickDir * signedOff;
             XYZ point = new XYZ(p.X, p.Y, starter.baseZ);
@@ -109,9 +109,9 @@ namespace RenvaRix.Revit.Creation
         }
 
         /// <summary>Distance of a point along the wall axis, measured from the wall start.</summary>
-        private static double AlongAxisFt(XYZ p, ref RebarCreator.av axisFrame)
+        private static double AlongAxisFt(XYZ p, ref RebarCreator.WallAxisFrame axisFrame)
         {
-            return (p - axisFrame.ws).DotProduct(axisFrame.axis);
+            return (p - axisFrame.start).DotProduct(axisFrame.axis);
         }
     }
 }
