@@ -228,8 +228,8 @@ namespace RenvaRix.Revit.Commands
                         bi.AboveJointWyMm        = above.BaseCentreYMm;
                         {
                             var obb = cEl.get_BoundingBox(null);
-                            double obw = obb != null ? (obb.Max.X - obb.Min.X) * 304.8 : 0.0;
-                            double obd = obb != null ? (obb.Max.Y - obb.Min.Y) * 304.8 : 0.0;
+                            double obw = obb != null ? (obb.Max.X - obb.Min.X) * Core.Constants.FeetToMm : 0.0;
+                            double obd = obb != null ? (obb.Max.Y - obb.Min.Y) * Core.Constants.FeetToMm : 0.0;
                             bool isCirc = above.DiameterMm > 0;
                             double ecc = Math.Sqrt(
                                 above.EccentricXMm * above.EccentricXMm

@@ -489,7 +489,7 @@ namespace RenvaRix.Revit.Creation
             double result = double.NaN;
             try
             {
-                double barSearchHi = soffitZft + 0.8202099737532809; // 0.82 m
+                double barSearchHi = soffitZft + 250.0 * MM2FT;
 
                 var rebarCollector = new FilteredElementCollector(_doc)
                     .OfClass(typeof(Rebar))

@@ -140,7 +140,7 @@ namespace RenvaRix.Revit.Creation
 
             double len = bar.A > 0
                 ? bar.A * MM2FT
-                : Math.Max(0.5, vband - covBotFt - cv - 0.06561679790026247);
+                : Math.Max(0.5, vband - covBotFt - cv - 20.0 * MM2FT);
 
             // Within a known V-band, shorten the legs so they stay inside both covers.
             if (bar.WallVBottomMm.HasValue && bar.WallVTopMm.HasValue)
@@ -171,7 +171,7 @@ namespace RenvaRix.Revit.Creation
             if (code == "55")
             {
                 // Lapped bar: body at zC, drops to the bottom layer at both ends, with 250 mm laps.
-                double lap = 0.8202099737532809;
+                double lap = 250.0 * MM2FT;
                 double hostBarDia = bar.HostBarDiaMm > 0 ? bar.HostBarDiaMm * MM2FT : 0.0;
                 double zLow = vBot + covBotFt + dia / 2.0 + hostBarDia;
                 XYZ bb = bod0;

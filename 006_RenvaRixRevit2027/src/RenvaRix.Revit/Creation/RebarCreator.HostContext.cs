@@ -149,7 +149,7 @@ namespace RenvaRix.Revit.Creation
                 if (symDepth <= 1e-6)
                     return false;
                 // Tolerance of 2 mm.
-                if (Dz <= symDepth + 0.006561679790026247)
+                if (Dz <= symDepth + 2.0 * MM2FT)
                     return false;
 
                 double oldSoffitMm = Min.Z * 304.8;
@@ -184,7 +184,7 @@ namespace RenvaRix.Revit.Creation
                 if (run < 1e-6)
                     return;
                 // Less than 2 mm of rise counts as flat.
-                if (rise < 0.006561679790026247)
+                if (rise < 2.0 * MM2FT)
                 {
                     FlatBeamTrueDepth(host);
                     return;
@@ -599,7 +599,7 @@ namespace RenvaRix.Revit.Creation
                     width = quarterTurned ? symD : symW;
                     depth = quarterTurned ? symW : symD;
                     // Tolerance of 25 mm.
-                    double tol = 0.08202099737532809;
+                    double tol = 25.0 * MM2FT;
                     double fitX = width * cos + depth * sin;
                     double fitY = width * sin + depth * cos;
                     if (Math.Abs(fitX - Dx) > tol || Math.Abs(fitY - Dy) > tol)

@@ -47,7 +47,7 @@ public partial class RebarCreator
         upFt += dropFt;
 
         // Clamp the foot so it stays inside the foundation below the wall.
-        double seriesBottomFt = Math.Max(cv, 0.13123359580052493);          // 40 mm
+        double seriesBottomFt = Math.Max(cv, 40.0 * MM2FT);
         double footPlaneY = thickness / 2.0 - cv - sideFt;
         XYZ wallCenterOnAxis = p0Axis + axisDir * (unionLeftAlong + 0.5 * bottomFt);
         double maxFootFt = Math.Min(MaxStarterFootFt(fdnHost, wallCenterOnAxis, thickDir, footPlaneY, seriesBottomFt),
@@ -145,7 +145,6 @@ public partial class RebarCreator
     // A found step top below the reference wins, capped at 1500 mm; else the depth less both covers.
     private double WallStarterFootDropFt(Element fdnHost, double baseRefZftAbs, bool perSegment, double segSoffitZftAbs = double.NaN)
     {
-        double MM2FT = 1.0 / 304.8;
         if (fdnHost == null) return 200 * MM2FT;
         BoundingBoxXYZ? bb;
         try
@@ -324,7 +323,7 @@ public partial class RebarCreator
                     if (cs == null || cs.Count == 0) continue;
                     double topZ = double.MinValue;
                     foreach (var c2 in cs) { double a1 = Math.Max(c2.GetEndPoint(0).Z, c2.GetEndPoint(1).Z); if (a1 > topZ) topZ = a1; }
-                    bool isBottomBar = topZ < z0 + 0.16404199475065617;              // 50 mm
+                    bool isBottomBar = topZ < z0 + 50.0 * MM2FT;
                     XYZ? chosen = null; double zDist = double.MaxValue;
                     XYZ? end = null; double endDist = double.MaxValue;
                     foreach (Curve c2 in cs)
@@ -336,7 +335,7 @@ public partial class RebarCreator
                         }
                         try
                         {
-                            double z1AtThisCurve = z0 - 1.6404199475065617;            // 500 mm
+                            double z1AtThisCurve = z0 - 500.0 * MM2FT;
                             for (double u = 0.0; u <= 1.0001; u += 0.05)
                             {
                                 XYZ pt = c2.Evaluate(u, true);
