@@ -700,8 +700,8 @@ public class ColumnRebarEngine
         }
 
         // ── Add pedestals — V2 / V3 in MIDDLE of the section ─────────────
-        // User: "if there are pedestals in the middle, they are also crank AND
-        // continue down right? just maybe not with the small extension?".
+        // Middle bars are cranked and continue down like the corner bars,
+        // without the small extension.
         AddMiddleBars(input.MiddleBarCountLong,  "V2", "Middle-Bars Long-Face");
         AddMiddleBars(input.MiddleBarCountShort, "V3", "Middle-Bars Short-Face");
         if (input.MiddleBarCountLong + input.MiddleBarCountShort > 0)
@@ -711,7 +711,7 @@ public class ColumnRebarEngine
         double asInnerAddedMm2 = 0.0;
 
         // Inner row — optional second set of bars MORE inboard of the outer row.
-        // User: "the secondary bars are offset towards the centre in both directions".
+        // The secondary bars are offset towards the centre in both directions.
         // Reuses the same V1 layout via C41/C37.
         // 4 corners + 2 × (Long + Short) face bars; a face group with a zero
         // count is skipped.

@@ -70,8 +70,8 @@ namespace RenvaRix.Revit.Codes
                 var stored = entity.Get<string>(FieldDesignCode);
                 if (!string.IsNullOrEmpty(stored) && Enum.TryParse<DesignCodeId>(stored, out var id))
                 {
-                    // Stub ids (EN == 4 or TKP045 == 2) are rejected. Coerce stored
-                    // values back to RuDaily so the user lands on a valid code.
+                    // Stub ids (Aci318 == 4 or Bs8666 == 2) are rejected. Coerce stored
+                    // values back to Sans10100 so the user lands on a valid code.
                     if (id == DesignCodeId.Aci318 || id == DesignCodeId.Bs8666)
                     {
                         Logger.Warn($"ActiveSettingsStore.Load: doc={doc.Title} stored stub code {id}; " +

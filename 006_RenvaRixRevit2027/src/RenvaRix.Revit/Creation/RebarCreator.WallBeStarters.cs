@@ -32,7 +32,7 @@ public partial class RebarCreator
 
         shapes.TryGetValue("37", out var sh37);
 
-        // ED-W-34: host the BE rebar on the foundation below the wall. Falls back to the wall host when no
+        // Host the BE rebar on the foundation below the wall. Falls back to the wall host when no
         // foundation sits below. The per-segment soffit and the foot drop are read from the same element.
         Element? fdnHost = FindFoundationBelowWall(wallHost);
         Element baseHost = fdnHost ?? (Element)wallHost;
@@ -139,7 +139,7 @@ public partial class RebarCreator
         return beIds;
     }
 
-    // ED-CF-29: how far the starter base drops below the reference level into the foundation below.
+    // How far the starter base drops below the reference level into the foundation below.
     // 200 mm when there is no foundation or it cannot be read. With a per-segment soffit the pad top is
     // that soffit; otherwise it comes from the cap depth (or bounding box height, capped at 1500 mm).
     // A found step top below the reference wins, capped at 1500 mm; else the depth less both covers.
@@ -154,7 +154,7 @@ public partial class RebarCreator
             double cover = 50 * MM2FT;
             try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && _doc.GetElement(p.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) cover = ct.CoverDistance; } catch { }
             double padTopAt, padDepthMm;
-            // ED-CF-29B: prefer the per-segment soffit as the pad top; otherwise use the cap depth.
+            // Prefer the per-segment soffit as the pad top; otherwise use the cap depth.
             if (!double.IsNaN(segSoffitZftAbs))
             {
                 padTopAt = segSoffitZftAbs;
@@ -180,7 +180,7 @@ public partial class RebarCreator
         catch { return 200 * MM2FT; }
     }
 
-    // ED-W-34L: soffit level (ft) of the foundation strip step under the middle of the bar's wall
+    // Soffit level (ft) of the foundation strip step under the middle of the bar's wall
     // U-range. NaN when there is no foundation, no U-range, fewer than two steps, or the steps are all
     // at the same level. When no step contains the U, the step whose centre is nearest is used.
     private double SteppedStarterSegmentSoffitFt(Element fdnHost, Core.Models.RebarDefinition bar)
@@ -206,7 +206,7 @@ public partial class RebarCreator
         catch { return double.NaN; }
     }
 
-    // ED-W-34: the structural foundation whose plan box overlaps the wall and whose bottom sits at or
+    // The structural foundation whose plan box overlaps the wall and whose bottom sits at or
     // below the wall base, preferring the one covering the most wall length (ties go to the higher top).
     // Null when none qualifies — caller falls back to the wall host.
     private Element? FindFoundationBelowWall(Wall wallHost)
@@ -278,7 +278,7 @@ public partial class RebarCreator
 
     private static string MarkOf(Core.Models.RebarDefinition? bar) => bar?.BarMark ?? "?";
 
-    // ED-CF-65 — finds the structural column below the host whose top is nearest the base level, then reads
+    // Finds the structural column below the host whose top is nearest the base level, then reads
     // its main bars (tie and helix shapes skipped). Each bar adds its plan point nearest 500 mm below the base
     // to shaftPts; bars reaching above base + 50 mm also add the plan point of their end nearest the base to
     // the returned list.
@@ -361,7 +361,7 @@ public partial class RebarCreator
     }
 
     /// <summary>
-    /// ED-CF-65 — Ray-cast point-in-polygon (x,y) + edge ≥ clearFt inset check on the host
+    /// Ray-cast point-in-polygon (x,y) + edge ≥ clearFt inset check on the host
     /// footprint. Standard even-odd crossing-number test for inside, straight point-to-segment min
     /// distance for edge clearance. Winding-agnostic.
     /// </summary>
