@@ -58,11 +58,11 @@ namespace RenvaRix.Core.Schedules
             return (hook, a, contact);
         }
 
-        private static readonly Dictionary<string, Sans282Shape> _t = new Dictionary<string, Sans282Shape>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, Sans282Shape> _shapesByCode = new Dictionary<string, Sans282Shape>(StringComparer.Ordinal);
         static Sans282Reference()
         {
             void R(string code, string dims, bool sr, Func<double, double, double, double, double, int, double, double, double, double> f) =>
-                _t[code] = new Sans282Shape { Code = code, DeclaredDims = dims, ShowsRadius = sr, Length = f };
+                _shapesByCode[code] = new Sans282Shape { Code = code, DeclaredDims = dims, ShowsRadius = sr, Length = f };
 
             // Each L formula takes the shape's dimensions A–E, the bar diameter
             // and the three per-size allowances (r, h, n).
@@ -114,13 +114,13 @@ namespace RenvaRix.Core.Schedules
 
         /// <summary>The shape definition for one shape code; null if the code isn't in SANS 282.</summary>
         public static Sans282Shape? Get(string? sansCode) =>
-            sansCode != null && _t.TryGetValue(sansCode, out var s) ? s : null;
+            sansCode != null && _shapesByCode.TryGetValue(sansCode, out var s) ? s : null;
 
         /// <summary>True if the shape code is one we know.</summary>
-        public static bool Has(string? sansCode) => sansCode != null && _t.ContainsKey(sansCode);
+        public static bool Has(string? sansCode) => sansCode != null && _shapesByCode.ContainsKey(sansCode);
 
         /// <summary>All shapes (for listing/validation tooling).</summary>
-        public static IEnumerable<Sans282Shape> All => _t.Values;
+        public static IEnumerable<Sans282Shape> All => _shapesByCode.Values;
 
         /// <summary>
         /// SANS 282 cutting length — shape formula with the per-size allowances, rounded

@@ -437,8 +437,8 @@ public partial class RebarCreator
                 out_.Add(Line.CreateBound(segStart,filletStart));
 
             XYZ bisector=(d1.Negate()+d2).Normalize();
-            double distTok=radiusFt/Math.Sin(ang/2);
-            XYZ center=corner+bisector*distTok;
+            double distToCentre=radiusFt/Math.Sin(ang/2);
+            XYZ center=corner+bisector*distToCentre;
 
             XYZ fromCenter=(corner-center).Normalize();
             XYZ mid=center+fromCenter*radiusFt;

@@ -18,7 +18,7 @@ public partial class RebarCreator
 {
     /// <summary>Places one vertical column bar into the Revit model.</summary>
     private void PlaceElementBar(double posX, double posY, XYZ nrmDir,
-        ref ColumnLayoutGroup layout, ref ColumnExportResult result) {
+        ref ColumnLayoutGroup layout, ref ColumnPlacementResult result) {
         // Marks ending in "S" are extension bars and always use the straight fallback.
         bool isExtendable = !string.IsNullOrEmpty(layout.bar.BarMark) && layout.bar.BarMark.EndsWith("S");
         // V1/V2/V3 U-stirrup arms (37) hang from the top of the host instead of
@@ -486,7 +486,7 @@ public partial class RebarCreator
 
     /// <summary>Places <paramref name="count"/> bars evenly along X or Y over <paramref name="spreadFt"/>.</summary>
     private void PlaceElementBarRow(double startX, double startY, XYZ nrmDir, int count, double spreadFt, bool alongX,
-        ref ColumnLayoutGroup layout, ref ColumnExportResult result) {
+        ref ColumnLayoutGroup layout, ref ColumnPlacementResult result) {
         if (count < 1) return;
         double spacing = count > 1 ? spreadFt / (count - 1) : 0;
         for (int i = 0; i < count; i++) {

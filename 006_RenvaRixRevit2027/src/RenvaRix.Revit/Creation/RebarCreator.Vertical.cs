@@ -57,7 +57,7 @@ public partial class RebarCreator
         {
             bar = bar, bType = bType, host = host, ctx = ctx, shapes = shapes, sh = sh, cv = cv,
         };
-        var result = new ColumnExportResult { placed = new List<ElementId>() };
+        var result = new ColumnPlacementResult { placed = new List<ElementId>() };
 
         double linkMm = bar.LinkDiaMm > 0 ? bar.LinkDiaMm : 8;
         double inset = cv + (linkMm + (int)bar.Diameter / 2.0 + bar.InnerInsetMm) * MM2FT;
@@ -117,7 +117,7 @@ public partial class RebarCreator
     }
 
     // The bars placed so far, and the running follow-above bar index.
-    private struct ColumnExportResult
+    private struct ColumnPlacementResult
     {
         public List<ElementId> placed;
         public int faBarIdx;

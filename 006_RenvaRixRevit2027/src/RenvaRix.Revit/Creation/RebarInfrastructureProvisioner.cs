@@ -166,8 +166,8 @@ public static class RebarInfrastructureProvisioner
         try
         {
             ModelPath seedPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(seedFile);
-            var mskip = new OpenOptions();
-            seed = app.OpenDocumentFile(seedPath, mskip);
+            var openOptions = new OpenOptions();
+            seed = app.OpenDocumentFile(seedPath, openOptions);
 
             // Map destination shapes by name:
             //   name missing in doc         → the copied shape takes the seed name

@@ -19,7 +19,7 @@ public static class WallOpeningDetector
     private const double FtToMm = 304.8;
 
     /// <summary>An edge of the elevation outline, drawn as (u, v) points in increasing u.</summary>
-    private class Edge2
+    private class ElevationEdge
     {
         public Curve Curve;
         public List<(double U, double V)> Pts;
@@ -80,7 +80,7 @@ public static class WallOpeningDetector
         }
 
         // Outer loop: the one reaching furthest along the wall.
-        var loops = side.EdgeLoops.Select(loop => loop.Select(e => ToEdge2(e.AsCurve(), U)).ToList()).ToList();
+        var loops = side.EdgeLoops.Select(loop => loop.Select(e => ToElevationEdge(e.AsCurve(), U)).ToList()).ToList();
         var outer = loops.OrderByDescending(l => l.Max(e => e.U1) - l.Min(e => e.U0)).First();
         var runs = outer.Where(e => e.U1 - e.U0 > 1.0).ToList();
 
@@ -191,7 +191,7 @@ public static class WallOpeningDetector
         }
     }
 
-    private static Edge2 ToEdge2(Curve c, Func<XYZ, double> u)
+    private static ElevationEdge ToElevationEdge(Curve c, Func<XYZ, double> u)
     {
         int n = c is Line ? 1 : 24;
         var pts = Enumerable.Range(0, n + 1)
@@ -199,11 +199,11 @@ public static class WallOpeningDetector
             .Select(p => (U: u(p), V: p.Z * FtToMm))
             .ToList();
         if (pts[0].U > pts[n].U) pts.Reverse();
-        return new Edge2 { Curve = c, Pts = pts };
+        return new ElevationEdge { Curve = c, Pts = pts };
     }
 
     /// <summary>v of the edge at u, or null when the edge does not reach u.</summary>
-    private static double? VAt(Edge2 e, double u)
+    private static double? VAt(ElevationEdge e, double u)
     {
         for (int i = 0; i + 1 < e.Pts.Count; i++)
         {
