@@ -174,17 +174,16 @@ namespace RenvaRix.Revit.Creation
                 double lap = 250.0 * MM2FT;
                 double hostBarDia = bar.HostBarDiaMm > 0 ? bar.HostBarDiaMm * MM2FT : 0.0;
                 double zLow = vBot + covBotFt + dia / 2.0 + hostBarDia;
-                XYZ bb = bod0;
                 XYZ be = bod0 + bodyDir * barLen;
-                XYZ bt = new XYZ(bb.X, bb.Y, zLow);
+                XYZ bt = new XYZ(bod0.X, bod0.Y, zLow);
                 XYZ by = new XYZ(be.X, be.Y, zLow);
                 XYZ lapStart = bt + bodyDir * lap;
                 XYZ lapEnd = by - bodyDir * lap;
                 var lapPts = new List<Curve>
                 {
                     Line.CreateBound(lapStart, bt),
-                    Line.CreateBound(bt, bb),
-                    Line.CreateBound(bb, be),
+                    Line.CreateBound(bt, bod0),
+                    Line.CreateBound(bod0, be),
                     Line.CreateBound(be, by),
                     Line.CreateBound(by, lapEnd),
                 };

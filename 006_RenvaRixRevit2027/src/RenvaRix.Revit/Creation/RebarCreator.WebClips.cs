@@ -17,7 +17,7 @@ namespace RenvaRix.Revit.Creation
                 return;
 
             int runCount = run.runEnd - run.runStart + 1;
-            double webPosAlongFt = clip.webStartFt + (double)run.runStart * clip.pitchHFt;
+            double webPosAlongFt = clip.webStartFt + run.runStart * clip.pitchHFt;
             Rebar rebar = PlaceRunClip(webPosAlongFt, run.zOriginFt, ref clip);
             if (rebar != null)
             {
@@ -44,7 +44,7 @@ namespace RenvaRix.Revit.Creation
                     {
                         for (int i = run.runStart + 1; i <= run.runEnd; i++)
                         {
-                            Rebar rebar2 = PlaceRunClip(clip.webStartFt + (double)i * clip.pitchHFt, run.zOriginFt, ref clip);
+                            Rebar rebar2 = PlaceRunClip(clip.webStartFt + i * clip.pitchHFt, run.zOriginFt, ref clip);
                             if (rebar2 != null)
                             {
                                 Tag(rebar2, clip.bar);
@@ -55,7 +55,7 @@ namespace RenvaRix.Revit.Creation
                     }
                 }
             }
-            run.runStart = (run.runEnd = -1);
+            run.runStart = run.runEnd = -1;
         }
         // ── WALL-FOUNDATION WEB CLIPS (continuity over the longitudinal bars) ──
 
