@@ -1158,9 +1158,9 @@ public class ColumnRebarEngine
             bool footClamped = false;
             if (input.FoundationLengthMm > 0 && input.FoundationWidthMm > 0)
             {
-                double d_ = input.DiameterMm;
-                double halfEmbInX = Math.Max(0, (input.FoundationLengthMm - d_) / 2.0);
-                double halfEmbInZ = Math.Max(0, (input.FoundationWidthMm - d_) / 2.0);
+                double colDiaMm = input.DiameterMm;
+                double halfEmbInX = Math.Max(0, (input.FoundationLengthMm - colDiaMm) / 2.0);
+                double halfEmbInZ = Math.Max(0, (input.FoundationWidthMm - colDiaMm) / 2.0);
                 double clearX = halfEmbInX - covFdn - longDia;
                 double clearZ = halfEmbInZ - covFdn - longDia;
                 double limit  = Math.Min(Math.Max(0, clearX), Math.Max(0, clearZ));

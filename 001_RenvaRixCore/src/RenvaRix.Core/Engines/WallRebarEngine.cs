@@ -200,11 +200,11 @@ public class WallRebarEngine
                 ? L_.SlabAboveThicknessMm : 0.0;
             double vLen = topNoContinuation ? RndUp(vA + vB, 25) : RndUp(liftH + tsLapAbove + l0, 25);
 
-            var heroF1Mark = $"V1-{liftTag}";
-            var heroF1Zone = topNoContinuation
+            var v1Mark = $"V1-{liftTag}";
+            var v1Zone = topNoContinuation
                 ? $"Web-Vertical {liftTag} F1 (SC-{vShape} L-bar)"
                 : $"Web-Vertical {liftTag} F1 (SC-20)";
-            var heroF1Note = topNoContinuation
+            var v1Note = topNoContinuation
                 ? $"Web vertical F1 top lift: SC-37 L-bar, bend point 50mm below slab top, hook leg = t − 2·cov = {vB:F0}mm inside slab. {liftH:F0} mm lift."
                 : tsLapAbove > 0
                     ? $"Web vertical F1 lift {liftNum}: SC-20 straight, laps THROUGH {tsLapAbove:F0}mm slab + l0 into wall above. {liftH:F0} mm lift."
@@ -256,30 +256,30 @@ public class WallRebarEngine
                 for (int i = 0; i < nVert; i++)
                 {
                     double uU = wallStart + i * stepU;
-                    bool cov_ = false;
+                    bool isCovered = false;
                     foreach (var (stu, enu) in input.WallAboveFootprintU)
                     {
-                        if (uU >= stu && uU <= enu) { cov_ = true; break; }
+                        if (uU >= stu && uU <= enu) { isCovered = true; break; }
                     }
-                    covered[i] = cov_;
-                    if (cov_) anyCov = true; else anyNone = true;
+                    covered[i] = isCovered;
+                    if (isCovered) anyCov = true; else anyNone = true;
                 }
 
                 if (anyCov && anyNone)
                 {
                     int segCount = 0;
-                    int i0_ = 0;
-                    while (i0_ < nVert)
+                    int runFirst = 0;
+                    while (runFirst < nVert)
                     {
-                        int i1_ = i0_;
-                        while (i1_ + 1 < nVert && covered[i1_ + 1] == covered[i0_]) i1_++;
+                        int runLast = runFirst;
+                        while (runLast + 1 < nVert && covered[runLast + 1] == covered[runFirst]) runLast++;
                         segCount++;
-                        double uStart = wallStart + i0_ * stepU;
-                        double uEnd   = wallStart + i1_ * stepU;
-                        int    segN   = i1_ - i0_ + 1;
-                        AddSplitSegment("F1", uStart, uEnd, segN, !covered[i0_], segCount);
-                        AddSplitSegment("F2", uStart, uEnd, segN, !covered[i0_], segCount);
-                        i0_ = i1_ + 1;
+                        double uStart = wallStart + runFirst * stepU;
+                        double uEnd   = wallStart + runLast * stepU;
+                        int    segN   = runLast - runFirst + 1;
+                        AddSplitSegment("F1", uStart, uEnd, segN, !covered[runFirst], segCount);
+                        AddSplitSegment("F2", uStart, uEnd, segN, !covered[runFirst], segCount);
+                        runFirst = runLast + 1;
                     }
                     splitDone = true;
                 }
@@ -290,8 +290,8 @@ public class WallRebarEngine
                 // Vertical F1
                 output.Bars.Add(new RebarDefinition
                 {
-                    BarMark = heroF1Mark,
-                    Zone = heroF1Zone,
+                    BarMark = v1Mark,
+                    Zone = v1Zone,
                     Diameter = (BarDiameter)vDia,
                     Grade = input.Grade, ShapeCode = vShape,
                     Count = nVert,
@@ -299,7 +299,7 @@ public class WallRebarEngine
                     B = vB,
                     CuttingLength = vLen,
                     Spacing = sV,
-                    Note = heroF1Note,
+                    Note = v1Note,
                     LinkDiaMm = hDia,
                     WallBeLengthMm = webL,
                     WallThroughSlabLapMm = topNoContinuation ? 0 : (vLen - liftH),
@@ -309,7 +309,7 @@ public class WallRebarEngine
                 output.Bars.Add(new RebarDefinition
                 {
                     BarMark = $"V2-{liftTag}",
-                    Zone = heroF1Zone.Replace("F1", "F2"),
+                    Zone = v1Zone.Replace("F1", "F2"),
                     Diameter = (BarDiameter)vDia,
                     Grade = input.Grade, ShapeCode = vShape,
                     Count = nVert,
@@ -317,7 +317,7 @@ public class WallRebarEngine
                     B = vB,
                     CuttingLength = vLen,
                     Spacing = sV,
-                    Note = heroF1Note.Replace("F1", "F2"),
+                    Note = v1Note.Replace("F1", "F2"),
                     LinkDiaMm = hDia,
                     WallBeLengthMm = webL,
                     WallThroughSlabLapMm = topNoContinuation ? 0 : (vLen - liftH),
