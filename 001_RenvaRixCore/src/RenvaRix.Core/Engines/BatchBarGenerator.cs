@@ -67,7 +67,7 @@ public class BatchElement
     public double[] StarterPositionsUV { get; set; } = Array.Empty<double>();
 
     // Followed-slab soffit ∩ wall-above footprint.
-    public List<(double pplU, double pplV)>? WallAboveFootprintU { get; set; }
+    public List<(double U0Mm, double U1Mm)>? WallAboveFootprintU { get; set; }
 
     public double IntegralSlabAboveMm { get; set; }
     public double IntegralSlabBelowMm { get; set; }

@@ -57,7 +57,7 @@ public class WallRebarInput
 
     /// <summary>Optional wall footprint in plan as (u, v) points in mm (Cl. 27.5.2 / Cl. 27.5.3,
     /// SANS 10160-4:2022 Cl. 5.3.5).</summary>
-    public System.Collections.Generic.List<(double uMm, double vMm)>? WallAboveFootprintU { get; set; }
+    public System.Collections.Generic.List<(double U0Mm, double U1Mm)>? WallAboveFootprintU { get; set; }
 
     /// <summary>Topper-slab mode: true suppresses bottom starters at lifts that carry a topper slab.
     /// Kept separate from HasFoundationBelow.</summary>

@@ -97,7 +97,7 @@ namespace RenvaRix.UI.ViewModels
                 }
             }
         }
-        public List<(double u, double v)> WallAboveFootprintU { get; set; }
+        public List<(double U0Mm, double U1Mm)> WallAboveFootprintU { get; set; }
         private List<WallLiftInput> _lifts = new();
         public List<WallLiftInput> Lifts
         {
