@@ -143,24 +143,24 @@ public partial class RebarCreator
 
                 // Joint of this bar and of the upper centroid in world coordinates.
                 XYZ sJW = tRot.OfPoint(new XYZ(posX, posY, layout.ctx.Max.Z));
-                XYZ sJZ7 = new XYZ(
+                XYZ sCenJointW = new XYZ(
                     layout.bar.AboveJointWxMm / 304.8, layout.bar.AboveJointWyMm / 304.8, sJW.Z);
 
-                int sShpN = (int)layout.bar.Diameter;
+                int sDiaMm = (int)layout.bar.Diameter;
                 double sSecMm = (layout.ctx.Max.Z - layout.ctx.Min.Z) * 304.8
                                 - (layout.cv * 304.8);
-                double sLapMm = layout.bar.TopLapLengthMm > 1 ? layout.bar.TopLapLengthMm : 50.0 * sShpN;
+                double sLapMm = layout.bar.TopLapLengthMm > 1 ? layout.bar.TopLapLengthMm : 50.0 * sDiaMm;
                 // Lap tail follows the kink: horizontal = A·sinR, vertical = A·cosR.
                 double sRakeRad = layout.bar.AboveRakeDeg * Math.PI / 180.0;
                 double sSufHoriz = sLapMm * Math.Sin(sRakeRad);
                 double sSufVert = sLapMm * Math.Cos(sRakeRad);
                 // Offset of the bar from the upper centroid, in the upper section plane.
-                XYZ sLocalB = sJW - sJZ7;
+                XYZ sLocalB = sJW - sCenJointW;
                 XYZ sInPlane = sLocalB - sAxisW.Multiply(sLocalB.DotProduct(sAxisW));
                 double sCxB = sInPlane.DotProduct(sSecXW) * 304.8;
                 double sCyB = sInPlane.DotProduct(sNW) * 304.8;
                 double sCovMmB = layout.cv * 304.8 + (layout.bar.LinkDiaMm > 0 ? layout.bar.LinkDiaMm : 8)
-                                 + sShpN / 2.0;
+                                 + sDiaMm / 2.0;
                 double sAllowX = 0, sAllowY = 0;
                 bool sInside = false;
                 if (layout.bar.AboveIsCircular && layout.bar.AboveRealDiameterMm > 1) {
@@ -183,7 +183,7 @@ public partial class RebarCreator
                     + $"axisW=({sAxisW.X:F3},{sAxisW.Y:F3},{sAxisW.Z:F3}) "
                     + $"secXW=({sSecXW.X:F3},{sSecXW.Y:F3},{sSecXW.Z:F3}) "
                     + $"barJointW=({sJW.X * 304.8:F0},{sJW.Y * 304.8:F0}) "
-                    + $"cenJointW=({sJZ7.X * 304.8:F0},{sJZ7.Y * 304.8:F0}) "
+                    + $"cenJointW=({sCenJointW.X * 304.8:F0},{sCenJointW.Y * 304.8:F0}) "
                     + $"proposed SC-62 C={sSecMm:F0} A={sLapMm:F0} "
                     + $"(B_horiz={sSufHoriz:F0}, D_vert={sSufVert:F0}) "
                     + $"secOffset=({sCxB:F0},{sCyB:F0})mm allow=({sAllowX:F0},{sAllowY:F0})mm "
