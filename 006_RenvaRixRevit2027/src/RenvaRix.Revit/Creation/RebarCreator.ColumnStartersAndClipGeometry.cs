@@ -69,8 +69,8 @@ public partial class RebarCreator
                         double fdnCover = 50.0 / 304.8;
                         try
                         {
-                            var covP = fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                            if (covP != null && _doc.GetElement(covP.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) fdnCover = ct.CoverDistance;
+                            double covFt = HostMetricsHelper.BottomCoverFt(fdn);
+                            if (covFt > 0) fdnCover = covFt;
                         }
                         catch { }
                         double ovXMin = ctx.Min.X - fBB.Min.X;
@@ -234,8 +234,8 @@ public partial class RebarCreator
                     double soffitZ = fdnTopZ - depthMm * MM2FT;
                     try
                     {
-                        var covP = fdnEl.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM);
-                        if (covP != null && _doc.GetElement(covP.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) fdnCoverFt = ct.CoverDistance;
+                        double covFt = HostMetricsHelper.BottomCoverFt(fdnEl);
+                        if (covFt > 0) fdnCoverFt = covFt;
                     }
                     catch { }
                     double b2 = TryFoundationB2TopZ(fdnEl, soffitZ, fdnCoverFt, out bool actualBars);

@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using RenvaRix.Core.Models;
+using RenvaRix.Revit.Selection;
 
 namespace RenvaRix.Revit.Creation;
 
@@ -152,7 +153,7 @@ public partial class RebarCreator
             bb = fdnHost.get_BoundingBox(null);
             if (bb == null) return 200 * MM2FT;
             double cover = 50 * MM2FT;
-            try { Parameter? p = fdnHost.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM); if (p != null && _doc.GetElement(p.AsElementId()) is RebarCoverType ct && ct.CoverDistance > 0) cover = ct.CoverDistance; } catch { }
+            try { double covFt = HostMetricsHelper.BottomCoverFt(fdnHost); if (covFt > 0) cover = covFt; } catch { }
             double padTopAt, padDepthMm;
             // Prefer the per-segment soffit as the pad top; otherwise use the cap depth.
             if (!double.IsNaN(segSoffitZftAbs))

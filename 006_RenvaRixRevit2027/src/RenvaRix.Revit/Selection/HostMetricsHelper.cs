@@ -100,13 +100,17 @@ public static class HostMetricsHelper
                 ThicknessMm(Nearest(doc, beam, BuiltInCategory.OST_Floors, bb.Min.Z, byTop: true, ContactTolFt)));
     }
 
+    /// <summary>A foundation's bottom cover (ft), from the cover type its parameter names; 0 when it names none.</summary>
+    public static double BottomCoverFt(Element fdn) =>
+        (fdn.Document.GetElement(fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM)?.AsElementId() ?? ElementId.InvalidElementId) as RebarCoverType)?.CoverDistance ?? 0;
+
     public static FoundationBelowDimensions GetFoundationBelowDimensions(Document doc, Element column)
     {
         var dims = new FoundationBelowDimensions();
         var fdn = FindFoundationBelow(doc, column);
         if (fdn == null) return dims;
         var g = ElementGeometryExtractor.GetSlabGeometry(fdn);
-        double coverFt = (doc.GetElement(fdn.get_Parameter(BuiltInParameter.CLEAR_COVER_BOTTOM)?.AsElementId() ?? ElementId.InvalidElementId) as RebarCoverType)?.CoverDistance ?? 0;
+        double coverFt = BottomCoverFt(fdn);
         dims.LengthMm = g.SpanXMm;
         dims.WidthMm = g.SpanYMm;
         dims.DepthMm = g.ThicknessMm;
