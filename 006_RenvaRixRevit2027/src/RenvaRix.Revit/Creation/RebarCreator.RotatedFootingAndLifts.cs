@@ -70,9 +70,9 @@ public partial class RebarCreator
             const double quarter = Math.PI / 2.0;
             double rawTheta = theta;
             theta -= Math.Round(theta / quarter) * quarter;
-            bool swapped = (int)Math.Round(rawTheta / quarter) % 2 != 0;
-            // Map the (u, v) extents onto world +X/+Y for the edge's quadrant.
             int quadrant = ((int)Math.Round(rawTheta / quarter) % 4 + 4) % 4;
+            bool swapped = quadrant % 2 != 0;
+            // Map the (u, v) extents onto world +X/+Y for the edge's quadrant.
             if (quadrant >= 2) { double tmpU = uMin; uMin = -uMax; uMax = -tmpU; }
             if (quadrant == 1 || quadrant == 2) { double tmpV = vMin; vMin = -vMax; vMax = -tmpV; }
 
