@@ -105,6 +105,10 @@ public class CoreRulesTests
         Assert.Equal("V1", rows[0].BarMark);
         Assert.Equal(8, rows[0].TotalBars);
         Assert.Equal(new long[] { 101, 102 }, rows[0].HostIds);
+        // A host with another count of the same bar keeps its own row, so no bar drops out of the total.
+        var wide = Col("[#103]");
+        wide.Bars[0].Count = 6;
+        Assert.Equal(14, RebarOutputCollapser.Collapse(outputs.Append(wide).ToList()).Where(r => r.BarMark == "V1").Sum(r => r.TotalBars));
 
         var data = new BendingScheduleData();
         data.Members.AddRange(outputs.Select(BendingScheduleMember.FromOutput));

@@ -4,7 +4,7 @@ using RenvaRix.Core.Models;
 namespace RenvaRix.Core.Schedules
 {
     /// <summary>
-    /// One collapsed schedule line: a unique (member × mark × shape × dims × dia × grade × radius)
+    /// One collapsed schedule line: a unique (member × mark × shape × dims × dia × grade × radius × count)
     /// aggregate of the per-host-bar <see cref="RebarDefinition"/> rows. After collapse,
     /// every bar that shares those characteristics with another bar in the same member
     /// shows up as a single row whose <see cref="PartitionCount"/> counts how many

@@ -8,10 +8,10 @@ namespace RenvaRix.Core.Schedules
 {
     /// <summary>
     /// Collapses a stack of per-host-bar <see cref="RebarOutput"/> rows into one
-    /// row per unique (member × barMark × shape × dims × dia × grade × radius)
+    /// row per unique (member × barMark × shape × dims × dia × grade × radius × count)
     /// combination. The returned <see cref="CollapsedScheduleRow.PartitionCount"/>
     /// records how many rows contributed, and
-    /// <see cref="CollapsedScheduleRow.BarsPerMember"/> carries the first row's
+    /// <see cref="CollapsedScheduleRow.BarsPerMember"/> carries the rows' shared
     /// <see cref="RebarDefinition.Count"/>.
     /// </summary>
     public static class RebarOutputCollapser
@@ -130,12 +130,12 @@ namespace RenvaRix.Core.Schedules
                 b.ShapeCode ?? string.Empty,
                 b.DeclaredDims ?? string.Empty,
                 r(b.A), r(b.B), r(b.C), r(b.D), r(b.E), r(b.BendRadius),
-                r(b.CuttingLength),
+                r(b.CuttingLength), b.Count,
             });
         }
 
         /// <summary>
-        /// Collapse identical-geometry rows of a flat list of <see cref="RebarOutput"/>
+        /// Collapse identical-geometry, same-count rows of a flat list of <see cref="RebarOutput"/>
         /// rows, per member, into a single entry whose
         /// <see cref="CollapsedScheduleRow.PartitionCount"/> counts the contributing
         /// rows. The member mark is kept on the
